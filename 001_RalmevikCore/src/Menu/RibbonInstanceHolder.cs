@@ -1,0 +1,10 @@
+namespace Ralmevik.Core.Menu
+{
+    /// <summary>
+    /// Set elsewhere; reads before it is assigned get null.
+    /// </summary>
+    public static class RibbonInstanceHolder
+    {
+        public static Ribbon RibbonInstance { get; set; }
+    }
+}

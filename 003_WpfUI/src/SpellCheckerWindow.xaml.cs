@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace WpfUI
+{
+    public partial class SpellCheckerWindow : System.Windows.Window
+    {
+        /// <summary>
+        /// Closes itself the moment focus leaves, so each instance lives for one activation; a
+        /// closed window cannot be shown again, so a new one is needed each time.
+        /// </summary>
+        public SpellCheckerWindow()
+        {
+            InitializeComponent();
+            this.Deactivated += MainWindow_Deactivated;
+        }
+
+        private void MainWindow_Deactivated(object sender, EventArgs e)
+        {
+            // Close the window when it is no longer in focus
+            this.Close();
+        }
+
+    }
+}
