@@ -18,12 +18,10 @@ namespace Ralmevik.Core
     using System.Timers;
     using System.Windows.Forms;
     using System.Xml;
-    using Ralmevik.Core.Constants;
     using Ralmevik.Core.Enums;
     using Ralmevik.Core.Login;
     using Ralmevik.Core.Manager;
     using Ralmevik.Core.Menu;
-    using Ralmevik.Core.Models;
     using Ralmevik.Core.Notification;
     using Ralmevik.Core.RestAPIProofing;
     using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
@@ -1881,7 +1879,7 @@ namespace Ralmevik.Core
 
                 if (appManager.IsPowerPointApplication)
                 {
-                    this.contextMenuFunctions.ReplaceText_PPT(isSuggestion: true);
+                    this.contextMenuFunctions.ReplaceText_PPT(collapseToEnd: true);
                 }
                 else
                 {
@@ -1912,8 +1910,8 @@ namespace Ralmevik.Core
 
             // Navigate to the next card
             ReConstructedApiResponse? response = this.appManager.IsPowerPointApplication ?
-                this.appManagerPpt.NavigateCardsInDescriptionPane_PPT(isBack: false, isIgnoreOrReplace: true) :
-                this.appManager.NavigateCardsInDescriptionPane(isBack: false, isIgnoreOrReplace: true);
+                this.appManagerPpt.NavigateCardsInDescriptionPane_PPT(false, true) :
+                this.appManager.NavigateCardsInDescriptionPane(false, true);
 
             // A null result means there is no next card, so the pane is hidden.
             if (response == null)

@@ -10,8 +10,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Ralmevik.Core.Enums;
-using Ralmevik.Core.Exceptions;
-using Ralmevik.Core.Helpers;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils;
 

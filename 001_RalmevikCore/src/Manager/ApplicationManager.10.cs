@@ -78,9 +78,9 @@ namespace Ralmevik.Core.Manager
                 RestoreSelection(application);
                 // A saved print preview view is not restored, and the saved view is cleared only
                 // when it is applied.
-                if (viewType != null && viewType != Microsoft.Office.Interop.Word.WdViewType.wdPrintPreview)
+                if (viewType != null && (Microsoft.Office.Interop.Word.WdViewType)viewType != Microsoft.Office.Interop.Word.WdViewType.wdPrintPreview)
                 {
-                    application.ActiveWindow.View.Type = viewType;
+                    application.ActiveWindow.View.Type = (Microsoft.Office.Interop.Word.WdViewType)viewType;
                     viewType = null;
                 }
 

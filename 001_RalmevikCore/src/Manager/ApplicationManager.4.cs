@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using Ralmevik.Core.Enums;
 using Ralmevik.Core.Text;
-using Ralmevik.Core.ViewModels;
 using Word = Microsoft.Office.Interop.Word;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
@@ -54,7 +53,7 @@ namespace Ralmevik.Core.Manager
         /// <summary>
         /// This function returns the Application in which the add-in is loaded.
         /// </summary>
-        public Object GetApplication()
+        public dynamic GetApplication()
         {
             // Stays null when the host is none of Word, Outlook or PowerPoint.
             Object application = null;

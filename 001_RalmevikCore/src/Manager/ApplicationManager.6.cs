@@ -230,7 +230,7 @@ namespace Ralmevik.Core.Manager
                                 ProofingRestAPI.ProfileLangCode,
                                 ProofingRestAPI.ServiceId,
                                 scanToken,
-                                range: null,         // no shape range anymore
+                                pastedRange: null,         // no shape range anymore
                                 oldParaNum: 0,
                                 pastedParagraphs: pastedParagraphs);
 
@@ -282,7 +282,7 @@ namespace Ralmevik.Core.Manager
                         ProofingRestAPI.ProfileLangCode,
                         ProofingRestAPI.ServiceId,
                         scanToken,
-                        range: adjustedPptRange ?? pptRange,
+                        pastedRange: adjustedPptRange ?? pptRange,
                         oldParaNum: oldParaNum,
                         pastedParagraphs: null);
                 }

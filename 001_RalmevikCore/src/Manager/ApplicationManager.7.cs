@@ -2,10 +2,7 @@ using log4net;
 using Microsoft.Office.Core;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Newtonsoft.Json.Linq;
-using Ralmevik.Core.Constant;
 using Ralmevik.Core.Enums;
-using Ralmevik.Core.ExceptionHandler;
-using Ralmevik.Core.Utility;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -40,7 +37,7 @@ namespace Ralmevik.Core.Manager
 
                 for (int i = 1; i <= iParaCount; i++)
                 {
-                    var japiResponseList = reConstructedApiResponseList.Where(x => x.i == i).ToList();
+                    var japiResponseList = reConstructedApiResponseList.Where(x => x.i == i.ToString()).ToList();
                     foreach (ReConstructedApiResponse apiResponse in japiResponseList)
                     {
                         if (isPptApplication)

@@ -204,7 +204,7 @@ namespace Ralmevik.Core.Manager
                 application.ScreenUpdating = false;
             }
 
-            foreach (var textObject in GetTextObjects())
+            foreach (var textObject in GetTextObjects(new System.Text.StringBuilder()))
             {
                 textObject.RemoveHyphenationPoints();
             }

@@ -47,7 +47,7 @@ namespace Ralmevik.Core.Manager
                 viewType = wordApplication.ActiveWindow.View.Type;
                 // Only print preview is switched, to print view; any other view is left as is, and
                 // the original type is kept in viewType.
-                if (viewType == WdViewType.wdPrintPreview) wordApplication.ActiveWindow.View.Type = WdViewType.wdPrintView;
+                if ((WdViewType)viewType == WdViewType.wdPrintPreview) wordApplication.ActiveWindow.View.Type = WdViewType.wdPrintView;
             }
             else if (IsOutlookApplication)
             {

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
 using System.Linq;
-using Ralmevik.Core.GlobalConstants;
 using System;
 using log4net;
 using Ralmevik.Core.RestAPIProofing;
@@ -117,7 +116,7 @@ namespace Ralmevik.Core.Manager
             }
         }
 
-        public object GetOutlookWordEditor()
+        public dynamic GetOutlookWordEditor()
         {
             return GetDocument();
         }

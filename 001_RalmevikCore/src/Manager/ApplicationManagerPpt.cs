@@ -99,14 +99,14 @@ namespace Ralmevik.Core.Manager
                     // Passing -1 for both the start and the length of the Paragraphs indexer
                     // returns every paragraph in the shape, so Count is the number of paragraphs
                     // in this shape.
-                    int paraCountInShape = shapeRange[-1, -1].Count;
+                    int paraCountInShape = shapeRange.Paragraphs[-1, -1].Count;
 
                     // Iterate through paragraphs within the shape
                     for (int i = 1; i <= paraCountInShape; i++)
                     {
                         // A length of 1 is used here, unlike the -1 used elsewhere. Only paraCount
                         // itself decides how many paragraphs are visited.
-                        TextRange2 paraRange = shapeRange[i, 1];
+                        TextRange2 paraRange = shapeRange.Paragraphs[i, 1];
                         int paraStart = paraRange.Start;
                         int paraEnd = paraRange.Start + paraRange.Length;
                         int selectionStart = selectionRange.Start;
@@ -158,7 +158,7 @@ namespace Ralmevik.Core.Manager
                         TextRange2 shapeRange = shape.TextFrame2.TextRange;
                         if (shapeRange != null)
                         {
-                            int paraCountInShape = shapeRange[-1, -1].Count;
+                            int paraCountInShape = shapeRange.Paragraphs[-1, -1].Count;
                             totalParaCount += paraCountInShape;
                         }
                     }
@@ -397,7 +397,7 @@ namespace Ralmevik.Core.Manager
             {
                 if (paraInfo?.Shape == null) return null;
 
-                TextRange2 paraRange = paraInfo.Shape.TextFrame2.TextRange[paraInfo.ParagraphIndexInShape, -1];
+                TextRange2 paraRange = paraInfo.Shape.TextFrame2.TextRange.Paragraphs[paraInfo.ParagraphIndexInShape, -1];
                 if (paraRange == null) return null;
 
                 startOffset = Math.Max(0, startOffset);
@@ -771,10 +771,10 @@ namespace Ralmevik.Core.Manager
                         shape.TextFrame2.HasText == MsoTriState.msoTrue)
                     {
                         TextRange2 textRange = shape.TextFrame2.TextRange;
-                        int paraCount = textRange[-1, -1].Count;
+                        int paraCount = textRange.Paragraphs[-1, -1].Count;
                         if (paraNum >= 1 && paraNum <= paraCount)
                         {
-                            selectedParaText = textRange[paraNum, 1].Text;
+                            selectedParaText = textRange.Paragraphs[paraNum, 1].Text;
                             return selectedParaText;
                         }
                     }
@@ -1269,13 +1269,13 @@ namespace Ralmevik.Core.Manager
                             if (tr == null)
                                 continue;
 
-                            int paraCount = tr[-1, -1].Count;
+                            int paraCount = tr.Paragraphs[-1, -1].Count;
 
                             for (int p = 1; p <= paraCount; p++)
                             {
                                 // Each paragraph range includes its trailing paragraph mark where
                                 // one is present, so ParagraphLength counts that character too.
-                                TextRange2 para = tr[p, -1];
+                                TextRange2 para = tr.Paragraphs[p, -1];
 
                                 result.Add(new PptParagraphInfo
                                 {
@@ -1364,7 +1364,7 @@ namespace Ralmevik.Core.Manager
 
             try
             {
-                return info.Shape.TextFrame2.TextRange[info.ParagraphIndexInShape, -1];
+                return info.Shape.TextFrame2.TextRange.Paragraphs[info.ParagraphIndexInShape, -1];
             }
             catch
             {
@@ -1452,11 +1452,11 @@ namespace Ralmevik.Core.Manager
                             if (textRange == null)
                                 continue;
 
-                            int paraDelimiterCount = textRange[-1, -1].Count;
+                            int paraDelimiterCount = textRange.Paragraphs[-1, -1].Count;
                             // Loop through each paragraph in the text frame
                             for (int i = 1; i <= paraDelimiterCount; i++) // 1-based indexing
                             {
-                                var currParaRange = textRange[i, -1];
+                                var currParaRange = textRange.Paragraphs[i, -1];
 
                                 // Add the paragraph info and increment the global counter
                                 var paraInfo = new PptParagraphInfo
@@ -1514,11 +1514,11 @@ namespace Ralmevik.Core.Manager
                         if (textRange == null)
                             continue;
 
-                        int paraDelimiterCount = textRange[-1, -1].Count;
+                        int paraDelimiterCount = textRange.Paragraphs[-1, -1].Count;
 
                         for (int i = 1; i <= paraDelimiterCount; i++)
                         {
-                            var currParaRange = textRange[i, -1];
+                            var currParaRange = textRange.Paragraphs[i, -1];
 
                             paraInfoList.Add(new PptParagraphInfo
                             {
@@ -1607,10 +1607,10 @@ namespace Ralmevik.Core.Manager
 
                 // TextRange2 indexing takes 1-based paragraph numbers, so any index outside
                 // 1..count is rejected here rather than passed on to the COM call.
-                if (paraIndex < 1 || paraIndex > shapeText[-1, -1].Count)
+                if (paraIndex < 1 || paraIndex > shapeText.Paragraphs[-1, -1].Count)
                     return null;
 
-                TextRange2 paragraph = shapeText[paraIndex, -1];
+                TextRange2 paragraph = shapeText.Paragraphs[paraIndex, -1];
                 if (paragraph == null) return null;
 
             // The offset in occurance.p is 0-based within the paragraph, while get_Characters is

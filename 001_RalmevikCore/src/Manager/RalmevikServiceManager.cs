@@ -374,7 +374,7 @@ namespace Ralmevik.Core.Manager
                         };
                         ralmevikDialog = new RalmevikDialog(new PelrilorLoginHelper(), OnWebInitializationCompleted);
                         ralmevikDialog.CanCloseForceFully = true;
-                        RalmevikDialogId dialogType = (menuId == "loginMenu") ? RalmevikDialogId.PELRILOR_LOGIN : RalmevikDialogId.PELRILOR_LOGGEDIN;
+                        RalmevikDialogId dialogType = (menuId == "loginMenu") ? RalmevikDialogId.PELRILOR_LOGIN : RalmevikDialogId.PELRILOR_LOGGED_IN;
 
                         ralmevikDialog.ShowModalDialog(appManager.GetLanguageStringValue("loginDialog.title"), dialogType, 360, 348);
                     }

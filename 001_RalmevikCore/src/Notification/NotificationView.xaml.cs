@@ -18,9 +18,7 @@ using Ralmevik.Core.Manager;
 using Ralmevik.Core.Menu;
 using Ralmevik.Core.Resources;
 using Ralmevik.Core.RestAPIProofing;
-using Ralmevik.Core.RestAPIProofing.AuthProperties;
 using Ralmevik.Core.RestAPIProofing.NotificationAPIProperties;
-using Ralmevik.Core.StyleGuardPro.AdobeSingleton;
 using Ralmevik.Core.Utils;
 
 namespace Ralmevik.Core.Notification

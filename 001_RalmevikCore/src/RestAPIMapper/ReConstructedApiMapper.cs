@@ -9,7 +9,7 @@ using System.Threading;
 using log4net;
 using Ralmevik.Core.Entities;
 using Ralmevik.Core.Login.APIResponseProperties;
-using Ralmevik.Core.Login.APIResponseProperties.StatusHttpResponse;
+using static Ralmevik.Core.Login.APIResponseProperties.StatusHttpResponse;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Properties;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;

@@ -7,10 +7,8 @@ using Word = Microsoft.Office.Interop.Word;
 using log4net;
 using System.Linq;
 using Ralmevik.Core.Entities;
-using Ralmevik.Core.Entities.ProofingEngine;
 using Ralmevik.Core.Entities.TextServiceAPIModels;
 using Ralmevik.Core.Login.APIParameterProperties;
-using Ralmevik.Core.Login.DTO;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils;
 

@@ -23,8 +23,10 @@ using Application = Microsoft.Office.Interop.PowerPoint.Application;
 using Document = Microsoft.Office.Interop.Word.Document;
 using Hyperlink = Microsoft.Office.Interop.Word.Hyperlink;
 using MessageBox = System.Windows.Forms.MessageBox;
+using Options = Ralmevik.Core.OptionsForm.Options;
 using Range = Microsoft.Office.Interop.Word.Range;
 using Selection = Microsoft.Office.Interop.Word.Selection;
+using Task = System.Threading.Tasks.Task;
 using Window = System.Windows.Window;
 
 namespace Ralmevik.Core.RestAPIProofing
@@ -524,6 +526,69 @@ namespace Ralmevik.Core.RestAPIProofing
                     return true;
             }
             return false;
+        }
+
+        public void ReplaceText()
+        {
+            try
+            {
+                // As for PowerPoint, there is nothing to do without a suggestion, and a second
+                // replacement on the same instance is refused.
+                if (replacementText == null || isReplaced)
+                {
+                    return;
+                }
+
+                // The stored range must still lie on the current card's text. Otherwise the card is
+                // stale and the document is left alone.
+                if (!WordEditorSelection.MatchesFinding(responseItem?.WordRange, responseItem?.s, range))
+                {
+                    if (staleCorrectionWarnings.ShouldLog(responseItem))
+                    {
+                        logger.Warn("Skipped replacement because the finding no longer matches its editor range.");
+                    }
+                    return;
+                }
+
+                // The card, its underline and the edit form one undo step.
+                using (new WordUndoScope(range.Document, "StyleGuard replace"))
+                {
+                    // As for PowerPoint, a failure dropping the card is only logged and the
+                    // replacement goes ahead.
+                    try
+                    {
+                        appManager.RemoveItemFromGlobalListAndBookmarks(responseItem);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex);
+                    }
+
+                    // The underline is cleared before the edit, so the new text does not take it.
+                    range.Font.Underline = WdUnderline.wdUnderlineNone;
+                    // Setting Text over a whole link's display text would drop the link.
+                    Hyperlink link = range.Hyperlinks.Cast<Hyperlink>().FirstOrDefault(x => x.Range.Start == range.Start && x.Range.End == range.End);
+                    if (link != null)
+                    {
+                        link.TextToDisplay = replacementText;
+                    }
+                    else
+                    {
+                        range.Text = replacementText;
+                    }
+                }
+
+                // The caret is left after the new text.
+                object direction = WdCollapseDirection.wdCollapseEnd;
+                range.Collapse(ref direction);
+                range.Select();
+
+                isReplaced = true;
+            }
+            catch (Exception e)
+            {
+                logger.Error(MethodBase.GetCurrentMethod().DeclaringType?.Name + "." + MethodBase.GetCurrentMethod().Name + "()", e);
+            }
         }
 
         public void ReplaceText_PPT(bool collapseToEnd = false)

@@ -12,9 +12,12 @@ using System.Windows.Forms;
 using Ralmevik.Core.Login;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.RestAPIProofing;
+using ProofingAPIResponseProperties = Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.SidePanels;
 using Ralmevik.Core.Utils;
+using CustomTaskPane = Microsoft.Office.Tools.CustomTaskPane;
+using Exception = System.Exception;
 
 namespace Ralmevik.Core.SharedOfficeAppServices
 {
@@ -27,11 +30,16 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         /// are added and removed only on the UI thread; callers off that thread are marshalled
         /// first.
         /// </summary>
-        private static readonly Dictionary<string, CustomTaskPane> _taskPanes = new Dictionary<string, CustomTaskPane>();
+        public static readonly Dictionary<string, CustomTaskPane> _taskPanes = new Dictionary<string, CustomTaskPane>();
         #region OutlookAPIs
         public static Microsoft.Office.Interop.Outlook.Application OutlookApp { get; set; }
         private Microsoft.Office.Interop.Outlook.Application app;
         private readonly IAddInContext _context;
+        private readonly CustomTaskPaneCollection _ctpCollection;
+        /// <summary>
+        /// The last constructed instance's collection, for the static members.
+        /// </summary>
+        private static CustomTaskPaneCollection taskPaneCollection;
         public static Inspector currentInspector;
         public static bool IsUserAuthenticated
         {
@@ -98,6 +106,9 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             RibbonEventManager.RefreshCustomTaskPaneEvent += Ribbon_OpenCustomTaskPaneEvent;
             Ribbon.CloseDescriptionPaneEvent += Ribbon_CloseDescriptionTaskPaneEvent;
             Ribbon.OpenCustomTaskPaneEvent += Ribbon_OpenCustomTaskPaneEvent;
+            Ribbon.CloseAllCustomTaskPaneEvent += Ribbon_CloseAllPanesOnDisablingStyleGuard;
+            RibbonEventManager.OpenCustomTaskPaneEvent -= REM_OpenCustomTaskPaneHandler;
+            RibbonEventManager.OpenCustomTaskPaneEvent += REM_OpenCustomTaskPaneHandler;
             UserLogin();
         }
 
@@ -164,6 +175,91 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                 {
                     taskPane.Visible = false;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Shows the error message, or clears it, in the pane of the active window that matches the
+        /// sign-in state, creating the pane first when there is none.
+        /// </summary>
+        private void REM_OpenCustomTaskPaneHandler(object editorObj, ReConstructedApiResponse response = null)
+        {
+            var document = editorObj as Document;
+            if (document == null)
+                return;
+
+            try
+            {
+                UIThreadInvoker.RunOnUIThread(() =>
+                {
+                    var inspector = GetActiveInspectorSafe();
+                    string docKey = GetDocumentKey(inspector);
+                    if (!_taskPanes.TryGetValue(docKey, out var pane))
+                    {
+                        CreateTaskPaneForDocument(document, inspector);
+                        _taskPanes.TryGetValue(docKey, out pane);
+                    }
+                    if (pane == null)
+                        return;
+
+                    if (UserErrorMessageUtils.showErrorUserMessage)
+                    {
+                        if (!IsUserAuthenticated)
+                        {
+                            var loginView = GetHostedControl<LoginWindow>(pane);
+                            if (loginView != null)
+                            {
+                                loginView.Show_Error_UserMessage();
+                                pane.Visible = true;
+                            }
+                        }
+                        else
+                        {
+                            var descView = GetHostedControl<DescriptionWindow>(pane);
+                            if (descView != null)
+                            {
+                                pane.Visible = true;
+                                descView.Show_Error_UserMessage();
+                            }
+                        }
+                    }
+                    else
+                    {
+                        var descView = GetHostedControl<DescriptionWindow>(pane);
+                        if (descView != null)
+                        {
+                            pane.Visible = true;
+                            descView.Hide_Error_UserMessage();
+                        }
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                logger.Error(nameof(REM_OpenCustomTaskPaneHandler), ex);
+            }
+        }
+
+        /// <summary>
+        /// Hides and announces every tracked login or description pane, then forgets them all.
+        /// </summary>
+        public void Ribbon_CloseAllPanesOnDisablingStyleGuard()
+        {
+            try
+            {
+                foreach (CustomTaskPane pane in _taskPanes.Values)
+                {
+                    if (IsDescriptionWindow(pane) || IsLoginWindow(pane))
+                    {
+                        pane.Visible = false;
+                        RemoveCustomTaskPaneEvent?.Invoke(pane);
+                    }
+                }
+                _taskPanes.Clear();
+            }
+            catch (Exception ex)
+            {
+                logger.Error(nameof(Ribbon_CloseAllPanesOnDisablingStyleGuard), ex);
             }
         }
 
@@ -274,7 +370,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                 {
 
                     var pane = new LoginWindow();
-                    var wpfControl = new WpfHostControl(pane);
+                    var wpfControl = new LoginPane(pane);
                     // A persisted refresh cookie without an access token means a silent session
                     // restore may still succeed. The login pane is therefore created hidden, to
                     // avoid flashing it before the restore finishes.

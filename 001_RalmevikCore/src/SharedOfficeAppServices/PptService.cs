@@ -25,8 +25,9 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 		private static readonly ILog logger = LogManager.GetLogger(typeof(PptService));
 
 		// Keep one pane per presentation
-		static readonly Dictionary<string, CustomTaskPane> _taskPanes =
+		public static readonly Dictionary<string, CustomTaskPane> _taskPanes =
 			new Dictionary<string, CustomTaskPane>();
+		private readonly CustomTaskPaneCollection _ctpCollection;
 
 		// Raised when a pane is closed and removed
 		public static event Action<CustomTaskPane> RemoveCustomTaskPaneEvent;
@@ -186,7 +187,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 				}
 				else
 				{
-					var loginWpf = new WpfHostControl(new LoginWindow());
+					var loginWpf = new LoginPane(new LoginWindow());
 					ctp = _ctpCollection.Add(
 						loginWpf,
                         appManager.GetLanguageStringValue("loginDialog.title") ?? "Login",

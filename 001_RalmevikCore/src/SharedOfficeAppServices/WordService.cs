@@ -40,6 +40,20 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         public static event RemoveCustomTaskPaneEventHandler RemoveCustomTaskPaneEvent;
         private static Microsoft.Office.Interop.Word.Application app;
         private readonly IAddInContext _context;
+        private readonly CustomTaskPaneCollection _ctpCollection;
+        /// <summary>
+        /// Panes keyed by GetPaneKey, shared by every WordService instance.
+        /// </summary>
+        public static readonly Dictionary<string, CustomTaskPane> _taskPanes = new Dictionary<string, CustomTaskPane>();
+
+        /// <summary>
+        /// The document's active window, which its pane is added to; null when the document has no
+        /// window.
+        /// </summary>
+        private static Window GetPaneWindow(Document document)
+        {
+            return document != null && document.Windows.Count > 0 ? document.ActiveWindow : null;
+        }
 
         public WordService(IAddInContext context)
         {
@@ -235,7 +249,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                 else
                 {
                     var login = new LoginWindow();
-                    var loginHost = new WpfHostControl(login);
+                    var loginHost = new LoginPane(login);
 
                     ctp = _ctpCollection.Add(
                         loginHost,

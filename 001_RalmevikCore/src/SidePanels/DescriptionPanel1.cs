@@ -14,9 +14,12 @@ using Ralmevik.Core.Utils;
 using Microsoft.CSharp.RuntimeBinder;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.RestAPIProofing;
+using ProofingAPIResponseProperties = Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 
 namespace Ralmevik.Core.SidePanels
 {
+    using WebBrowser = System.Windows.Forms.WebBrowser;
+
     public class DescriptionPanel1 : UserControl
     {
         private static readonly ILog logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);

@@ -18,6 +18,7 @@ using Application = System.Windows.Application;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Menu;
 using Ralmevik.Core.RestAPIProofing;
+using ProofingAPIResponseProperties = Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.Resources;
 using Ralmevik.Core.Utils;
 
@@ -1043,7 +1044,7 @@ namespace Ralmevik.Core.SidePanels
                 if (loadVersion != 0 && loadVersion != Volatile.Read(ref _descriptionLoadVersion))
                     return;
 
-                tbFoundCount.Text = string.Format("{0} {1}/{2}", _finds, counts.count, counts.total);
+                tbFoundCount.Text = string.Format("{0} {1}/{2}", _finds, counts.blockIndex, counts.totalBlocks);
                 
             }
             catch (Exception ex)

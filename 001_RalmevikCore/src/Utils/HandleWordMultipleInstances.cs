@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.RestAPIProofing;
-using static Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
+using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Task = System.Threading.Tasks.Task;
 
 namespace Ralmevik.Core.Utils

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using log4net;
 using Ralmevik.Core.Login;
-using static Ralmevik.Core.Constants.Constants;
 using Ralmevik.Core.Utils;
 using Newtonsoft.Json;
 

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Ralmevik.Core.Interfaces;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils.Extensions;
 

@@ -853,13 +853,13 @@ namespace Ralmevik.Core.Utils
 
         public static string GetOutlookApplicationLanguageCultureInfo()
         {
-            var culture = new System.Globalization.CultureInfo((int)appManager.GetApplication().LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]);
+            var culture = new System.Globalization.CultureInfo((int)appManager.GetApplication().LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI));
             return culture.Name;
         }
 
         public static string GetPowerPointApplicationLanguageCultureInfo()
         {
-            var culture = new System.Globalization.CultureInfo((int)appManager.GetApplication().LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI]);
+            var culture = new System.Globalization.CultureInfo((int)appManager.GetApplication().LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI));
             return culture.Name;
         }
         # endregion

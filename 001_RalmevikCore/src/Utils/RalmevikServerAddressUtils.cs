@@ -395,9 +395,7 @@ namespace Ralmevik.Core.Utils
 
                 document.Save(GetServerAddressesFilePath());
 
-                // This compares the stored bare address with the URL-form argument passed to this
-                // method.
-                if (activeServerXMLElement != null && activeServerXMLElement.Attribute(StringResource.RALMEVIK_SERVER_NODE_ADDRESS_ATTRIBUTE_NAME).Value == serverAddress)
+                if (activeServerXMLElement != null && GetServerURLFromElement(activeServerXMLElement) == serverAddress)
                 {
                     activeServerXMLElement = null;
 

@@ -4,10 +4,8 @@ using System.IO;
 using System.Security.Principal;
 using Ralmevik.Core;
 using Ralmevik.Core.Entities;
-using Ralmevik.Core.Helpers.HTTP;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils;
-using static Ralmevik.Core.Utils.Constants;
 using static Ralmevik.Core.Utils.UserErrorMessageUtils;
 
 namespace Ralmevik.Core.Utils

@@ -5,11 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using Ralmevik.Core;
-using Ralmevik.Core.Helpers.HTTP;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Properties;
 using Ralmevik.Core.Utils;
-using static Ralmevik.Core.Utils.Constants;
 using static Ralmevik.Core.Utils.UserErrorMessageUtils;
 
 namespace Ralmevik.Core.Utils

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Windows.Forms;
 using Ralmevik.Core.Manager;
-using Ralmevik.Core.RestAPIProofing.NotificationAPI;
+using static Ralmevik.Core.RestAPIProofing.NotificationAPI;
 
 namespace Ralmevik.Core.Utils
 {
@@ -58,15 +58,15 @@ namespace Ralmevik.Core.Utils
                         // Handle different Office applications
                         if (app is Microsoft.Office.Interop.Word.Application wordApp)
                         {
-                            languageId = wordApp.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
+                            languageId = wordApp.LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI);
                         }
                         else if (app is Microsoft.Office.Interop.Outlook.Application outlookApp)
                         {
-                            languageId = outlookApp.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
+                            languageId = outlookApp.LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI);
                         }
                         else if (app is Microsoft.Office.Interop.PowerPoint.Application pptApp)
                         {
-                            languageId = pptApp.LanguageSettings[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
+                            languageId = pptApp.LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI);
                         }
 
                         // Matches Windows locale IDs from the Office UI language setting; an

@@ -1,0 +1,11 @@
+namespace Ralmevik.Core.Enums
+{
+    public enum ApplicationMode
+    {
+        PELRILOR,
+        PELRILOR_DEV,
+        STYLEGUARD,
+        STYLEGUARD_DEV,
+        RALMEVIK
+    }
+}

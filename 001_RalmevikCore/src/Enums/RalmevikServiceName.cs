@@ -1,0 +1,8 @@
+namespace Ralmevik.Core.Enums
+{
+    public enum RalmevikServiceName
+    {
+        proofing,
+        hyphenation
+    }
+}

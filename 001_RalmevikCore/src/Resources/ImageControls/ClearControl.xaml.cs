@@ -1,0 +1,19 @@
+using System.Windows.Controls;
+
+namespace Ralmevik.Core.Resources.ImageControls
+{
+    /// <summary>
+    /// Interaction logic for ClearControl.xaml
+    /// </summary>
+    public partial class ClearControl : UserControl
+    {
+        /// <summary>
+        /// Markup defines only a blank 16x16 Canvas, so the side pane's button has a size to click;
+        /// drawing content must be added there.
+        /// </summary>
+        public ClearControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
