@@ -909,9 +909,7 @@ namespace Ralmevik.Core
         {
             var menuBuilder = new StringBuilder();
 
-            // Once the service reports its menu as loaded, an empty builder is returned and Office
-            // shows an empty menu.
-            if (!this.ralmevikService.IsMenuLoaded)
+            // The menu is built on every drop; the service returns its cached items once loaded.
             {
                 var menuItems = this.ralmevikService.GetMenuItems();
 
