@@ -1,6 +1,4 @@
-using System.Linq;
 using Microsoft.Office.Interop.Outlook;
-using Ralmevik.Core;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.SharedOfficeAppServices;
 using Ralmevik.Core.Utils;
@@ -17,11 +15,10 @@ public partial class ExplorerWrapper
         this.addIn = addIn;
         outlookApp = addIn.Application;
         appManager = ApplicationManager.GetInstance();
-        _outlookService = new OutlookService(addIn, outlookApp, outlookApp.ActiveInspector());
+        // Subscribed first: the service's constructor may already remove a pane.
         OutlookService.RemoveCustomTaskPaneEvent += RemoveCustomTaskPanes;
+        _outlookService = new OutlookService(addIn, outlookApp, outlookApp.ActiveInspector());
         NotificationSyncService.Instance.NotificationDismissed += OnNotificationDismissed;
-        // OutlookService has no handler of its own for disabling the add-in, so its panes are removed here.
-        Ribbon.CloseAllCustomTaskPaneEvent += () => TaskPanes.Keys.ToList().ForEach(_outlookService.RemoveTaskPaneForKey);
         windowSelectionChangeHandler = Application_WindowSelectionChange;
         windowBeforeRightClickHandler = WordApp_WindowBeforeRightClick;
 

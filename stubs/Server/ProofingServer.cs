@@ -1,7 +1,8 @@
 // Stand-in for the proofing server, which can't be had here. It answers the add-in's HTTP calls
 // (../shared/survey/protocol.md) from users.txt, rules.txt and texts.txt: sign-in, user menu, text
-// service and status, suggest entry, version notice, web links, language strings, and the Office auth
-// token calls (login with access_token, refresh by cookie, logout, Bearer-protected calls).
+// service and status, suggest entry, version notice, web links, language strings, the Office auth
+// token calls (login with access_token, refresh by cookie, logout, Bearer-protected calls), and the
+// Ralmevik mode's legacy ts4service calls (isConnected, menu, myDictionary; no token).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,6 +127,9 @@ namespace Ralmevik.Stubs.Server
             else if (method == "GET" && p.Length == 5 && p[1] == "api" && p[2] == "language") Language(ctx, p[3]);
             else if (method == "GET" && route == "rest/autologon") AutoLogon(ctx);
             else if (method == "GET" && route == "manager") Manager(ctx);
+            else if (method == "GET" && route == "ts4service/isConnected") Reply(ctx, 200, "text/plain", "true");
+            else if (method == "GET" && route == "ts4service/menu") LegacyMenu(ctx);
+            else if (method == "GET" && route == "ts4service/myDictionary") MyDictionary(ctx);
             else if (method == "GET" && route == "forgotPassword")
                 ReplyHtml(ctx, 200, "<p>The passwords of this stand-in server are kept in its users.txt.</p>");
             else Reply(ctx, 404, new JObject { ["message"] = "not found" });
@@ -264,13 +268,41 @@ namespace Ralmevik.Stubs.Server
             var html = new StringBuilder("<ul>\n");
             html.Append($"<li id=\"userInfo\" data-userInfo='{userJson}'></li>\n");
             foreach (Profile profile in user.Profiles)
-            {
-                string name = Plain(profile.Name);
-                html.Append($"<li><a id=\"p{Plain(profile.Id)}\" href=\"#\" data-profileId=\"{Plain(profile.Id)}\" data-profileName=\"{name}\"" +
-                            $" data-profileLangCode=\"{Plain(profile.LangCode)}\" data-serviceName=\"proofing\" data-serviceId=\"{Plain(profile.ServiceId)}\"" +
-                            $" data-maxChars=\"\" data-violationCode=\"\">{name}</a></li>\n");
-            }
+                html.Append(ProfileItem(profile, "p" + Plain(profile.Id), "proofing", profile.Name));
             return html.Append("</ul>").ToString();
+        }
+
+        static string ProfileItem(Profile profile, string id, string serviceName, string title) =>
+            $"<li><a id=\"{id}\" href=\"#\" data-profileId=\"{Plain(profile.Id)}\" data-profileName=\"{Plain(profile.Name)}\"" +
+            $" data-profileLangCode=\"{Plain(profile.LangCode)}\" data-serviceName=\"{serviceName}\" data-serviceId=\"{Plain(profile.ServiceId)}\"" +
+            $" data-maxChars=\"\" data-violationCode=\"\">{Plain(title)}</a></li>\n";
+
+        /// <summary>The user a ts4service call names by userId: Ralmevik mode sends the user name, here the id or sign-in name.</summary>
+        User LegacyUser(HttpListenerContext ctx) =>
+            Data.FindUser(ctx.Request.QueryString["userId"]) ?? Data.FindUserByEmail(ctx.Request.QueryString["userId"]);
+
+        /// <summary>
+        /// The Ralmevik-mode menu (ts4service/menu, protocol.md §7), read by ParseMenuResponseAndCreateMenuItems:
+        /// the profiles first (the first is proofed with), hyphenation if supported, a separator, clear
+        /// hyphenation, connection if required, about, my dictionary. An unknown user gets a login item and
+        /// the connection item. Titles are the language strings of langCode.
+        /// </summary>
+        void LegacyMenu(HttpListenerContext ctx)
+        {
+            var q = ctx.Request.QueryString;
+            Dictionary<string, string> texts = Data.TextsFor(q["langCode"] ?? "en");
+            string T(string key) => texts.TryGetValue(key, out string text) ? text : key;
+            string Item(string id, string key, string href = "#") => $"<li><a id=\"{id}\" href=\"{href}\">{Plain(T(key))}</a></li>\n";
+            User user = LegacyUser(ctx);
+            bool hyphenation = q["isHyphenationSupported"] == "true" && user?.Profiles.Count > 0;
+            var html = new StringBuilder("<ul>\n");
+            if (user == null) html.Append(Item("loginMenu", "loginDialog.logIn", BaseAddress + "pelrilor/login.html"));
+            else html.Append(string.Concat(user.Profiles.Select(pr => ProfileItem(pr, "p" + Plain(pr.Id), "proofing", pr.Name))))
+                     .Append(hyphenation ? ProfileItem(user.Profiles[0], "hyphenationMenu", "hyphenation", T("popupMenu.hyphenation")) : "")
+                     .Append("<li>-</li>\n").Append(hyphenation ? Item("clearHyphenationPointsMenu", "popupMenu.clearHyphenation") : "");
+            if (q["connectionMenuRequired"] == "true") html.Append(Item("cmdRalmevikConnectionMode", "popupMenu.connection"));
+            if (user != null) html.Append(Item("aboutMenu", "popupMenu.about", Prefix + "?about")).Append(Item("goToDictionaryMenu", "popupMenu.myDictionary"));
+            Reply(ctx, 200, "text/html", html.Append("</ul>").ToString());
         }
 
         /// <summary>Drops the characters that would break the menu's XML or the client's tag format.</summary>
@@ -393,6 +425,14 @@ namespace Ralmevik.Stubs.Server
             }
             string ticket = NewToken(tickets, new Grant { User = user, Route = route });
             Reply(ctx, 200, "text/plain", BaseAddress + "manager?ticket=" + ticket);
+        }
+
+        /// <summary>ts4service/myDictionary: the body is the URL of the user's dictionary entries on the manager page.</summary>
+        void MyDictionary(HttpListenerContext ctx)
+        {
+            User user = LegacyUser(ctx);
+            if (user == null) Reply(ctx, 404, "text/plain", "no such user");
+            else Reply(ctx, 200, "text/plain", BaseAddress + "manager?ticket=" + NewToken(tickets, new Grant { User = user, Route = "entriesList" }));
         }
 
         void Manager(HttpListenerContext ctx)
