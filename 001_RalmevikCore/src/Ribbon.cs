@@ -498,7 +498,7 @@ namespace Ralmevik.Core
                     // are filled in here.
                     return $@"<?xml version='1.0' encoding='UTF-8'?><customUI xmlns='{{0}}' onLoad='Ribbon_Load'><ribbon startFromScratch='false'><tabs><tab id='TS4OE.Tab' getLabel='GetShortSystemLabel' tag='ralmevikTab'><group id='TS4OE.RalmevikTabGroup' getLabel='GetLongSystemLabel'><dynamicMenu id='TS4OE.RalmevikTabMenu' getLabel='GetShortSystemLabel' getScreentip='GetShortSystemLabel' getImage='GetIcon' size='large' getContent='GetMenuItems' invalidateContentOnDrop='true'></dynamicMenu></group></tab><tab idMso=""{nodeTabIdMso}""><group insertBeforeMso='GroupProofing' id='TS4OE.MsTabGroup1' getLabel='GetLongSystemLabel'><dynamicMenu id='TS4OE.MsTabMenu1' getLabel='GetShortSystemLabel' getScreentip='GetShortSystemLabel' getImage='GetIcon' size='large' getContent='GetMenuItems' invalidateContentOnDrop='true'></dynamicMenu></group></tab>" +
                             (string.IsNullOrEmpty(tabReview) ? string.Empty : $@"<tab idMso=""{tabReview}""><group insertBeforeMso='GroupProofing' id='TS4OE.MsTabGroup2' getLabel='GetLongSystemLabel'><dynamicMenu id='TS4OE.MsTabMenu2' getLabel='GetShortSystemLabel' getScreentip='GetShortSystemLabel' getImage='GetIcon' size='large' getContent='GetMenuItems' invalidateContentOnDrop='true'></dynamicMenu></group></tab>") +
-                            $"</tabs></ribbon>{{1}}</customUI>";
+                            $"</tabs></ribbon>{{2}}</customUI>";
                 }
                 else
                 {

@@ -1,0 +1,111 @@
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Microsoft.Office.Interop.Word;
+using Ralmevik.Core.Login.APIResponseProperties;
+using Ralmevik.Core.RestAPIMapper;
+using Ralmevik.Core.RestAPIProofing;
+using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
+using Ralmevik.Core.Utils;
+using Ralmevik.Stubs.Office;
+using Xunit;
+
+namespace Ralmevik.Tests
+{
+    /// <summary>
+    /// Job 9, replace with a suggestion in Word, through ContextMenuFunctions: the finding at the right-click, the
+    /// menu's suggestions, and the replace its item makes. The Ribbon, which joins them (and builds the rest of the
+    /// menu), can't load here.
+    /// </summary>
+    public class ReplaceSuggestionTests : WordHostTest
+    {
+        /// <summary>The suggestion button Ribbon.GetStyleGuardMenuItems passes, with its delimiter (U+7D02).</summary>
+        const string SuggestionButton = @"<button id=""SGButtonSuggestion{0}"" tag=""{1}{2}{3}"" label=""{4}"" onAction=""OnContextMenuClick"" />";
+        const char Delimiter = '\u7D02';
+
+        /// <summary>A finding the scan mapped from the server's reply, underlined and held for the document.</summary>
+        ReConstructedApiResponse Flagged(InMemoryDocument document)
+        {
+            var reply = new StatusHttpResponse.F { s = "utilize", l = 7, c = "use\u7D02employ", t = 2, o = 3, b = "80", n = "Usage",
+                i = "<p>Prefer the plain word.</p>", occurrences = new[] { new StatusHttpResponse.Occurrence { p = 3, e = 1, l = 7 } } };
+            var finding = ReConstructedApiMapper.MappingReConstructedAPI(appManager, reply, reply.occurrences[0],
+                document.Paragraphs, document.Range(), 0, CancellationToken.None);
+            WordUnderlineGuard.Apply(finding.WordRange, WdUnderline.wdUnderlineThick, WordHost.Red);
+            Hold(document, finding);
+            return finding;
+        }
+
+        /// <summary>
+        /// A right-click at the caret: the finding there is looked up and its text selected, as Ribbon.SelectRangeInParagraph
+        /// does; then the menu is built for it.
+        /// </summary>
+        static XElement[] RightClick(ContextMenuFunctions menu, InMemoryDocument document, int caret)
+        {
+            var selection = document.ActiveWindow.Selection;
+            selection.SetRange(caret, caret);
+            var finding = ContextMenuFunctions.responseItem = menu.FindUnderlinedWord(selection);
+            document.Range(finding.occurance.p, finding.EndOfRange).Select();
+            string xml = menu.ShowSuggestionsInContextMenu(new StringBuilder(), SuggestionButton, Delimiter).ToString();
+            return XElement.Parse("<menu>" + xml + "</menu>").Elements().ToArray();
+        }
+
+        /// <summary>What Ribbon.OnStyleGuardMenuClick does with the suggestion button clicked.</summary>
+        static void Click(ContextMenuFunctions menu, XElement button)
+        {
+            ContextMenuFunctions.replacementText = ((string)button.Attribute("tag")).Split(Delimiter)[1];
+            menu.isReplaced = false;
+            menu.ReplaceText();
+        }
+
+        [Fact]
+        public void TheMenuOnAFlaggedWordOffersItsSuggestionsAndTheOneChosenReplacesIt()
+        {
+            var document = Open("We utilize it.\r");
+            var finding = Flagged(document);
+            var menu = new ContextMenuFunctions();
+
+            var items = RightClick(menu, document, 5);
+            Assert.Same(finding, ContextMenuFunctions.responseItem);
+            Assert.Equal(new[] { "use", "employ", "Prefer the plain word." }, items.Select(b => (string)b.Attribute("label")));
+
+            Click(menu, items[0]);
+
+            Assert.Equal("We use it.\r", document.Text);
+            Assert.Empty(WordHost.Marked(document, WordHost.Red));
+            Assert.Equal(6, document.ActiveWindow.Selection.Start);
+            Assert.Equal(new[] { "StyleGuard replace" }, ((InMemoryUndoRecord)document.Application.UndoRecord).Records);
+        }
+
+        [Fact]
+        public void AReplaceOnAFindingTheUserHasSinceEditedLeavesTheDocumentAlone()
+        {
+            var document = Open("We utilize it.\r");
+            Flagged(document);
+            var menu = new ContextMenuFunctions();
+            var items = RightClick(menu, document, 5);
+
+            var selection = document.ActiveWindow.Selection;
+            selection.SetRange(5, 5);
+            selection.TypeText("x");
+            Click(menu, items[0]);
+
+            Assert.Equal("We utxilize it.\r", document.Text);
+            Assert.False(menu.isReplaced);
+        }
+
+        [Fact]
+        public void TheRangeMustLieOnTheFindingInItsDocument()
+        {
+            var document = Open("We utilize it.\r");
+            var finding = document.Range(3, 10);
+
+            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(3, 3)));
+            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(10, 10)));
+            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(4, 6)));
+            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(3, 11)));
+            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(11, 11)));
+            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", new InMemoryDocument("We utilize it.\r").Range(3, 10)));
+        }
+    }
+}
