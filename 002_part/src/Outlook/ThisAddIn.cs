@@ -1,15 +1,12 @@
 using System;
-using System.Reflection;
-using System.Xml;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools;
 using Ralmevik.Core;
-using Ralmevik.Core.Enums;
 using Ralmevik.Core.Manager;
-using Ralmevik.Core.Menu;
 using Ralmevik.Core.RestAPIProofing;
 using Ralmevik.Core.SharedOfficeAppServices;
 using Ralmevik.Core.Utils;
+using StyleGuardPro;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace StyleGuardProOutlook
@@ -37,18 +34,7 @@ namespace StyleGuardProOutlook
 
         protected override IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
-            ribbon = new Ribbon(ApplicationMode.STYLEGUARD);
-            var loggerConfig = new XmlDocument();
-            loggerConfig.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("StyleGuardPro.log4net.config"));
-            bool isDev = ApplicationManager.GetInstance().IsStyleGuardDevMode;
-            if (isDev) PelrilorSettingsUtils.ConfigureDevLogFile(loggerConfig.DocumentElement, "Outlook", "StyleGuardPro.log");
-            OfficeLoggingConfiguration.ConfigureLevel(loggerConfig.DocumentElement, isDev);
-            ribbon.InitLogger(loggerConfig.DocumentElement);
-
-            ApplicationManager.CurrentApplication = Application;
-            ribbon.SetAddInApplication(Application);
-            PelrilorSettingsUtils.ReadUserOptions().GetAwaiter().GetResult();
-            return RibbonInstanceHolder.RibbonInstance = ribbon;
+            return ribbon = AddInStart.CreateRibbon(Application, "Outlook");
         }
 
         private void ThisAddIn_Startup(object sender, EventArgs e)

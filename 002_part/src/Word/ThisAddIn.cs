@@ -1,16 +1,13 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using System.Xml;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools;
 using Ralmevik.Core;
-using Ralmevik.Core.Enums;
 using Ralmevik.Core.Manager;
-using Ralmevik.Core.Menu;
 using Ralmevik.Core.RestAPIProofing;
 using Ralmevik.Core.SharedOfficeAppServices;
 using Ralmevik.Core.Utils;
+using StyleGuardPro;
 using Word = Microsoft.Office.Interop.Word;
 
 namespace StyleGuardProWord
@@ -38,21 +35,7 @@ namespace StyleGuardProWord
 
         protected override IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
-            ribbon = new Ribbon(ApplicationMode.STYLEGUARD);
-            var loggerConfig = new XmlDocument();
-            loggerConfig.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("StyleGuardPro.log4net.config"));
-            bool isDev = ApplicationManager.GetInstance().IsStyleGuardDevMode;
-            if (isDev) PelrilorSettingsUtils.ConfigureDevLogFile(loggerConfig.DocumentElement, "Word", "StyleGuardPro.log");
-            OfficeLoggingConfiguration.ConfigureLevel(loggerConfig.DocumentElement, isDev);
-            ribbon.InitLogger(loggerConfig.DocumentElement);
-
-            ApplicationManager.CurrentApplication = Application;
-            ApplicationManager.version = Assembly.GetExecutingAssembly().GetName().Version;
-            ContextMenuFunctions.BuildVersion = $"{ApplicationManager.version}";
-            ribbon.SetAddInApplication(Application);
-            PelrilorSettingsUtils.ReadUserOptions().GetAwaiter().GetResult();
-            _ = PelrilorSettingsUtils.GetDisplayType();
-            return RibbonInstanceHolder.RibbonInstance = ribbon;
+            return ribbon = AddInStart.CreateRibbon(Application, "Word");
         }
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
@@ -76,13 +59,7 @@ namespace StyleGuardProWord
                 if (response != null) RibbonEventManager.RaiseRefreshCustomTaskPaneEvent(response);
             };
             Application.WindowBeforeRightClick += (Word.Selection Sel, ref bool Cancel) => ribbon.SelectRangeInParagraph(Sel);
-            Application.DocumentBeforeClose += (Word.Document Doc, ref bool Cancel) =>
-            {
-                var docKey = HandleMultipleInstances.GenerateUniqueKey(Doc);
-                _ = HandleMultipleInstances.RemoveGlobalApiResponseDictionary(docKey);
-                _ = HandleMultipleInstances.ClearGlobalIgnoredWordsDictionary(docKey);
-                _ = HandleMultipleInstances.ClearTempParaCountDictionary(docKey);
-            };
+            Application.DocumentBeforeClose += (Word.Document Doc, ref bool Cancel) => AddInStart.ClearDocumentState(Doc);
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
