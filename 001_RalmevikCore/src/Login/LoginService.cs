@@ -269,12 +269,13 @@ namespace Ralmevik.Core.Login
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);
                     await HttpLoggingUtils.LogRequestAsync(logger, nameof(GetAutoLogonURL), request).ConfigureAwait(false);
                     using var response = await OfficeAuthSession.SendProtectedAsync(request, httpClient).ConfigureAwait(false);
-                    // The body is read before the status check, so on an error status manageURL
-                    // keeps the error body and that body is returned.
-                    manageURL = await HttpLoggingUtils.ReadAndLogResponseAsync(logger, nameof(GetAutoLogonURL), request, response).ConfigureAwait(false);
+                    // The body is read and logged before the status check; it becomes the URL only
+                    // on success.
+                    string body = await HttpLoggingUtils.ReadAndLogResponseAsync(logger, nameof(GetAutoLogonURL), request, response).ConfigureAwait(false);
                     // Throws HttpRequestException on non-success, which skips the reset of the
                     // error message flag.
                     response.EnsureSuccessStatusCode();
+                    manageURL = body;
 
                     UserErrorMessageUtils.showErrorUserMessage = false;
                     return manageURL;
@@ -295,8 +296,7 @@ namespace Ralmevik.Core.Login
                 }
             }
 
-            // Holds the initial empty string if the request never completed, or the response body
-            // if the status check failed.
+            // Holds the initial empty string if the request failed.
             return manageURL;
         }
     }

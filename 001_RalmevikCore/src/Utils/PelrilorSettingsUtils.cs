@@ -600,9 +600,7 @@ namespace Ralmevik.Core.Utils
 
             if (appManager.IsStyleGuardOrRalmevikMode())
             {
-                // savedBaseFilePath is set only after a save in this process. Until then it is
-                // null, and Path.Combine throws.
-                DeleteUserDataFolder(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, savedBaseFilePath);
+                DeleteUserDataFolder(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, CreateBaseFolderLoginDetails());
                 LastName = null;
                 FirstName = null;
                 EmailAddress = null;

@@ -404,8 +404,10 @@ namespace Ralmevik.Core.Utils
                     if (serverAddresses.Any())
                     {
                         // When the active server is removed, the first remaining element becomes
-                        // the cache only. Its IsActive attribute in the file is left unchanged.
+                        // the active one, in the file too.
                         activeServerXMLElement = serverAddresses.FirstOrDefault();
+                        activeServerXMLElement.SetAttributeValue(StringResource.RALMEVIK_SERVER_NODE_IS_ACTIVE_ATTRIBUTE_NAME, true);
+                        document.Save(GetServerAddressesFilePath());
                     }
                 }
             }

@@ -1,0 +1,38 @@
+using Ralmevik.Core.Enums;
+using Ralmevik.Core.Utils;
+using Xunit;
+
+namespace Ralmevik.Tests
+{
+    [Collection("Server")]
+    public class RalmevikModeTests
+    {
+        readonly ServerFixture fixture;
+
+        public RalmevikModeTests(ServerFixture fixture) { this.fixture = fixture; }
+
+        [Fact]
+        public void TheServerChosenInTheConnectionDialogServesTheMenu()
+        {
+            var appManager = AddIn.Start(ApplicationMode.RALMEVIK);
+
+            // ConnectionDialog's OK, once the server answered its connection test; the menu's base URL follows it.
+            RalmevikServerAddressUtils.AddOrUpdateServerAddress("http://localhost:9002", false);
+            Assert.Equal(fixture.Server.BaseAddress, appManager.GetRalmevikBaseURL());
+            RalmevikServerAddressUtils.AddOrUpdateServerAddress("Ralmevik.example.org:8443", false);
+            Assert.Equal("https://ralmevik.example.org:8443/tansaclient/", appManager.GetRalmevikBaseURL());
+
+            // The dialog's list: one server active and first, in the form its Remove takes.
+            var servers = RalmevikServerAddressUtils.GetAllServerAddresses();
+            Assert.Single(servers, s => s.Attribute("isActive").Value == "true");
+            string listed = RalmevikServerAddressUtils.GetServerURLFromElement(servers[0]);
+            Assert.Equal("https://ralmevik.example.org:8443/eUtility/Document/InvokeShellInfo.xml?app=Word", listed);
+
+            // Removing the active server makes another one active, in the file the next start reads.
+            RalmevikServerAddressUtils.RemoveServerAddress(listed);
+            servers = RalmevikServerAddressUtils.GetAllServerAddresses();
+            Assert.DoesNotContain(servers, s => s.Attribute("serverAddress").Value == "ralmevik.example.org:8443");
+            Assert.Single(servers, s => s.Attribute("isActive").Value == "true");
+        }
+    }
+}

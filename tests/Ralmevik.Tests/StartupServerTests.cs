@@ -1,0 +1,35 @@
+using Ralmevik.Core.Enums;
+using Ralmevik.Core.Utils;
+using Xunit;
+
+namespace Ralmevik.Tests
+{
+    /// <summary>What the start takes from the proofing server: its address in each mode, the language strings.</summary>
+    [Collection("Server")]
+    public class StartupServerTests : AddInStartTests
+    {
+        readonly ServerFixture fixture;
+
+        public StartupServerTests(ServerFixture fixture) { this.fixture = fixture; }
+
+        [Theory]
+        [InlineData(ApplicationMode.STYLEGUARD)]
+        [InlineData(ApplicationMode.STYLEGUARD_DEV)]
+        public void TheStyleGuardModesAddressTheProofingServer(ApplicationMode mode)
+        {
+            AddIn.Start(mode);
+
+            Assert.Equal(fixture.Server.BaseAddress, PelrilorSettingsUtils.GetDefaultServerAddress());
+        }
+
+        [Fact]
+        public void StyleGuardLanguageStringsAreDownloadedInOfficesLanguage()
+        {
+            var addIn = Start(uiLanguage: 1044); // Norwegian (Bokmål)
+
+            // What the language lacks comes in English.
+            Assert.Equal(new[] { "Logg inn", "StyleGuard Pro", null },
+                addIn.LanguageStrings("loginDialog.title", "general.longSystemName", "loginDialog.noSuchKey"));
+        }
+    }
+}
