@@ -21,8 +21,8 @@ namespace Ralmevik.Tests
     public class ReplaceSuggestionTests : WordHostTest
     {
         /// <summary>The suggestion button Ribbon.GetStyleGuardMenuItems passes, with its delimiter (U+7D02).</summary>
-        const string SuggestionButton = @"<button id=""SGButtonSuggestion{0}"" tag=""{1}{2}{3}"" label=""{4}"" onAction=""OnContextMenuClick"" />";
-        const char Delimiter = '\u7D02';
+        internal const string SuggestionButton = @"<button id=""SGButtonSuggestion{0}"" tag=""{1}{2}{3}"" label=""{4}"" onAction=""OnContextMenuClick"" />";
+        internal const char Delimiter = '\u7D02';
 
         /// <summary>A finding the scan mapped from the server's reply, underlined and held for the document.</summary>
         ReConstructedApiResponse Flagged(InMemoryDocument document)

@@ -909,12 +909,13 @@ namespace Ralmevik.Core.Manager
                             selShapeId = ppSelection.ShapeRange[1].Id;
                         }
                         catch { }
+                        int selSlideIndex = GetSlideFromSelection(ppSelection)?.SlideIndex ?? -1;
 
                     // The current finding is the one in the selected shape whose range fully
                     // contains the selection. When two such findings exist, the earlier one in
                     // sort order is chosen.
                     currIndex = sortedResponseListBasedOnOccurance.FindIndex(x =>
-                        x.ShapeId == selShapeId &&
+                        x.ShapeId == selShapeId && x.SlideIndex == selSlideIndex &&
                         x.PPRange.Start <= selStart &&
                         x.PPRange.Start + x.PPRange.Length >= selEnd);
 
@@ -928,7 +929,7 @@ namespace Ralmevik.Core.Manager
                             // the one before it.
                             currIndex = sortedResponseListBasedOnOccurance.FindIndex(x =>
                                 (x.occurance.e > selPara) || 
-                                (x.occurance.e == selPara && x.ShapeId == selShapeId && x.PPRange.Start > selStart));
+                                (x.occurance.e == selPara && x.ShapeId == selShapeId && x.SlideIndex == selSlideIndex && x.PPRange.Start > selStart));
                         
                             if (currIndex == -1)
                             {
@@ -998,11 +999,13 @@ namespace Ralmevik.Core.Manager
                     // is matched against paragraph bounds from GetAllParagraphs with both ends
                     // inclusive, so a start on a boundary resolves to the earlier paragraph.
                     int selShapeId = selection.ShapeRange[1].Id;
+                    // Shape ids are unique only within a slide.
+                    int selSlideIndex = GetSlideFromSelection(selection)?.SlideIndex ?? -1;
                     int selStart = selectionRange.Start;
 
                     // Find the globalParaIndex by matching shape and start position
                     var paraInfo = GetAllParagraphs()
-                        .FirstOrDefault(p => p?.Shape != null && p.Shape.Id == selShapeId &&
+                        .FirstOrDefault(p => p?.Shape != null && p.Shape.Id == selShapeId && p.SlideIndex == selSlideIndex &&
                                              selStart >= p.ParagraphStart && selStart <= p.ParagraphStart + p.ParagraphLength);
 
                     return paraInfo?.GlobalParagraphIndex ?? -1;

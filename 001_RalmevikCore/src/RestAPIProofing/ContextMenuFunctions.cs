@@ -845,12 +845,14 @@ namespace Ralmevik.Core.RestAPIProofing
                         // If the shape id cannot be read, it stays -1, and only cards with ShapeId
                         // -1 can match.
                         try { selShapeId = selection.ShapeRange[1].Id; } catch { }
+                        // Shape ids are unique only within a slide.
+                        int selSlideIndex = appManagerPpt.GetSlideFromSelection(selection)?.SlideIndex ?? -1;
                         // This matches the first card on the same shape whose range starts at or
                         // before the selection and reaches its end.
                         var item = HandleMultipleInstances
                             .GetGlobalApiResponseFromDictionary()
                             .FirstOrDefault(i => i.PPRange != null
-                                && i.ShapeId == selShapeId
+                                && i.ShapeId == selShapeId && i.SlideIndex == selSlideIndex
                                 && i.PPRange.Start <= selStart
                                 && !(i.PPRange.Start + i.PPRange.Length < selEnd));
                         if (item != null)
