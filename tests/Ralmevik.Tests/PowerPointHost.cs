@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.Office.Core;
 using Newtonsoft.Json;
-using Ralmevik.Core.Enums;
 using Ralmevik.Core.Login.APIResponseProperties;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.RestAPIMapper;
@@ -16,36 +14,15 @@ using Ralmevik.Stubs.Office;
 
 namespace Ralmevik.Tests
 {
-    /// <summary>
-    /// Base of the tests on an in-memory presentation: Open makes its PowerPoint the add-in's host, as the PowerPoint
-    /// ThisAddIn does; Dispose puts back the add-in's statics that Open and the tests change.
-    /// </summary>
-    public abstract class PowerPointHostTest : IDisposable
+    public abstract class PowerPointHostTest : HostTest
     {
-        protected readonly ApplicationManager appManager = ApplicationManager.GetInstance();
         protected readonly ApplicationManagerPpt pptManager = ApplicationManagerPpt.GetInstance();
-        readonly object application;
-        readonly ApplicationMode mode;
-        readonly Version version;
-        readonly string appData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        readonly List<string> presentations = new List<string>();
 
-        protected PowerPointHostTest()
-        {
-            application = appManager.ThisAddInApplication;
-            mode = appManager.ApplicationMode;
-            version = ApplicationManager.version;
-        }
-
-        /// <summary>An empty presentation, named after the calling test, which keeps its findings apart from other tests'.</summary>
+        /// <summary>An empty presentation.</summary>
         protected InMemoryPresentation Open([CallerMemberName] string name = null)
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "Ralmevik.Tests.AppData"));
             var presentation = new InMemoryPresentation(name);
-            presentations.Add(name);
-            appManager.ApplicationMode = ApplicationMode.STYLEGUARD;
-            appManager.ThisAddInApplication = presentation.Application;
-            ApplicationManager.version = new Version(1, 0, 0);
+            Host(presentation.Application, name);
             return presentation;
         }
 
@@ -64,19 +41,6 @@ namespace Ralmevik.Tests
             PowerPointHost.Underline(flagged.PPRange, color);
             HandleMultipleInstances.AddToGlobalApiResponseDictionary(presentation.FullName, flagged).GetAwaiter().GetResult();
             return flagged;
-        }
-
-        public void Dispose()
-        {
-            foreach (string name in presentations)
-                HandleMultipleInstances.RemoveGlobalApiResponseDictionary(name).GetAwaiter().GetResult();
-            ContextMenuFunctions.ppRange = null;
-            ContextMenuFunctions.responseItem = null;
-            ContextMenuFunctions.replacementText = null;
-            appManager.ThisAddInApplication = application;
-            appManager.ApplicationMode = mode;
-            ApplicationManager.version = version;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
         }
     }
 

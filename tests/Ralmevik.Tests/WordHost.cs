@@ -17,35 +17,57 @@ using Ralmevik.Stubs.Office;
 namespace Ralmevik.Tests
 {
     /// <summary>
-    /// Base of the tests on an in-memory Word document: Open makes the document's Word the add-in's host, as the Word
-    /// ThisAddIn does with Word's; Dispose puts back the add-in's statics that Open and the tests change.
+    /// Base of the tests on an in-memory document or presentation: Host makes its application the add-in's host, as
+    /// the ThisAddIn of that host does; Dispose puts back the add-in's statics that Host and the tests change.
     /// </summary>
-    public abstract class WordHostTest : IDisposable
+    public abstract class HostTest : IDisposable
     {
         protected readonly ApplicationManager appManager = ApplicationManager.GetInstance();
         readonly object application;
         readonly ApplicationMode mode;
         readonly Version version;
         readonly string appData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        readonly List<string> documents = new List<string>();
+        readonly List<string> hosted = new List<string>();
 
-        protected WordHostTest()
+        protected HostTest()
         {
             application = appManager.ThisAddInApplication;
             mode = appManager.ApplicationMode;
             version = ApplicationManager.version;
         }
 
-        /// <summary>The document, named after the calling test, which keeps its findings apart from other tests'.</summary>
-        protected InMemoryDocument Open(string text, [CallerMemberName] string name = null)
+        /// <summary>The document is named after the calling test, which keeps its findings apart from other tests'.</summary>
+        protected void Host(object hostApplication, string name)
         {
             // What the add-in writes under %APPDATA% (XDG_CONFIG_HOME on Mono) goes to a temp folder.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "Ralmevik.Tests.AppData"));
-            var document = new InMemoryDocument(text, name);
-            documents.Add(name);
+            hosted.Add(name);
             appManager.ApplicationMode = ApplicationMode.STYLEGUARD;
-            appManager.ThisAddInApplication = document.Application;
+            appManager.ThisAddInApplication = hostApplication;
             ApplicationManager.version = new Version(1, 0, 0);
+        }
+
+        public void Dispose()
+        {
+            foreach (string name in hosted)
+                HandleMultipleInstances.RemoveGlobalApiResponseDictionary(name).GetAwaiter().GetResult();
+            ContextMenuFunctions.range = null;
+            ContextMenuFunctions.ppRange = null;
+            ContextMenuFunctions.responseItem = null;
+            ContextMenuFunctions.replacementText = null;
+            appManager.ThisAddInApplication = application;
+            appManager.ApplicationMode = mode;
+            ApplicationManager.version = version;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
+        }
+    }
+
+    public abstract class WordHostTest : HostTest
+    {
+        protected InMemoryDocument Open(string text, [CallerMemberName] string name = null)
+        {
+            var document = new InMemoryDocument(text, name);
+            Host(document.Application, name);
             return document;
         }
 
@@ -66,19 +88,6 @@ namespace Ralmevik.Tests
             WordUnderlineGuard.Apply(finding.WordRange, WdUnderline.wdUnderlineThick, WordHost.Red);
             Hold(document, finding);
             return finding;
-        }
-
-        public void Dispose()
-        {
-            foreach (string name in documents)
-                HandleMultipleInstances.RemoveGlobalApiResponseDictionary(name).GetAwaiter().GetResult();
-            ContextMenuFunctions.range = null;
-            ContextMenuFunctions.responseItem = null;
-            ContextMenuFunctions.replacementText = null;
-            appManager.ThisAddInApplication = application;
-            appManager.ApplicationMode = mode;
-            ApplicationManager.version = version;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
         }
     }
 
