@@ -103,7 +103,7 @@ namespace Ralmevik.Tests
             var reply = JsonConvert.DeserializeObject<StatusHttpResponse.F[]>(@"[
                 {""s"":""utilize"",""l"":7,""t"":2,""occurrences"":[{""p"":3,""e"":2,""l"":7}]},
                 {""s"":""unique"",""l"":6,""t"":2,""occurrences"":[{""p"":18,""e"":2,""l"":6}]}]");
-            WordHost.CallInternal("RemoveUnderlinesFromCurrentPara", findings, reply, 2, CancellationToken.None);
+            Internals.Call<object>(appManager, "RemoveUnderlinesFromCurrentPara", findings, reply, 2, CancellationToken.None);
 
             Assert.Equal(new[] { utilize, teh }, findings);
             // "very unique" leaves the list but keeps its underline where the new "unique" is to be marked.

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
-using Newtonsoft.Json.Linq;
 using Ralmevik.Core.RestAPIProofing;
 using Ralmevik.Core.Utils;
 using Xunit;
@@ -19,12 +18,8 @@ namespace Ralmevik.Tests
     public class PowerPointTests : PowerPointHostTest
     {
         /// <summary>The text-service request body TextServiceAPIMapper builds, with the paragraph RunTextServiceRestAPI_PPT gives it (-1: all).</summary>
-        static List<string> Request(string text, int paragraph)
-        {
-            string json = Internals.Call<string>(Internals.Type("RestAPIMapper.TextServiceAPIMapper"), "BuildTextServiceJson",
-                text, "100", "", "42", "Deck", paragraph, 0, null, null, null);
-            return WordHost.Texts(JObject.Parse(json));
-        }
+        static List<string> Request(string text, int paragraph) =>
+            WordHost.Texts(WordHost.TextServiceRequest(text, "100", "42", "Deck", paraNum: paragraph));
 
         [Fact]
         public void AFullScanSendsEveryParagraphInReadingOrderAndMapsEachFindingToItsShape()

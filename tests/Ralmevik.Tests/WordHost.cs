@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Office.Interop.Word;
 using Newtonsoft.Json.Linq;
@@ -118,32 +117,15 @@ namespace Ralmevik.Tests
         }
 
         /// <summary>
-        /// The text-service request body. TextServiceAPIMapper is internal to Core, so its BuildTextServiceJson is
-        /// called by reflection, with the arguments ProofingRestAPI.RunTextServiceRestAPI gives it.
+        /// The text-service request body TextServiceAPIMapper builds (internal to Core), with the arguments
+        /// ProofingRestAPI.RunTextServiceRestAPI gives it; paraNum -1 is the whole text.
         /// </summary>
         public static JObject TextServiceRequest(string texts, string dictionaryId, string userId, string documentName,
-            List<AnalyseApiTextInputParams> queuedTextItems = null)
-        {
-            var mapper = typeof(ApplicationManager).Assembly.GetType("Ralmevik.Core.RestAPIMapper.TextServiceAPIMapper");
-            var json = (string)mapper.GetMethod("BuildTextServiceJson").Invoke(null,
-                new object[] { texts, dictionaryId, "", userId, documentName, -1, 0, null, null, queuedTextItems });
-            return JObject.Parse(json);
-        }
+            List<AnalyseApiTextInputParams> queuedTextItems = null, int paraNum = -1) =>
+            JObject.Parse(Internals.Call<string>(Internals.Type("RestAPIMapper.TextServiceAPIMapper"), "BuildTextServiceJson",
+                texts, dictionaryId, "", userId, documentName, paraNum, 0, null, null, queuedTextItems));
 
         public static List<string> Texts(JObject request) =>
             request["service"]["texts"].Select(t => (int)t["id"] + ":" + (string)t["text"]).ToList();
-
-        /// <summary>Calls an internal method of ApplicationManager, as ProofingRestAPI does from inside Core.</summary>
-        public static void CallInternal(string method, params object[] arguments)
-        {
-            try
-            {
-                typeof(ApplicationManager).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ApplicationManager.GetInstance(), arguments);
-            }
-            catch (TargetInvocationException e)
-            {
-                throw e.InnerException;
-            }
-        }
     }
 }
