@@ -41,12 +41,19 @@ namespace Ralmevik.Tests
                     var closingPane = AddPane(addInPanes, closing);
                     var otherPane = AddPane(addInPanes, other);
 
-                    OutlookServiceWithoutConstructor().RemoveTaskPaneForInspector(closing);
+                    var service = OutlookServiceWithoutConstructor();
+                    service.RemoveTaskPaneForInspector(closing);
 
                     Assert.False(closingPane.Visible);
                     Assert.Equal(new[] { otherPane }, addInPanes);
                     Assert.False(OutlookService._taskPanes.ContainsKey(OutlookService.GetDocumentKey(closing)));
                     Assert.Same(otherPane, OutlookService._taskPanes[OutlookService.GetDocumentKey(other)]);
+
+                    // Disabling the add-in (Ribbon.CloseAllCustomTaskPaneEvent) drops the rest.
+                    service.Ribbon_CloseAllPanesOnDisablingStyleGuard();
+                    Assert.False(otherPane.Visible);
+                    Assert.Empty(addInPanes);
+                    Assert.Empty(OutlookService._taskPanes);
                 }
                 finally
                 {

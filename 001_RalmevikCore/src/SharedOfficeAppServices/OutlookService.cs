@@ -241,25 +241,13 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         }
 
         /// <summary>
-        /// Hides and announces every tracked login or description pane, then forgets them all.
+        /// Hides, forgets and announces every tracked pane, as RemoveTaskPaneForKey does for one.
         /// </summary>
         public void Ribbon_CloseAllPanesOnDisablingStyleGuard()
         {
-            try
+            foreach (string docKey in _taskPanes.Keys.ToList())
             {
-                foreach (CustomTaskPane pane in _taskPanes.Values)
-                {
-                    if (IsDescriptionWindow(pane) || IsLoginWindow(pane))
-                    {
-                        pane.Visible = false;
-                        RemoveCustomTaskPaneEvent?.Invoke(pane);
-                    }
-                }
-                _taskPanes.Clear();
-            }
-            catch (Exception ex)
-            {
-                logger.Error(nameof(Ribbon_CloseAllPanesOnDisablingStyleGuard), ex);
+                RemoveTaskPaneForKey(docKey);
             }
         }
 
