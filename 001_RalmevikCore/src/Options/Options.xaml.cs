@@ -217,7 +217,9 @@ namespace Ralmevik.Core.Options
               cb_U.IsChecked,
               cb_S.IsChecked,
               ProofingService.IsProofingTimerRunning,
-              Ribbon.IsStyleGuardEnabled
+              Ribbon.IsAddinEnabled,
+              PelrilorSettingsUtils.SavedUserOptions?.IsNotificationWindowClosed ?? false,
+              PelrilorSettingsUtils.SavedUserOptions?.ExtendedProofing ?? false
             );
         }
 
@@ -322,7 +324,7 @@ namespace Ralmevik.Core.Options
                 // Progress counters are reset before the new full scan begins.
                 Ribbon.itemCount = 0;
                 Ribbon.itemCountCompleted = 0;
-                await ribbon.InitializeFullScan();
+                await ribbon.RunFullScanFromRibbonAsync();
                 // The auto-scan button is refreshed before and after the scan so the ribbon shows
                 // the current scan state.
                 Ribbon.InvalidateControl("autoScanButton");

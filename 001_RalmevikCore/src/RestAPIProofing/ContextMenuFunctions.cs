@@ -1229,7 +1229,7 @@ namespace Ralmevik.Core.RestAPIProofing
             // Destroy any existing selection to avoid underline issues
             appManager.ClearSelection();
 
-            var content = new Options();
+            var content = new OptionsForm.Options();
 
             var dialog = new System.Windows.Window
             {

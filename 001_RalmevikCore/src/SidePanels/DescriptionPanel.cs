@@ -13,6 +13,7 @@ using System.Reflection;
 using Ralmevik.Core;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.RestAPIProofing;
+using ProofingAPIResponseProperties = Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.Utils;
 
 
@@ -55,7 +56,7 @@ namespace Ralmevik.Core.SidePanels
         void WebBrowser_DocumentCompleted(object sender,
            WebBrowserDocumentCompletedEventArgs e)
         {
-            WebBrowser webBrowser = (WebBrowser)sender;
+            System.Windows.Forms.WebBrowser webBrowser = (System.Windows.Forms.WebBrowser)sender;
             if (webBrowser.Document != null)
             {
                 foreach (var element in webBrowser.Document.GetElementsByTagName("button"))

@@ -1,0 +1,7 @@
+namespace Ralmevik.Core.Enums
+{
+    public enum CardType
+    {
+        PlainLanguage
+    }
+}

@@ -1,0 +1,13 @@
+namespace Ralmevik.Core.Enums
+{
+    public enum PointOfOrderStatus
+    {
+        ShowUserDictionary,
+        CompanyDictionary,
+        DocumentDictionary,
+        MicrosoftWordDictionary,
+        Resources,
+        WebServices,
+        PrecisePartnerList
+    }
+}
