@@ -1291,10 +1291,10 @@ namespace Ralmevik.Core
 
                 if (doc != null)
                 {
-                    RefreshAutoScanButtonEvent.Invoke();
+                    RefreshAutoScanButtonEvent?.Invoke();
                     await this.RunFullScanFromRibbonAsync();
                 }
-                InvalidateControl(control.Id);
+                InvalidateControl("autoScanButton");
             }
             else
             {
@@ -1321,7 +1321,7 @@ namespace Ralmevik.Core
                     else if (diaResult == DialogResult.No)
                     {
                         ProofingService.StopTimer();
-                        RefreshAutoScanButtonEvent.Invoke();
+                        RefreshAutoScanButtonEvent?.Invoke();
                         InvalidateControl("autoScanButton");
                     }
                     else // Cancel
@@ -1335,13 +1335,13 @@ namespace Ralmevik.Core
                         InvalidateControl("autoScanButton");
                     }
 
-                    RefreshAutoScanButtonEvent.Invoke();
+                    RefreshAutoScanButtonEvent?.Invoke();
                 }
                 else
                 {
                     // Empty doc → just stop timer
                     ProofingService.StopTimer();
-                    RefreshAutoScanButtonEvent.Invoke();
+                    RefreshAutoScanButtonEvent?.Invoke();
                 }
             }
 
@@ -1663,8 +1663,10 @@ namespace Ralmevik.Core
             if (control.Tag == "removeUnderlinesButton")
             {
                 // The full scan is cancelled before the marks are removed, so it cannot put them
-                // back.
+                // back; a new source lets later results be underlined again.
                 _fullScanCancellationTokenSource?.Cancel();
+                _fullScanCancellationTokenSource?.Dispose();
+                _fullScanCancellationTokenSource = new CancellationTokenSource();
                 this.RunRemoveUnderline();
                 RefreshAutoScanButtonEvent?.Invoke();
 
@@ -1950,9 +1952,10 @@ namespace Ralmevik.Core
                         if (response.s.Trim().Contains(selWord.Text.Trim()))
                         {
                             // Word's Range takes object parameters by ref, so start and end are
-                            // boxed into locals.
-                            object startOfRange = response.occurance.p;
-                            object endOfRange = response.EndOfRange;
+                            // boxed into locals. They are read from the finding's live range, as
+                            // stored positions go stale when text before it changes.
+                            object startOfRange = response.WordRange.Start;
+                            object endOfRange = response.WordRange.End;
 
                             editorObj.Range(ref startOfRange, ref endOfRange).Select();
 

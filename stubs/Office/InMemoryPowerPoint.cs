@@ -23,9 +23,10 @@ namespace Ralmevik.Stubs.Office
     /// <summary>PowerPoint itself, holding one presentation in one window.</summary>
     public sealed class InMemoryPowerPoint : PowerPoint.Application
     {
-        public InMemoryPowerPoint(InMemoryPresentation presentation)
+        public InMemoryPowerPoint(InMemoryPresentation presentation, int uiLanguage = 1033)
         {
             ActivePresentation = presentation;
+            LanguageSettings = new InMemoryLanguageSettings(uiLanguage);
             ActiveWindow = new InMemoryPptWindow(this);
         }
 
@@ -34,7 +35,7 @@ namespace Ralmevik.Stubs.Office
         public string Name => "Microsoft PowerPoint";
         public string Version => "16.0";
         public int HWND => throw new NotImplementedException();
-        public LanguageSettings LanguageSettings => throw new NotImplementedException();
+        public LanguageSettings LanguageSettings { get; }
 
 #pragma warning disable CS0067 // raised by no one: the tests call the handlers themselves
         public event EApplication_WindowSelectionChangeEventHandler WindowSelectionChange;

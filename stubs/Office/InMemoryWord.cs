@@ -21,9 +21,10 @@ namespace Ralmevik.Stubs.Office
     /// <summary>Word itself, holding one document in one window.</summary>
     public sealed class InMemoryWordApplication : Word.Application
     {
-        public InMemoryWordApplication(InMemoryDocument document)
+        public InMemoryWordApplication(InMemoryDocument document, int uiLanguage = 1033)
         {
             ActiveDocument = document;
+            LanguageSettings = new InMemoryLanguageSettings(uiLanguage);
         }
 
         public Document ActiveDocument { get; set; }
@@ -36,7 +37,7 @@ namespace Ralmevik.Stubs.Office
         public string Name => "Microsoft Word";
         public void Activate() { }
         public void ScreenRefresh() { }
-        public LanguageSettings LanguageSettings => throw new NotImplementedException();
+        public LanguageSettings LanguageSettings { get; }
         public MsoLanguageID Language => throw new NotImplementedException();
         public Options Options => throw new NotImplementedException();
 
@@ -125,8 +126,8 @@ namespace Ralmevik.Stubs.Office
 
         public dynamic CustomDocumentProperties => throw new NotImplementedException();
         public bool get_Compatibility(WdCompatibility Type) => throw new NotImplementedException();
-        public Sections Sections => throw new NotImplementedException();
-        public Shapes Shapes => throw new NotImplementedException();
+        public Sections Sections => new InMemorySections();
+        public Shapes Shapes => new InMemoryNone();
         public Windows Windows => throw new NotImplementedException();
 
         internal int Length => text.Length;
@@ -294,10 +295,10 @@ namespace Ralmevik.Stubs.Office
             return removed;
         }
 
-        public Bookmarks Bookmarks => throw new NotImplementedException();
-        public Comments Comments => throw new NotImplementedException();
-        public Endnotes Endnotes => throw new NotImplementedException();
-        public Footnotes Footnotes => throw new NotImplementedException();
+        public Bookmarks Bookmarks => ((InMemoryBookmarks)document.Bookmarks).Within(start, end);
+        public Comments Comments => new InMemoryNone();
+        public Endnotes Endnotes => new InMemoryNone();
+        public Footnotes Footnotes => new InMemoryNone();
         public Words Words => new InMemoryWords(document, start, end);
         public Word.Range Next(ref object Unit, ref object Count) => throw new NotImplementedException();
         public Word.Range Previous(ref object Unit, ref object Count) => throw new NotImplementedException();
@@ -580,6 +581,14 @@ namespace Ralmevik.Stubs.Office
         public int Count => bookmarks.Count;
         public Bookmark this[object Index] => Index is string name ? bookmarks.First(b => b.Name == name) : bookmarks[Convert.ToInt32(Index) - 1];
         public IEnumerator GetEnumerator() => bookmarks.GetEnumerator();
+
+        /// <summary>The bookmarks that lie within [start, end], as a range's Bookmarks.</summary>
+        internal InMemoryBookmarks Within(int start, int end)
+        {
+            var within = new InMemoryBookmarks();
+            within.bookmarks.AddRange(bookmarks.Where(b => b.Range.Start >= start && b.Range.End <= end));
+            return within;
+        }
     }
 
     /// <summary>A document without hyperlinks.</summary>
@@ -588,5 +597,52 @@ namespace Ralmevik.Stubs.Office
         public int Count => 0;
         public Hyperlink this[object Index] => throw new ArgumentOutOfRangeException(nameof(Index));
         public IEnumerator GetEnumerator() => Enumerable.Empty<Hyperlink>().GetEnumerator();
+    }
+
+    /// <summary>A document without footnotes, endnotes, comments or shapes.</summary>
+    public sealed class InMemoryNone : Footnotes, Endnotes, Comments, Shapes
+    {
+        public int Count => 0;
+        Footnote Footnotes.this[int Index] => throw new ArgumentOutOfRangeException(nameof(Index));
+        Endnote Endnotes.this[int Index] => throw new ArgumentOutOfRangeException(nameof(Index));
+        Shape Shapes.this[object Index] => throw new ArgumentOutOfRangeException(nameof(Index));
+        public IEnumerator GetEnumerator() => Enumerable.Empty<object>().GetEnumerator();
+    }
+
+    /// <summary>The document's one section, whose headers and footers are empty stories of their own.</summary>
+    public sealed class InMemorySections : Sections, Section
+    {
+        public int Count => 1;
+        public Section this[int Index] => Index == 1 ? this : throw new ArgumentOutOfRangeException(nameof(Index));
+        public HeadersFooters Headers { get; } = new InMemoryHeadersFooters();
+        public HeadersFooters Footers { get; } = new InMemoryHeadersFooters();
+        public IEnumerator GetEnumerator() { yield return this; }
+    }
+
+    public sealed class InMemoryHeadersFooters : HeadersFooters
+    {
+        private readonly Dictionary<WdHeaderFooterIndex, HeaderFooter> stories = Enum.GetValues(typeof(WdHeaderFooterIndex))
+            .Cast<WdHeaderFooterIndex>().ToDictionary(i => i, i => (HeaderFooter)new InMemoryHeaderFooter());
+
+        public int Count => stories.Count;
+        public HeaderFooter this[WdHeaderFooterIndex Index] => stories[Index];
+        public IEnumerator GetEnumerator() => stories.Values.GetEnumerator();
+    }
+
+    public sealed class InMemoryHeaderFooter : HeaderFooter
+    {
+        private readonly InMemoryDocument story = new InMemoryDocument(string.Empty, "Header");
+
+        public Word.Range Range => story.Range();
+    }
+
+    /// <summary>The application's UI language, the one it is made with.</summary>
+    public sealed class InMemoryLanguageSettings : LanguageSettings
+    {
+        private readonly int uiLanguage;
+
+        public InMemoryLanguageSettings(int uiLanguage) { this.uiLanguage = uiLanguage; }
+
+        public int get_LanguageID(MsoAppLanguageID Id) => uiLanguage;
     }
 }

@@ -25,7 +25,10 @@ namespace Ralmevik.Tests
         {
             var document = Open("Teh cat sat.\rWe utilize a seperate line.\r");
 
-            var request = WordHost.TextServiceRequest(document.Content.Text, "100", "42", document.FullName);
+            // The full scan's text, which ProofingRestAPI.RunTextServiceRestAPI sends only when it is not blank.
+            string texts = appManager.GetTexts(null).ToString();
+            Assert.Equal("&text=Teh+cat+sat.%0dWe+utilize+a+seperate+line.%0d", texts);
+            var request = WordHost.TextServiceRequest(texts.Replace("+", " ").Replace("&text=", ""), "100", "42", document.FullName);
             Assert.Equal(new[] { "1:Teh cat sat.\r", "2:We utilize a seperate line.\r" }, WordHost.Texts(request));
 
             // Shaped as the server's status reply: p is the offset in the text whose id is e.

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using Ralmevik.Core.Entities;
 using Ralmevik.Core.RestAPIProofing;
+using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.Utils;
 using Xunit;
 
@@ -7,9 +9,9 @@ namespace Ralmevik.Tests
 {
     /// <summary>
     /// The options dialog's save (OptionsForm/Options.xaml.cs): the WPF dialog and the options file's writer name the
-    /// ribbon, so the rule it applies before saving is what runs here.
+    /// ribbon, so the rules it applies before saving, and the underlines it takes off and puts back, are what runs here.
     /// </summary>
-    public class OptionsTests
+    public class OptionsTests : WordHostTest
     {
         [Fact]
         public void ExtendedProofingIsSavedOffForAProfileThatIsNotEnglish()
@@ -31,6 +33,20 @@ namespace Ralmevik.Tests
             {
                 ProofingRestAPI.ProfileLangCode = profileLangCode;
             }
+        }
+
+        [Fact]
+        public void ACategoryUncheckedAndCheckedAgainIsUnderlinedAgain()
+        {
+            var document = Open("Teh cat sat.\rWe utilize it.\r");
+            var category = new List<ReConstructedApiResponse> { Flag(document, 16, 23, paragraph: 2) };
+
+            // Options.ApplyUserOptionsToDocument with the category's box cleared, then checked.
+            appManager.RemoveIgnoredUnderlinesFromCurrentDoc(category);
+            Assert.Empty(WordHost.Marked(document, WordHost.Red));
+            Internals.Call<object>(appManager, "AddUnderlinesToCurrentDoc", category);
+
+            Assert.Equal(new[] { "16-23" }, WordHost.Marked(document, WordHost.Red));
         }
     }
 }

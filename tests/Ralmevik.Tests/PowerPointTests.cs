@@ -106,7 +106,7 @@ namespace Ralmevik.Tests
             var title = slide.AddTextBox("We utilize titles", top: 20);
             var body = slide.AddTextBox("Teh cat.\rWe utilize a seperate line.", top: 100);
             var utilize = Flag(presentation, @"{""s"":""utilize"",""l"":7,""c"":""use\u7D02employ"",""t"":2,""o"":3,
-                ""i"":""<p>Prefer the plain word.</p>"",""occurrences"":[{""p"":3,""e"":3,""l"":7}]}", PowerPointHost.Red);
+                ""i"":""<p>Write \""use\"", not \""utilize\"".</p>"",""occurrences"":[{""p"":3,""e"":3,""l"":7}]}", PowerPointHost.Red);
             Flag(presentation, @"{""s"":""seperate"",""l"":8,""c"":""separate"",""t"":2,""occurrences"":[{""p"":13,""e"":3,""l"":8}]}", PowerPointHost.Red);
             var menu = new ContextMenuFunctions();
 
@@ -115,7 +115,7 @@ namespace Ralmevik.Tests
             string xml = menu.ShowSuggestionsInContextMenu(new StringBuilder(), ReplaceSuggestionTests.SuggestionButton, ReplaceSuggestionTests.Delimiter).ToString();
             var items = XElement.Parse("<menu>" + xml + "</menu>").Elements().ToArray();
             Assert.Same(utilize, ContextMenuFunctions.responseItem);
-            Assert.Equal(new[] { "use", "employ", "Prefer the plain word." }, items.Select(b => (string)b.Attribute("label")));
+            Assert.Equal(new[] { "use", "employ", "Write \"use\", not \"utilize\"." }, items.Select(b => (string)b.Attribute("label")));
 
             // What Ribbon.OnStyleGuardMenuClick does with the second suggestion.
             ContextMenuFunctions.replacementText = ((string)items[1].Attribute("tag")).Split(ReplaceSuggestionTests.Delimiter)[1];

@@ -1,5 +1,6 @@
 using Ralmevik.Core.Enums;
 using Ralmevik.Core.Utils;
+using Ralmevik.Stubs.Office;
 using Xunit;
 
 namespace Ralmevik.Tests
@@ -33,6 +34,23 @@ namespace Ralmevik.Tests
             servers = RalmevikServerAddressUtils.GetAllServerAddresses();
             Assert.DoesNotContain(servers, s => s.Attribute("serverAddress").Value == "ralmevik.example.org:8443");
             Assert.Single(servers, s => s.Attribute("isActive").Value == "true");
+        }
+
+        [Fact]
+        public void TheMenuIsAskedForInWordsLanguage()
+        {
+            var appManager = AddIn.Start(ApplicationMode.RALMEVIK);
+            object host = appManager.ThisAddInApplication;
+            appManager.ThisAddInApplication = new InMemoryWordApplication(new InMemoryDocument("Teh cat.\r"), uiLanguage: 1044);
+            try
+            {
+                // The langCode of the menu request (RalmevikServiceManager.LoadMenuFromServer, which can't load here).
+                Assert.Equal("nb-NO", appManager.GetLangaugeCode());
+            }
+            finally
+            {
+                appManager.ThisAddInApplication = host;
+            }
         }
     }
 }

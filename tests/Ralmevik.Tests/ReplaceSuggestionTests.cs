@@ -28,7 +28,7 @@ namespace Ralmevik.Tests
         ReConstructedApiResponse Flagged(InMemoryDocument document)
         {
             var reply = new StatusHttpResponse.F { s = "utilize", l = 7, c = "use\u7D02employ", t = 2, o = 3, b = "80", n = "Usage",
-                i = "<p>Prefer the plain word.</p>", occurrences = new[] { new StatusHttpResponse.Occurrence { p = 3, e = 1, l = 7 } } };
+                i = "<p>Write \"use\", not \"utilize\".</p>", occurrences = new[] { new StatusHttpResponse.Occurrence { p = 3, e = 1, l = 7 } } };
             var finding = ReConstructedApiMapper.MappingReConstructedAPI(appManager, reply, reply.occurrences[0],
                 document.Paragraphs, document.Range(), 0, CancellationToken.None);
             WordUnderlineGuard.Apply(finding.WordRange, WdUnderline.wdUnderlineThick, WordHost.Red);
@@ -45,7 +45,7 @@ namespace Ralmevik.Tests
             var selection = document.ActiveWindow.Selection;
             selection.SetRange(caret, caret);
             var finding = ContextMenuFunctions.responseItem = menu.FindUnderlinedWord(selection);
-            document.Range(finding.occurance.p, finding.EndOfRange).Select();
+            document.Range(finding.WordRange.Start, finding.WordRange.End).Select();
             string xml = menu.ShowSuggestionsInContextMenu(new StringBuilder(), SuggestionButton, Delimiter).ToString();
             return XElement.Parse("<menu>" + xml + "</menu>").Elements().ToArray();
         }
@@ -67,7 +67,7 @@ namespace Ralmevik.Tests
 
             var items = RightClick(menu, document, 5);
             Assert.Same(finding, ContextMenuFunctions.responseItem);
-            Assert.Equal(new[] { "use", "employ", "Prefer the plain word." }, items.Select(b => (string)b.Attribute("label")));
+            Assert.Equal(new[] { "use", "employ", "Write \"use\", not \"utilize\"." }, items.Select(b => (string)b.Attribute("label")));
 
             Click(menu, items[0]);
 
@@ -106,6 +106,21 @@ namespace Ralmevik.Tests
             Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(3, 11)));
             Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(11, 11)));
             Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", new InMemoryDocument("We utilize it.\r").Range(3, 10)));
+        }
+
+        [Fact]
+        public void AnIgnoredFindingLosesItsUnderlineAndIsKeptOutOfLaterResults()
+        {
+            var document = Open("We utilize it.\r");
+            var finding = Flagged(document);
+            document.ActiveWindow.Selection.SetRange(5, 5);
+
+            // What Ribbon.OnStyleGuardMenuClick does with the menu's Ignore.
+            new ContextMenuFunctions().IgnoreWords("Ignore");
+
+            Assert.Empty(WordHost.Marked(document, WordHost.Red));
+            // The ignored list that the scan's results are filtered with (ProofingRestAPI.cs:1711).
+            Assert.Equal(new[] { finding }, HandleMultipleInstances.GetGlobalIgnoredWordsFromDictionary());
         }
     }
 }

@@ -14,8 +14,8 @@ namespace Ralmevik.Core.Manager
     public partial class ApplicationManager
     {
         /// <summary>
-        /// Underlines every suggestion whose index i falls in 1..paragraph count (Word) or 1..shape
-        /// count (PowerPoint); responses with any other index are skipped. Ranges that already
+        /// Underlines every suggestion whose paragraph number (occurance.e) falls in 1..paragraph
+        /// count (Word) or 1..shape count (PowerPoint); responses with any other number are skipped. Ranges that already
         /// carry an underline are left untouched, so calling this twice does not restyle them.
         /// </summary>
         internal void AddUnderlinesToCurrentDoc(List<ReConstructedApiResponse> reConstructedApiResponseList)
@@ -37,7 +37,7 @@ namespace Ralmevik.Core.Manager
 
                 for (int i = 1; i <= iParaCount; i++)
                 {
-                    var japiResponseList = reConstructedApiResponseList.Where(x => x.i == i.ToString()).ToList();
+                    var japiResponseList = reConstructedApiResponseList.Where(x => x.occurance.e == i).ToList();
                     foreach (ReConstructedApiResponse apiResponse in japiResponseList)
                     {
                         if (isPptApplication)

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -121,7 +122,7 @@ namespace Ralmevik.Core.RestAPIProofing
                                         // The format arguments are {0} running index, {1} style
                                         // tag, {2} separator, {3} suggestion and {4} label. The
                                         // caller's buttonXML must use these positions.
-                                        contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, suggestion, btnlabel);
+                                        contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, SecurityElement.Escape(suggestion), SecurityElement.Escape(btnlabel));
                                         count++;
                                     }
                                 }
@@ -134,7 +135,7 @@ namespace Ralmevik.Core.RestAPIProofing
                                 string btnlabel = string.Empty;
 
                                 btnlabel = new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion);
-                                contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, suggestion, btnlabel);
+                                contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, SecurityElement.Escape(suggestion), SecurityElement.Escape(btnlabel));
                                 count++;
                             }
                         }
@@ -163,12 +164,12 @@ namespace Ralmevik.Core.RestAPIProofing
                                         <button id=""seeMoreButton"" tag=""SeeMore"" getImage=""GetButtonImages"" getLabel=""GetButtonLabel"" enabled=""true"" onAction=""OnSeeMoreClick"" />
                                         </menu>
                                       </splitButton>";
-                                contextMenuMenuXML.AppendFormat(buttonXML, btnlabel.Substring(0, 37) + "...");
+                                contextMenuMenuXML.AppendFormat(buttonXML, SecurityElement.Escape(btnlabel.Substring(0, 37) + "..."));
                             }
                             else
                             {
                                 buttonXML = @"<button id=""nonClickableButton"" label=""{0}"" enabled=""false""/>";
-                                contextMenuMenuXML.AppendFormat(buttonXML, btnlabel);
+                                contextMenuMenuXML.AppendFormat(buttonXML, SecurityElement.Escape(btnlabel));
                             }
                         }
                     }
@@ -227,7 +228,7 @@ namespace Ralmevik.Core.RestAPIProofing
                     foreach (string suggestion in suggestions)
                     {
                         string btnlabel = new DescriptionWindowHelper().FormatCorrection(item, suggestion);
-                        contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, suggestion, btnlabel);
+                        contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, SecurityElement.Escape(suggestion), SecurityElement.Escape(btnlabel));
                         count++;
                     }
                 }
@@ -247,12 +248,12 @@ namespace Ralmevik.Core.RestAPIProofing
                                         <button id=""seeMoreButton"" tag=""SeeMore"" getImage=""GetButtonImages"" getLabel=""GetButtonLabel"" enabled=""true"" onAction=""OnSeeMoreClick"" />
                                         </menu>
                                       </splitButton>";
-                            contextMenuMenuXML.AppendFormat(buttonXML, btnlabel.Substring(0, 37) + "...");
+                            contextMenuMenuXML.AppendFormat(buttonXML, SecurityElement.Escape(btnlabel.Substring(0, 37) + "..."));
                         }
                         else
                         {
                             buttonXML = @"<button id=""nonClickableButton"" label=""{0}"" enabled=""false""/>";
-                            contextMenuMenuXML.AppendFormat(buttonXML, btnlabel);
+                            contextMenuMenuXML.AppendFormat(buttonXML, SecurityElement.Escape(btnlabel));
                         }
                     }
                 }
@@ -954,6 +955,10 @@ namespace Ralmevik.Core.RestAPIProofing
                             {
                                 spellItem.PPRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline;
                             }
+                            // Recorded as ignored, so later results leave it out.
+                            await HandleMultipleInstances.AddToGlobalIgnoredWordsDictionary(
+                                HandleMultipleInstances.GenerateUniqueKey(presentation),
+                                spellItem);
                             await HandleMultipleInstances.RemoveFromGlobalApiResponseDictionary(
                                 HandleMultipleInstances.GenerateUniqueKey(presentation),
                                 spellItem);
@@ -991,6 +996,9 @@ namespace Ralmevik.Core.RestAPIProofing
                     {
                         // Every Word card with the same s loses its underline, whatever its style.
                         item.WordRange.Font.Underline = 0;
+                        await HandleMultipleInstances.AddToGlobalIgnoredWordsDictionary(
+                            HandleMultipleInstances.GenerateUniqueKey(appManager.GetEditorObject()),
+                            item);
                         await HandleMultipleInstances.RemoveFromGlobalApiResponseDictionary(
                             HandleMultipleInstances.GenerateUniqueKey(appManager.GetEditorObject()),
                             item);
