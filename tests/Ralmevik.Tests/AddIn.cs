@@ -35,7 +35,7 @@ namespace Ralmevik.Tests
 
         /// <summary>
         /// LoginService.LoginAsync (LoginService.cs:87-158), which can't load: it names WPF's MessageBox for a refused
-        /// sign-in. Null when the server refuses.
+        /// sign-in. Its steps for each mode; null when the server refuses.
         /// </summary>
         public static async Task<UserMenu> SignInAsync(string email, string password, bool rememberMe)
         {
@@ -51,13 +51,19 @@ namespace Ralmevik.Tests
                 UserMenu reply = JsonConvert.DeserializeObject<UserMenu>(await response.Content.ReadAsStringAsync());
                 if (OfficeAuthSession.IsEnabled)
                 {
+                    // The token is kept; the user's identity is neither kept nor handed on.
                     OfficeAuthSession.SetLoginResult(reply.accessToken, rememberMe);
+                    reply.user.id = reply.user.userId = reply.user.email = null;
+                    Internals.Call<object>(typeof(PelrilorSettingsUtils), "ClearPersistedOfficeIdentity");
                 }
                 else
                 {
                     PelrilorSettingsUtils.UserId = reply.user.id;
                     PelrilorSettingsUtils.EmailAddress = reply.user.email;
+                    PelrilorSettingsUtils.FirstName = reply.user.firstName;
+                    PelrilorSettingsUtils.LastName = reply.user.lastName;
                 }
+                UserErrorMessageUtils.showErrorUserMessage = false;
                 return reply;
             }
         }

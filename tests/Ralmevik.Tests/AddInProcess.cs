@@ -49,16 +49,32 @@ namespace Ralmevik.Tests
             return keys.Select(appManager.GetLanguageStringValue).ToArray();
         }
 
-        /// <summary>The sign-in pane's Log in (LoginWindow.SignInButton_Click): the sign-in, then the user saved.</summary>
+        /// <summary>
+        /// The sign-in pane's Log in (LoginWindow.SignInButton_Click): the sign-in, the user marked signed in, then
+        /// LoginService.SaveUserInformationResponse. In the user-id mode that save goes through
+        /// ApplicationManager.SavePelrilorLoginDetails, which can't load (it names RalmevikServiceManager); its steps in
+        /// the StyleGuard modes are taken here.
+        /// </summary>
         public bool SignIn(string email, string password, bool rememberMe)
         {
             UserMenu reply = AddIn.SignInAsync(email, password, rememberMe).Result;
-            // LoginService.SaveUserInformationResponse saves through ApplicationManager.SavePelrilorLoginDetails, which
-            // can't load (it names RalmevikServiceManager); this is the save it makes in the StyleGuard modes.
-            if (reply != null)
-                PelrilorSettingsUtils.SaveLoginDetailsLocally(new PelrilorLoggedInUser(reply.user.email, reply.user.userId,
-                    reply.user.firstName, reply.user.lastName, rememberMe, RalmevikUsernameUtils.GetUserGuid()));
-            return reply != null;
+            if (reply == null)
+                return false;
+            PelrilorSettingsUtils.Set_IsUserLoggedIn();
+            if (OfficeAuthSession.IsEnabled)
+            {
+                LoginService.Instance.SaveUserInformationResponse(reply, rememberMe);
+            }
+            else if (!ApplicationManager.GetInstance().IsSuccessfullySaved)
+            {
+                // PelrilorLoginHelper.saveLoginDetails, then SavePelrilorLoginDetails.
+                var user = new PelrilorLoggedInUser(reply.user.email, reply.user.userId, reply.user.firstName, reply.user.lastName,
+                    rememberMe,
+                    (string)Internals.Get(Internals.Call<object>(Internals.Type("Properties.Settings"), "get_Default"), "userGuid"));
+                if (user != PelrilorSettingsUtils.LoggedInUser)
+                    PelrilorSettingsUtils.SaveLoginDetailsLocally(user);
+            }
+            return true;
         }
 
         /// <summary>

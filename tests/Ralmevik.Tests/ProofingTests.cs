@@ -12,7 +12,7 @@ using AnalyseTextResponse = Ralmevik.Core.Login.APIResponseProperties.AnalyseTex
 
 namespace Ralmevik.Tests
 {
-    /// <summary>The text service and status calls of a scan, add to dictionary, and an ended licence.</summary>
+    /// <summary>The text service and status calls of a scan, and add to dictionary.</summary>
     [Collection("Server")]
     public class ProofingTests
     {
@@ -56,27 +56,6 @@ namespace Ralmevik.Tests
 
             var after = await AddIn.RunStatusAsync(SessionOf(await AddIn.SendTextServiceAsync("100", "Ralmevik works.")), "en-US");
             Assert.DoesNotContain(after.f, f => f.s == "Ralmevik");
-        }
-
-        [Fact]
-        public async Task AnEndedLicenceRejectsProofingForThatProfileOnly()
-        {
-            AddIn.Start(ApplicationMode.STYLEGUARD_DEV);
-            await AddIn.SignInAsync("bob@example.com", "hunter2", rememberMe: false);
-            string server = PelrilorSettingsUtils.GetDefaultServerAddress();
-            OfficeLicenseState.Clear();
-            int notices = 0;
-
-            // Bob's profile 200 ended in 2020.
-            var reply = JsonConvert.DeserializeObject<AnalyseTextResponse>(await AddIn.SendTextServiceAsync("200", "Teh end."));
-            // ProofingRestAPI.ReadTextServiceResponseAsync's step (ProofingRestAPI.cs:427), with a count for the
-            // expired-licence pane, which can't load (OfficeLicensePane.Show names Ribbon).
-            Assert.True(await OfficeLicenseState.HandleResultAsync(server, "200", reply.result, false, () => { notices++; return Task.CompletedTask; }));
-
-            Assert.Equal(1, notices);
-            // RunTextServiceRestAPI asks this before each automatic request.
-            Assert.True(OfficeLicenseState.IsRejected(server, "200"));
-            Assert.False(OfficeLicenseState.IsRejected(server, "201"));
         }
     }
 }

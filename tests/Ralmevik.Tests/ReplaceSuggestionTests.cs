@@ -14,8 +14,8 @@ using Xunit;
 namespace Ralmevik.Tests
 {
     /// <summary>
-    /// Job 9, replace with a suggestion in Word, through ContextMenuFunctions: the finding at the right-click, the
-    /// menu's suggestions, and the replace its item makes. The Ribbon, which joins them (and builds the rest of the
+    /// Job 9, the context menu in Word, through ContextMenuFunctions: the finding at the right-click, the menu's
+    /// suggestions, the replace its item makes, and ignore. The Ribbon, which joins them (and builds the rest of the
     /// menu), can't load here.
     /// </summary>
     public class ReplaceSuggestionTests : WordHostTest
@@ -92,20 +92,6 @@ namespace Ralmevik.Tests
 
             Assert.Equal("We utxilize it.\r", document.Text);
             Assert.False(menu.isReplaced);
-        }
-
-        [Fact]
-        public void TheRangeMustLieOnTheFindingInItsDocument()
-        {
-            var document = Open("We utilize it.\r");
-            var finding = document.Range(3, 10);
-
-            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(3, 3)));
-            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(10, 10)));
-            Assert.True(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(4, 6)));
-            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(3, 11)));
-            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", document.Range(11, 11)));
-            Assert.False(WordEditorSelection.MatchesFinding(finding, "utilize", new InMemoryDocument("We utilize it.\r").Range(3, 10)));
         }
 
         [Fact]

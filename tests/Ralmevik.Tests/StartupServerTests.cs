@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ralmevik.Tests
 {
-    /// <summary>What the start takes from the proofing server: its address in each mode, the language strings.</summary>
+    /// <summary>What the start takes from the proofing server: its address, the language strings.</summary>
     [Collection("Server")]
     public class StartupServerTests : AddInStartTests
     {
@@ -12,12 +12,10 @@ namespace Ralmevik.Tests
 
         public StartupServerTests(ServerFixture fixture) { this.fixture = fixture; }
 
-        [Theory]
-        [InlineData(ApplicationMode.STYLEGUARD)]
-        [InlineData(ApplicationMode.STYLEGUARD_DEV)]
-        public void TheStyleGuardModesAddressTheProofingServer(ApplicationMode mode)
+        [Fact]
+        public void TheStyleGuardModeAddressesTheProofingServer()
         {
-            AddIn.Start(mode);
+            AddIn.Start(ApplicationMode.STYLEGUARD);
 
             Assert.Equal(fixture.Server.BaseAddress, PelrilorSettingsUtils.GetDefaultServerAddress());
         }

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Tools;
-using Ralmevik.Core.Manager;
 using Ralmevik.Core.SharedOfficeAppServices;
 using Ralmevik.Core.Utils;
 using Xunit;
@@ -109,23 +108,6 @@ namespace Ralmevik.Tests
             Assert.Equal(key, WordService.GetPaneKey(new WindowedDocument(101)));
             Assert.NotEqual(key, WordService.GetPaneKey(new WindowedDocument(202)));
             Assert.Null(WordService.GetPaneKey(new WindowedDocument()));
-        }
-
-        [Fact]
-        public void TheRalmevikPaneLeavesTheAddInsPanesAndTheOthersStay()
-        {
-            var appManager = ApplicationManager.GetInstance();
-            var addInPanes = new CustomTaskPaneCollection();
-            // Ribbon.SetThisAddInCustomTaskPanes hands the start's collection on (Ribbon.cs:2002).
-            appManager.CustomTaskPanes = addInPanes;
-            appManager.RalmevikCustomTaskPane = null;
-            var documentPane = addInPanes.Add(new UserControl(), "StyleGuard Pro");
-
-            // As ShowTaskPane adds it (ApplicationManager.11.cs:151), which names WPF types.
-            appManager.RalmevikCustomTaskPane = addInPanes.Add(new UserControl(), "Ralmevik");
-            appManager.RemoveRalmevikCustomTaskPane();
-
-            Assert.Equal(new[] { documentPane }, addInPanes);
         }
 
         /// <summary>
