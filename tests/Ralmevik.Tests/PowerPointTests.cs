@@ -131,6 +131,22 @@ namespace Ralmevik.Tests
     
 
         [Fact]
+        public void AnIgnoredFindingOnASlideLosesItsUnderlineAndIsKeptOutOfLaterResults()
+        {
+            var presentation = Open();
+            var body = presentation.AddSlide().AddTextBox("We utilize it.", top: 20);
+            var utilize = Flag(presentation, @"{""s"":""utilize"",""l"":7,""c"":""use"",""t"":2,""occurrences"":[{""p"":3,""e"":1,""l"":7}]}", PowerPointHost.Red);
+            utilize.PPRange.Select();
+
+            // What Ribbon.OnStyleGuardMenuClick does with the menu's Ignore.
+            new ContextMenuFunctions().IgnoreWords("Ignore");
+
+            Assert.Empty(PowerPointHost.Marked(body, PowerPointHost.Red));
+            // The ignored list that the scan's results are filtered with (ProofingRestAPI.cs:2135).
+            Assert.Equal(new[] { utilize }, HandleMultipleInstances.GetGlobalIgnoredWordsFromDictionary());
+        }
+
+        [Fact]
         public void AShapeOnAnotherSlideWithTheSameIdIsNotTheOneAtTheCaret()
         {
             var presentation = Open();
