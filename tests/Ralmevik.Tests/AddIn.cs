@@ -13,6 +13,7 @@ using Ralmevik.Core.Login;
 using Ralmevik.Core.Login.APIParameterProperties;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils;
+using Ralmevik.Stubs.Office;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using StatusResponse = Ralmevik.Core.Login.APIResponseProperties.StatusHttpResponse.StatusResponse;
 
@@ -133,16 +134,13 @@ namespace Ralmevik.Tests
     }
 
     /// <summary>Outlook as the add-in reads it: name, version and UI language; no window is open.</summary>
-    public sealed class OutlookApplication : Outlook.Application, LanguageSettings
+    public sealed class OutlookApplication : Outlook.Application
     {
-        readonly int uiLanguage;
-
-        public OutlookApplication(int uiLanguage) { this.uiLanguage = uiLanguage; }
+        public OutlookApplication(int uiLanguage) { LanguageSettings = new InMemoryLanguageSettings(uiLanguage); }
 
         public string Name => "Outlook";
         public string Version => "16.0.0.0";
-        public LanguageSettings LanguageSettings => this;
-        public int get_LanguageID(MsoAppLanguageID Id) => uiLanguage;
+        public LanguageSettings LanguageSettings { get; }
         public Outlook.Explorer ActiveExplorer() => null;
         public Outlook.Inspector ActiveInspector() => null;
         public dynamic ActiveWindow() => null;
