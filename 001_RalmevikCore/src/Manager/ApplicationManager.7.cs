@@ -15,8 +15,9 @@ namespace Ralmevik.Core.Manager
     {
         /// <summary>
         /// Underlines every suggestion whose paragraph number (occurance.e) falls in 1..paragraph
-        /// count (Word) or 1..shape count (PowerPoint); responses with any other number are skipped. Ranges that already
-        /// carry an underline are left untouched, so calling this twice does not restyle them.
+        /// count (Word) or 1..shape count (PowerPoint); responses with any other number are skipped.
+        /// Ranges that already carry an underline are left untouched, so calling this twice does not
+        /// restyle them.
         /// </summary>
         internal void AddUnderlinesToCurrentDoc(List<ReConstructedApiResponse> reConstructedApiResponseList)
         {
