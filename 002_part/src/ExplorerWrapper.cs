@@ -531,10 +531,16 @@ public partial class ExplorerWrapper
         // retries from reinitializing it during the delay.
         closingInspectors.Add(inspector);
 
+        // The item is read while the Inspector still holds it, so the key cached under the item
+        // is dropped with the Inspector's.
+        object closingItem = null;
+        try { closingItem = inspector.CurrentItem; }
+        catch (Exception ex) { logger.Debug("Could not read the closing Inspector's item.", ex); }
+
         // Defer the cleanup until Outlook has finished closing the Inspector.
-        var inspectorDocKey = GetCachedDocumentKey(item: null, inspector);
+        var inspectorDocKey = GetCachedDocumentKey(closingItem, inspector);
         logger.Info($"[OutlookEditorLifecycle] Inspector.Close received; deferred cleanup scheduled for documentKey='{inspectorDocKey}'.");
-        CleanupClosingInspectorAfterCloseAsync(null, inspector, inspectorDocKey);
+        CleanupClosingInspectorAfterCloseAsync(closingItem, inspector, inspectorDocKey);
     }
 
     private async Task CleanupClosingInspectorAfterCloseAsync(object item, Inspector inspector, string docKey)
@@ -619,6 +625,10 @@ public partial class ExplorerWrapper
 
     private void ClearGlobalStateForDocument(string docKey)
     {
+        // The text last seen for the editor goes with it, so a reopened mail is not compared
+        // against it.
+        if (!string.IsNullOrEmpty(docKey))
+            _lastSelectionEventText.Remove(docKey);
         _ = ClearGlobalStateForDocumentSafelyAsync(docKey);
     }
 
@@ -946,7 +956,7 @@ public partial class ExplorerWrapper
     {
         // The pane is looked up under the editor's unique key, so the ribbon button follows the
         // current Inspector's pane.
-        if ((object)OutlookService.currentInspector.WordEditor != null &&
+        if ((object)OutlookService.currentInspector?.WordEditor != null &&
             TaskPanes.TryGetValue(Ralmevik.Core.Utils.HandleMultipleInstances.GenerateUniqueKey((object)OutlookService.currentInspector.WordEditor), out _CustomTaskPane taskPane))
         {
             Ribbon.IsDescPaneEnabled = taskPane.Visible;
@@ -968,10 +978,10 @@ public partial class ExplorerWrapper
             var _item = kvTaskPane.Key;
             var _doc = kvTaskPane.Value;
 
-            if (TaskPanes.TryGetValue(HandleMultipleInstances.GenerateUniqueKey(appManager.GetDocument()), out var taskPane))
+            if (TaskPanes.TryGetValue(HandleMultipleInstances.GenerateUniqueKey(_doc), out var taskPane))
             {
                 StyleGuardProOutlook.Globals.ThisAddIn.CustomTaskPanes.Remove(taskPane);
-                TaskPanes.Remove(HandleMultipleInstances.GenerateUniqueKey(appManager.GetDocument()));
+                TaskPanes.Remove(HandleMultipleInstances.GenerateUniqueKey(_doc));
             }
             _itemInspectorMap.Remove(_item);
             // Only the first entry is handled; the break also avoids continuing to enumerate the
@@ -983,6 +993,9 @@ public partial class ExplorerWrapper
     private void OnSelectionChange(Microsoft.Office.Interop.Word.Selection selection)
     {
         Microsoft.Office.Interop.Outlook.Inspector inspector = addIn.Application.ActiveInspector();
+        // An inline reply has no Inspector, and no Inspector's pane to follow the selection.
+        if (inspector == null)
+            return;
         var doc = (inspector.WordEditor as Document);
 
         if (TaskPanes.TryGetValue(HandleMultipleInstances.GenerateUniqueKey(doc), out var currentTaskPane) &&
