@@ -14,6 +14,8 @@ namespace WpfUI
         {
             InitializeComponent();
             this.Deactivated += MainWindow_Deactivated;
+            // A window that is already closing loses focus too; it must not be closed again.
+            this.Closing += (s, e) => this.Deactivated -= MainWindow_Deactivated;
         }
 
         private void MainWindow_Deactivated(object sender, EventArgs e)
