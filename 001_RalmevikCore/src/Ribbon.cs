@@ -403,7 +403,6 @@ namespace Ralmevik.Core
         }
         public bool SetSGButtonStateBasedOnStyleGuardStatus(IRibbonControl control)
         {
-            InvalidateRibbon();
             return IsAddinEnabled;
         }
 
@@ -1619,6 +1618,11 @@ namespace Ralmevik.Core
             }
         }
 
+        private async void ProgressTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            await this.SomeLongRunningOperationAsync(sender, e);
+        }
+
         public void StartTimerForProgress(CancellationToken token)
         {
             try
@@ -1628,11 +1632,10 @@ namespace Ralmevik.Core
                     return; // Exit the method if the token is already canceled
                 }
 
-                // Bind Method to Timer Elapsed event
-                this.timer.Elapsed += async (sender, e) =>
-                {
-                    await this.SomeLongRunningOperationAsync(sender, e);
-                };
+                // Bind Method to Timer Elapsed event; taken off first, so that one handler serves
+                // every scan.
+                this.timer.Elapsed -= ProgressTimer_Elapsed;
+                this.timer.Elapsed += ProgressTimer_Elapsed;
                 // The timer ticks every 500 ms, on a thread-pool thread.
                 this.timer.Interval = 500;
                 this.timer.Start();

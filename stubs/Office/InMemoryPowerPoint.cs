@@ -283,6 +283,7 @@ namespace Ralmevik.Stubs.Office
         internal InMemoryTextFrame(InMemoryShape shape) { this.shape = shape; }
 
         public MsoTriState HasText => shape.Length > 0 ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+        public dynamic Parent => shape;
         public PowerPoint.TextRange TextRange => new InMemoryTextRange(shape, 0, shape.Length);
     }
 
@@ -502,7 +503,7 @@ namespace Ralmevik.Stubs.Office
         public void Select() => shape.Presentation.Selection.SelectText(shape, start, length);
 
         public PowerPoint.Font Font => throw new NotImplementedException();
-        public dynamic Parent => throw new NotImplementedException();
+        public dynamic Parent => new InMemoryTextFrame(shape);
     }
 
     public sealed class InMemoryActionSettings : ActionSettings, ActionSetting

@@ -50,6 +50,9 @@ namespace Ralmevik.Tests
             // after it are off by the difference.
             var document = Open("See a%22b: a seperate word, a seperate line.\r");
             string sent = (string)WordHost.TextServiceRequest(document.Content.Text, "100", "42", document.FullName)["service"]["texts"][0]["text"];
+            // The paragraph being typed (auto scan) is sent the same way.
+            Assert.Equal(sent.TrimEnd('\r'), (string)WordHost.TextServiceRequest(appManager.GetCurrentParagraphText(1), "100", "42",
+                document.FullName, paraNum: 1)["service"]["texts"][0]["text"]);
             int second = sent.IndexOf("seperate", sent.IndexOf("seperate") + 1);
 
             var range = Map(document, @"{""result"":1,""f"":[{""s"":""seperate"",""l"":8,""c"":""separate"",""t"":2,""o"":1,

@@ -150,17 +150,22 @@ namespace Ralmevik.Tests
         public void AShapeOnAnotherSlideWithTheSameIdIsNotTheOneAtTheCaret()
         {
             var presentation = Open();
-            presentation.AddSlide().AddTextBox("Teh cat.", top: 20);
-            var second = presentation.AddSlide().AddTextBox("The cat.", top: 20);
+            presentation.AddSlide().AddTextBox("Teh cat sat on the mat.", top: 20);
+            var second = presentation.AddSlide().AddTextBox("The cat.\rA dog.", top: 20);
             Flag(presentation, @"{""s"":""Teh"",""l"":3,""c"":""The"",""t"":2,""occurrences"":[{""p"":0,""e"":1,""l"":3}]}", PowerPointHost.Red);
 
             // Each slide numbers its shapes from 2, so only the slide tells the two boxes apart.
             second.TextFrame2.TextRange.get_Characters(2, 0).Select();
             var selection = presentation.Application.ActiveWindow.Selection;
             Assert.Equal(2, pptManager.GetGlobalParagraphIndexFromSelection_PPT(selection));
+            Assert.Same(second, pptManager.GetCurrentShapeFromSelection(selection));
             ContextMenuFunctions.responseItem = null;
             new ContextMenuFunctions().ShowSuggestionsInContextMenu(new StringBuilder(), ReplaceSuggestionTests.SuggestionButton, ReplaceSuggestionTests.Delimiter);
             Assert.Null(ContextMenuFunctions.responseItem);
+
+            // The caret in the second box's second paragraph, at an offset that the first box's one paragraph covers too.
+            second.TextFrame2.TextRange.get_Characters(11, 0).Select();
+            Assert.Equal(2, pptManager.GetParagraphNumberFromSelection_PPT(presentation.Application.ActiveWindow.Selection.TextRange2));
         }
     }
 }

@@ -1,5 +1,8 @@
+using System.IO;
+using System.Reflection;
 using Ralmevik.Core.Enums;
 using Ralmevik.Core.Utils;
+using Ralmevik.Core.Utils.Extensions;
 using Ralmevik.Stubs.Office;
 using Xunit;
 
@@ -34,6 +37,43 @@ namespace Ralmevik.Tests
             servers = RalmevikServerAddressUtils.GetAllServerAddresses();
             Assert.DoesNotContain(servers, s => s.Attribute("serverAddress").Value == "ralmevik.example.org:8443");
             Assert.Single(servers, s => s.Attribute("isActive").Value == "true");
+        }
+
+        [Fact]
+        public void AnActiveDefaultServerStoredUnderHttpStaysActiveWhenTheStartStoresItUnderHttps()
+        {
+            AddIn.Start(ApplicationMode.RALMEVIK);
+            string file = Internals.Call<string>(typeof(RalmevikServerAddressUtils), "GetServerAddressesFilePath");
+            string saved = File.ReadAllText(file);
+            // The start (RalmevikServerAddressUtils.Init) reads the list anew once nothing is cached.
+            void Restart()
+            {
+                typeof(RalmevikServerAddressUtils).GetField("activeServerXMLElement", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                Internals.Call<object>(typeof(RalmevikServerAddressUtils), "Init");
+            }
+            try
+            {
+                File.WriteAllText(file, @"<ralmevikServers><ralmevikServer serverAddress=""saas.ralmevik.example"" urlProtocol=""http"" isActive=""true"" />
+                    <ralmevikServer serverAddress=""other.example"" urlProtocol=""https"" isActive=""false"" /></ralmevikServers>");
+                Restart();
+
+                var active = Assert.Single(RalmevikServerAddressUtils.GetAllServerAddresses(), s => s.Attribute("isActive").Value == "true");
+                Assert.Equal("saas.ralmevik.example https", active.Attribute("serverAddress").Value + " " + active.Attribute("urlProtocol").Value);
+                Assert.StartsWith("https://saas.ralmevik.example", RalmevikServerAddressUtils.GetActiveServerAddress());
+            }
+            finally
+            {
+                File.WriteAllText(file, saved);
+                Restart();
+            }
+        }
+
+        [Fact]
+        public void TheHyphenationWalkReadsPastTheEndOfTheReplacementAsVisualBasicsMidDoes()
+        {
+            // RalmevikWordRange.InsertHyphenationPoints looks one character past a hyphen, also past the last one.
+            Assert.Equal("", "a-".StrMidVb6Func(3, 1));
+            Assert.Equal("lo", "hello".StrMidVb6Func(4, 5));
         }
 
         [Fact]

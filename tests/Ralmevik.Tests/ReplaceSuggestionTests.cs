@@ -3,10 +3,12 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Office.Interop.Word;
+using Ralmevik.Core.Enums;
 using Ralmevik.Core.Login.APIResponseProperties;
 using Ralmevik.Core.RestAPIMapper;
 using Ralmevik.Core.RestAPIProofing;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
+using Ralmevik.Core.Text;
 using Ralmevik.Core.Utils;
 using Ralmevik.Stubs.Office;
 using Xunit;
@@ -107,6 +109,26 @@ namespace Ralmevik.Tests
             Assert.Empty(WordHost.Marked(document, WordHost.Red));
             // The ignored list that the scan's results are filtered with (ProofingRestAPI.cs:1711).
             Assert.Equal(new[] { finding }, HandleMultipleInstances.GetGlobalIgnoredWordsFromDictionary());
+        }
+
+        sealed class Link : Hyperlink
+        {
+            public Range Range { get; set; }
+            public string TextToDisplay { get; set; }
+        }
+
+        [Fact]
+        public void AWordReplacedInsideALinksTextKeepsTheTextBeforeIt()
+        {
+            var document = Open("Teh cat sat.\r");
+            // RalmevikWordRange.ReplaceText's step for a span inside a link: its display text is rewritten.
+            foreach (var mode in new[] { ApplicationMode.STYLEGUARD, ApplicationMode.RALMEVIK })
+            {
+                appManager.ApplicationMode = mode;
+                var link = new Link { Range = document.Range(0, 7), TextToDisplay = "Teh cat" };
+                new RalmevikWordRange('-', document.Range()).ReplaceHyperLinkText(link, document.Range(4, 7), 3, "dog");
+                Assert.Equal("Teh dog", link.TextToDisplay);
+            }
         }
     }
 }

@@ -82,6 +82,8 @@ namespace Ralmevik.Core.Forms
                 if (this.Bottom > Screen.PrimaryScreen.Bounds.Height)
                     this.Top = Screen.PrimaryScreen.Bounds.Height - this.Height;
             }
+            // Raises LocationChanged for the form's subscribers.
+            base.OnLocationChanged(e);
         }
     }
 }

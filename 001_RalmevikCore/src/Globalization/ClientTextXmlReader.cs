@@ -137,7 +137,7 @@ namespace Ralmevik.Core.Globalization
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                logger.Error("The client texts could not be built.", ex);
             }
             // Any failure yields null, which GetInstance does not cache, so the next lookup builds
             // again.

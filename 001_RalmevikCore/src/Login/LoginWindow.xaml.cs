@@ -22,6 +22,8 @@ namespace Ralmevik.Core.Login
     /// </summary>
     public partial class LoginWindow : UserControl
     {
+        private static readonly ILog logger = LogManager.GetLogger(typeof(LoginWindow));
+
         LoginService loginService;
         ProofingService proofingService;
 
@@ -55,11 +57,7 @@ namespace Ralmevik.Core.Login
             InitializeComponent();
 
             // Set resource file based image for the login window
-            this.appLogo.Source = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                                                                ImageResource.StyleGuard_PRO.GetHbitmap(),
-                                                                IntPtr.Zero,
-                                                                System.Windows.Int32Rect.Empty,
-                                                                BitmapSizeOptions.FromEmptyOptions());
+            this.appLogo.Source = SidePanels.DescriptionWindow.ConvertBitmapToImageSource(ImageResource.StyleGuard_PRO);
 
             appManager = ApplicationManager.GetInstance();
             loginService = LoginService.Instance;
@@ -156,6 +154,12 @@ namespace Ralmevik.Core.Login
                         sessionInitialized = true;
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                // A failed restore or menu fetch is logged; the dispatcher action that runs this
+                // method has no caller to catch it.
+                logger.Error("LoginWindow.InitializeUserMenuAsync()", ex);
             }
             finally
             {

@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -132,7 +133,7 @@ namespace Ralmevik.Core.Manager
 			catch (Exception ex)
 			{
 
-				System.Console.WriteLine("Document/Word Editor object error! ", ex.InnerException);
+				logger.Error("Document/Word Editor object error! ", ex);
 			}
 			return item;
 		}
@@ -152,7 +153,8 @@ namespace Ralmevik.Core.Manager
 				var editorObject = GetEditorObject();
 				if (editorObject is Microsoft.Office.Interop.Word.Document document)
 				{
-					foreach (Microsoft.Office.Interop.Word.Bookmark bookmark in document.Bookmarks)
+					// A copy of the list: deleting from the live collection would skip the next bookmark.
+					foreach (Microsoft.Office.Interop.Word.Bookmark bookmark in document.Bookmarks.Cast<Microsoft.Office.Interop.Word.Bookmark>().ToList())
 					{
 						if (bookmark.Name.StartsWith("SG257c66_7c19_45ab"))
 						{

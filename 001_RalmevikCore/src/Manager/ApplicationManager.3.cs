@@ -75,7 +75,7 @@ namespace Ralmevik.Core.Manager
                 analyseAPIInputInput.Add(new AnalyseApiTextInputParams
                 {
                     Id = paraNum,
-                    Text = paragraphArray[paraNum - 1]
+                    Text = Regex.Replace(paragraphArray[paraNum - 1], "%22", "\"")
                 });
             }
 
@@ -106,7 +106,7 @@ namespace Ralmevik.Core.Manager
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
-                return null;
+                return Array.Empty<string>();
             }
         }
 
@@ -120,15 +120,15 @@ namespace Ralmevik.Core.Manager
             // part.
             int selectionStart = app.Selection.Range.Start;
             int paraNumber;
-            // Both bounds are inclusive, so a position shared by the end of one paragraph and the
-            // start of the next resolves to the earlier one. If no paragraph matches, the loop
-            // ends at Count + 1, and that value is returned.
+            // A paragraph's end is exclusive: it is the next paragraph's start, so a position
+            // there resolves to the later paragraph. If no paragraph matches, the loop ends at
+            // Count + 1, and that value is returned.
             for (paraNumber = 1; paraNumber <= paragraphs.Count; paraNumber++)
             {
                 int paragraph_Start = paragraphs[paraNumber].Range.Start;
                 int paragraph_End = paragraphs[paraNumber].Range.End;
 
-                if (paragraph_Start <= selectionStart && selectionStart <= paragraph_End)
+                if (paragraph_Start <= selectionStart && selectionStart < paragraph_End)
                 {
                     break;
                 }

@@ -47,18 +47,30 @@ namespace Ralmevik.Core.Manager
                 foreach (var group in groupedByParagraph)
                 {
                     // Checks the scan's own cancellation source rather than the token parameter;
-                    // returning here skips restoring ScreenUpdating, selecting the first finding
-                    // and resetting the scan flags.
-                    if (Ribbon._fullScanCancellationTokenSource.Token.IsCancellationRequested)
+                    // a cancelled batch restores ScreenUpdating and resets the scan flags, and
+                    // selects no finding.
+                    if (Ribbon._fullScanCancellationTokenSource.IsCancellationRequested)
+                    {
+                        if (IsWordApplication)
+                            application.ScreenUpdating = previousState;
+                        Ribbon.IsPartialScan = false;
+                        Ribbon.IsFullScan = false;
                         return;
+                    }
 
                     try
                     {
                         // Within a group, findings are marked in document order.
                         foreach (var item in group.OrderBy(i => i.WordRange.Start))
                         {
-                            if (Ribbon._fullScanCancellationTokenSource.Token.IsCancellationRequested)
+                            if (Ribbon._fullScanCancellationTokenSource.IsCancellationRequested)
+                            {
+                                if (IsWordApplication)
+                                    application.ScreenUpdating = previousState;
+                                Ribbon.IsPartialScan = false;
+                                Ribbon.IsFullScan = false;
                                 return;
+                            }
 
                             Word.Range rng = item.WordRange;
 

@@ -141,7 +141,7 @@ namespace Ralmevik.Core.Manager
                 {
                     if (IsOutlookApplication)
                     {
-                        dynamic ctxInfo = GetOutlookApplication().ActiveInspector().CurrentItem;
+                        dynamic ctxInfo = GetOutlookApplication().ActiveInspector()?.CurrentItem;
                         if (ctxInfo != null)
                         {
                             if (CustomSelectionElementType != null)
@@ -262,8 +262,9 @@ namespace Ralmevik.Core.Manager
                             return;
                         }
 
-                        // Collapse the PowerPoint selection by re-selecting the last character of the range.
-                        int charIndex = Math.Max(1, tr.Start + tr.Length - 1);
+                        // Collapse the PowerPoint selection by re-selecting the last character of the range;
+                        // Characters counts from the range's own first character.
+                        int charIndex = Math.Max(1, tr.Length);
                         try
                         {
                             tr.Characters[charIndex, 1].Select();

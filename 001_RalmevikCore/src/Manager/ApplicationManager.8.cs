@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Word;
@@ -74,7 +75,9 @@ namespace Ralmevik.Core.Manager
                         // Setting IsDoingReplacement to true;
                         IsDoingReplacement = true;
 
-                        var replaceTextInfosReversedList = data.Data;
+                        // Applied from the last position to the first, so that an edit shifts no
+                        // offset of the edits applied after it.
+                        var replaceTextInfosReversedList = data.Data.OrderByDescending(info => info.StartPos).ToList();
 
                         var totalItems = replaceTextInfosReversedList.Count;
                         var count = 0;
@@ -96,9 +99,9 @@ namespace Ralmevik.Core.Manager
                                 // Update new selection end.
                                 if (selectionEnd != 0)
                                 {
-                                    // Positions are never adjusted between items. The list must
-                                    // therefore be ordered so that an edit does not shift the
-                                    // offsets of the edits applied after it.
+                                    // Positions are never adjusted between items; the list is
+                                    // ordered above so that an edit does not shift the offsets of
+                                    // the edits applied after it.
                                     selectionEnd += (replacement.Length - (endPos - startPos));
                                 }
 
@@ -147,9 +150,9 @@ namespace Ralmevik.Core.Manager
                 if (canUpdateScreen)
                 {
                     application.ScreenUpdating = true;
+                    // Only Word, or Outlook's Word editor, has a screen to refresh.
+                    application.ScreenRefresh();
                 }
-                // The refresh runs even when screen updating was not switched off.
-                application.ScreenRefresh();
         
                 // For Benchmarking ONLY.
                 if (IsBenchmarkEnabled)

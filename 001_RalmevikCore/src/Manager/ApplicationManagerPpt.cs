@@ -82,6 +82,10 @@ namespace Ralmevik.Core.Manager
                 return -1;
             }
 
+            // The selection's offsets count within its own shape (the text range's frame's parent),
+            // so only that shape is searched; shape ids repeat across slides.
+            Shape selectionShape = selectionRange.Parent.Parent as Shape;
+
             // Iterate through all slides
             foreach (Slide slide in presentation.Slides)
             {
@@ -91,6 +95,10 @@ namespace Ralmevik.Core.Manager
                     // Process only shapes with text frames
                     if (shape.HasTextFrame != MsoTriState.msoTrue ||
                         shape.TextFrame2.HasText != MsoTriState.msoTrue)
+                    {
+                        continue;
+                    }
+                    if (selectionShape == null || shape.Id != selectionShape.Id || slide.SlideID != ((Slide)selectionShape.Parent).SlideID)
                     {
                         continue;
                     }
@@ -202,9 +210,9 @@ namespace Ralmevik.Core.Manager
             // Handle text selection
             else if (selection.Type == PpSelectionType.ppSelectionText)
             {
-                // Under the text selection branch, TextRange.Parent is expected to be the shape
-                // directly. When it is not a Shape, null is returned.
-                Shape parentShape = selection.TextRange.Parent as Shape;
+                // Under the text selection branch, TextRange.Parent is the text frame, whose Parent
+                // is the shape. When it is not a Shape, null is returned.
+                Shape parentShape = selection.TextRange.Parent.Parent as Shape;
                 if (parentShape != null)
                 {
                     return parentShape;
@@ -226,8 +234,10 @@ namespace Ralmevik.Core.Manager
                 return null;
             }
 
-            // If we have a shape selection, get its parent slide
-            if (selection.ShapeRange.Count > 0)
+            // If we have a shape or text selection, get its shape's parent slide; ShapeRange
+            // throws for a selection of slides or of nothing.
+            if ((selection.Type == PpSelectionType.ppSelectionShapes || selection.Type == PpSelectionType.ppSelectionText)
+                && selection.ShapeRange.Count > 0)
             {
                 Shape selectedShape = selection.ShapeRange[1];
                 return selectedShape.Parent;
@@ -601,6 +611,10 @@ namespace Ralmevik.Core.Manager
             List<Shape> shapesInPresentation = new List<Shape>();
 
             Presentation presentation = GetPresentation();
+            if (presentation == null)
+            {
+                return shapesInPresentation;
+            }
             //Get the shapes from all slides in an presentation
             foreach (Slide slide in presentation.Slides)
             {
@@ -714,7 +728,7 @@ namespace Ralmevik.Core.Manager
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                logger.Error("SearchAndUnderLineText_PPT failed", ex);
             }
             return;
         }
@@ -1035,7 +1049,7 @@ namespace Ralmevik.Core.Manager
                 {
                     if (token.IsCancellationRequested)
                         return;
-                    if (Ribbon._fullScanCancellationTokenSource?.Token.IsCancellationRequested == true)
+                    if (Ribbon._fullScanCancellationTokenSource?.IsCancellationRequested == true)
                         return;
 
                     try
@@ -1052,7 +1066,7 @@ namespace Ralmevik.Core.Manager
                             }
                             if (token.IsCancellationRequested)
                                 return;
-                            if (Ribbon._fullScanCancellationTokenSource?.Token.IsCancellationRequested == true)
+                            if (Ribbon._fullScanCancellationTokenSource?.IsCancellationRequested == true)
                                 return;
 
                             TextRange2 itemRange = item.PPRange;

@@ -51,7 +51,7 @@ namespace Ralmevik.Core.Manager
             if (instance == null)
             {
                 instance = new RalmevikServiceManager();
-                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
@@ -107,7 +107,7 @@ namespace Ralmevik.Core.Manager
                         if (PelrilorSettingsUtils.isUserLoggedIn)
                         {
                             var loggedInUser = PelrilorSettingsUtils.GetLoggedInUser();
-                            url += "&email=" + loggedInUser.EmailAddress + "&userId=" + loggedInUser.UserId + "&firstName=" + loggedInUser.FirstName + "&lastName=" + loggedInUser.LastName;
+                            url += "&email=" + Uri.EscapeDataString(loggedInUser.EmailAddress ?? "") + "&userId=" + Uri.EscapeDataString(loggedInUser.UserId ?? "") + "&firstName=" + Uri.EscapeDataString(loggedInUser.FirstName ?? "") + "&lastName=" + Uri.EscapeDataString(loggedInUser.LastName ?? "");
                         }
                     }
                     if (appManager.IsHyphenationSupported)

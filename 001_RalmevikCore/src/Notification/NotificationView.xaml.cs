@@ -101,7 +101,7 @@ namespace Ralmevik.Core.Notification
             };
 
             //load the logo and copyright    
-            StyleGuardProLogo.Source = Imaging.CreateBitmapSourceFromHBitmap(ImageResource.StyleGuard_PRO.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            StyleGuardProLogo.Source = SidePanels.DescriptionWindow.ConvertBitmapToImageSource(ImageResource.StyleGuard_PRO);
             // The year is taken from the clock at construction, so a long-lived instance keeps the
             // year it was built in.
             SetTrademarksText($"© {DateTime.Now.Year} Pelrilor AS – All Rights Reserved.\r\nThe StyleGuard® name and logo are registered trademarks of Pelrilor AS.");
@@ -214,6 +214,11 @@ namespace Ralmevik.Core.Notification
         /// </summary>
         private async void EnableButton_Click(object sender, RoutedEventArgs e)
         {
+            // Missing options are saved with their defaults first, as the sign-in does.
+            if (PelrilorSettingsUtils.SavedUserOptions == null)
+            {
+                PelrilorSettingsUtils.SaveUserOptionsLocally();
+            }
             // Enable Auto Scan
             PelrilorSettingsUtils.SavedUserOptions.AutoScan = true;
             SetStyleGuardBackground(false, true);
@@ -255,15 +260,15 @@ namespace Ralmevik.Core.Notification
         }
 
         /// <summary>
-        /// Fades from 1 to 0 over 0.5 s, then hides; the opacity animation stays held at 0
-        /// afterwards.
+        /// Fades from 1 to 0 over 0.5 s, then hides and drops the animation, so that a later
+        /// opacity set shows the window again.
         /// </summary>
         public void FadOutAndClose()
         {
             try
             {
                 DoubleAnimation fadeOutAnimation = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.5));
-                fadeOutAnimation.Completed += (s, a) => { this.Hide(); };
+                fadeOutAnimation.Completed += (s, a) => { this.Hide(); this.BeginAnimation(Window.OpacityProperty, null); };
 
                 this.BeginAnimation(Window.OpacityProperty, fadeOutAnimation);
 

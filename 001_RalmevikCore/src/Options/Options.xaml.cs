@@ -65,7 +65,9 @@ namespace Ralmevik.Core.Options
             try {
                 if (userOptions != null) 
                 {
-                    dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.Tag.ToString() == userOptions.Dictionary).IsChecked = true;
+                    // A saved dictionary that is no longer listed checks no button; the check
+                    // boxes are still restored.
+                    dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.Tag.ToString() == userOptions.Dictionary)?.SetCurrentValue(RadioButton.IsCheckedProperty, true);
                     cb_PL.IsChecked = userOptions.PlainLanguage;
                     cb_U.IsChecked = userOptions.Usage;
                     cb_S.IsChecked = userOptions.Synonyms;
@@ -180,7 +182,11 @@ namespace Ralmevik.Core.Options
                 ProofingService.StopTimer();
                 await ApplyUserOptionsToDocument(userOptions);
                 await SaveUserOptions();
-                ProofingService.StartTimer();
+                // Restarted only if it ran when OK was pressed (the options' AutoScan).
+                if (userOptions.AutoScan)
+                {
+                    ProofingService.StartTimer();
+                }
                 dictChangeLbl.Visibility = Visibility.Hidden;
 
                 timer.Stop();
@@ -212,7 +218,8 @@ namespace Ralmevik.Core.Options
         {
             return new UserOptions
             (
-              (string)dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked.HasValue && r.IsChecked.Value).Tag,
+              // With no dictionary checked, the one in use stays.
+              (string)dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked.HasValue && r.IsChecked.Value)?.Tag ?? ProofingRestAPI.ProfileId,
               cb_PL.IsChecked,
               cb_U.IsChecked,
               cb_S.IsChecked,
@@ -349,9 +356,12 @@ namespace Ralmevik.Core.Options
 
             okBtn.Content = appManager.GetLanguageStringValue("messageBox.ok");
             cancelBtn.Content = appManager.GetLanguageStringValue("messageBox.cancel");
-            // btnAddToDict is created in the constructor, so it exists by the time Loaded runs; if
-            // no localized text is returned, the English fallback is shown.
-            btnAddToDict.Content = appManager.GetLanguageStringValue("addDialog.pelrilor") ?? "Add to dictionary";
+            // btnAddToDict is created in the constructor, unless the menu items could not be read;
+            // if no localized text is returned, the English fallback is shown.
+            if (btnAddToDict != null)
+            {
+                btnAddToDict.Content = appManager.GetLanguageStringValue("addDialog.pelrilor") ?? "Add to dictionary";
+            }
         }
     }
 }

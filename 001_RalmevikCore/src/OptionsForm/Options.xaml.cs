@@ -91,10 +91,11 @@ namespace Ralmevik.Core.OptionsForm
                 }
                 else
                 {
-                    // With no saved options there is no first-button fallback. If no button
-                    // carries ProfileId, this throws, the catch below swallows it, and the header
-                    // after it is not set.
-                    dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.Tag.ToString() == ProofingRestAPI.ProfileId).IsChecked = true;
+                    // With no saved options the current ProfileId is checked, or, if no button
+                    // carries it, the first button, as above.
+                    (dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.Tag?.ToString() == ProofingRestAPI.ProfileId)
+                        ?? dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault())
+                        ?.SetCurrentValue(ToggleButton.IsCheckedProperty, true);
                 }
 
                 proofingOptionsTabItem.Header = appManager.GetLanguageStringValue("sidebarExtension.proofingOptionsMenu") ?? "Proofing Options";
@@ -250,7 +251,11 @@ namespace Ralmevik.Core.OptionsForm
 
                 await SaveUserOptions();
 
-                ProofingService.StartTimer();
+                // Restarted only if it ran when OK was pressed (the options' AutoScan).
+                if (userOptions.AutoScan)
+                {
+                    ProofingService.StartTimer();
+                }
 
                 dictChangeLbl.Visibility = Visibility.Hidden;
                 timer.Stop();
@@ -279,10 +284,11 @@ namespace Ralmevik.Core.OptionsForm
         /// <returns></returns>
         private async Task<UserOptions> RetrieveOptions()
         {
-            // Assumes one dictionary radio button is checked. The timer state, add-in state and
-            // notification flag are carried over as they are now, not taken from the form.
+            // With no dictionary radio button checked, the one in use stays. The timer state,
+            // add-in state and notification flag are carried over as they are now, not taken from
+            // the form.
             return new UserOptions(
-                (string)dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true).Tag,
+                (string)dictListStackPanel.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true)?.Tag ?? ProofingRestAPI.ProfileId,
                 cb_PL.IsChecked,
                 cb_U.IsChecked,
                 cb_S.IsChecked,
@@ -441,8 +447,12 @@ namespace Ralmevik.Core.OptionsForm
             okBtn.Content = appManager.GetLanguageStringValue("messageBox.ok");
             cancelBtn.Content = appManager.GetLanguageStringValue("messageBox.cancel");
             // Other labels take the localized string as returned. Only this button falls back to
-            // fixed text when no localized string is found.
-            btnAddToDict.Content = appManager.GetLanguageStringValue("clientDialog.addDictionary") ?? "Add to dictionary" ;
+            // fixed text when no localized string is found; it is missing when the menu items
+            // could not be read.
+            if (btnAddToDict != null)
+            {
+                btnAddToDict.Content = appManager.GetLanguageStringValue("clientDialog.addDictionary") ?? "Add to dictionary" ;
+            }
 
 
         }

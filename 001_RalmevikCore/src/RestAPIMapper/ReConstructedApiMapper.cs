@@ -204,7 +204,7 @@ namespace Ralmevik.Core.RestAPIMapper
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(@"Error while mapping the API data occurred. " + ex.Message);
+                    logger.Error("Error while mapping the API data occurred.", ex);
                 }
 
                 // A COM failure while mapping still returns the finding, with WordRange possibly

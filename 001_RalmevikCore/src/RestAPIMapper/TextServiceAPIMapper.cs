@@ -108,7 +108,7 @@ namespace Ralmevik.Core.RestAPIMapper
                     textItems.Add(new AnalyseApiTextInputParams()
                     {
                         Id = paraNum,
-                        Text = ACPParagraphs[paraNum - 1]
+                        Text = Regex.Replace(ACPParagraphs[paraNum - 1], "%22", "\"")
                     });
                 }
             }

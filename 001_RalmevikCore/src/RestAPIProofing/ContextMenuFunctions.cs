@@ -96,9 +96,8 @@ namespace Ralmevik.Core.RestAPIProofing
                     int count = 1;
 
                     // Suggestions are listed when t is not 5. When t is 6 they are listed only if
-                    // b is non-empty, not "0", and ends in "85". A one-character b makes Substring
-                    // throw, and the catch below returns null.
-                    if ((responseItem.t == 6 && responseItem.b != "" && responseItem.b != "0" && responseItem.b.Substring(responseItem.b.Length - 2) == "85") || responseItem.t != 5)
+                    // b is non-empty, not "0", and ends in "85".
+                    if ((responseItem.t == 6 && !string.IsNullOrEmpty(responseItem.b) && responseItem.b != "0" && responseItem.b.EndsWith("85")) || responseItem.t != 5)
                     {
                         var suggestions = PelrilorSettingsUtils.GetStringArrayFromResponse(responseItem.c);
                         if (selection.Hyperlinks.Count > 0)
@@ -423,14 +422,13 @@ namespace Ralmevik.Core.RestAPIProofing
                     {
                         foreach (Microsoft.Office.Interop.PowerPoint.Hyperlink hyperlink in slide.Hyperlinks)
                         {
-                            hyperlinkTitle = hyperlink.TextToDisplay;
-
                             // Every word of the selection is compared to each slide link's display
                             // text, case-insensitively. The last link that matches wins.
                             foreach (Microsoft.Office.Core.TextRange2 word in selection.TextRange2.get_Words(-1))
                             {
-                                if (word.Text.Trim().Equals(hyperlinkTitle, StringComparison.OrdinalIgnoreCase))
+                                if (word.Text.Trim().Equals(hyperlink.TextToDisplay, StringComparison.OrdinalIgnoreCase))
                                 {
+                                    hyperlinkTitle = hyperlink.TextToDisplay;
                                     targetText = word.Text.Trim();
                                     // The end is Start + Length - 1, so the rebuilt range excludes
                                     // the last character of the word as counted.
@@ -440,7 +438,8 @@ namespace Ralmevik.Core.RestAPIProofing
                             }
                         }
                     }
-                    else
+                    // A slide whose links match no word of the selection is read as one without links.
+                    if (string.IsNullOrEmpty(targetText))
                     {
                         targetText = selection.TextRange2.get_Words(1).Text;
                         duplicateRange = appManagerPpt.GetNewRange(selection.TextRange2.get_Words(1).Start, selection.TextRange2.get_Words(1).Start + selection.TextRange2.get_Words(1).Length - 1);
@@ -675,8 +674,9 @@ namespace Ralmevik.Core.RestAPIProofing
                 // 2. Remove the accepted item and clear its underline
                 try
                 {
-                    // Only cards whose length matches the replaced span and whose s occurs in the
-                    // replaced text are removed, so overlapping cards of other lengths survive.
+                    // Only cards whose length matches the replaced span, whose s occurs in the
+                    // replaced text and whose range covers it are removed, so overlapping cards of
+                    // other lengths and the same word elsewhere in the shape survive.
                     var itemsToRemove = Ralmevik.Core.Utils.HandleMultipleInstances
                         .GetGlobalApiResponseFromDictionary()
                         .Where(i => i.occurance.e == paraNum
@@ -684,7 +684,7 @@ namespace Ralmevik.Core.RestAPIProofing
                                     && ppRange.Text.Contains(i.s)
                                     && textToReplaceLength == i.s.Length
                                     && ((i.PPRange.Start <= shapeLocalStart)
-                                        || !(i.PPRange.Start + i.PPRange.Length < shapeLocalEnd)))
+                                        && !(i.PPRange.Start + i.PPRange.Length < shapeLocalEnd)))
                         .ToList();
 
                     foreach (var item in itemsToRemove)
@@ -1063,13 +1063,13 @@ namespace Ralmevik.Core.RestAPIProofing
                         requestMessage = new HttpRequestMessage(HttpMethod.Post, baseUrl + dictionaryUrl);
                         requestMessage.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
 
-                        await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage).ConfigureAwait(false);
+                        await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage);
 
                         HttpResponseMessage response;
-                        // ConfigureAwait(false) means the code after this may run off the UI
-                        // thread, and it still touches Office objects.
-                        response = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient).ConfigureAwait(false);
-                        await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, response).ConfigureAwait(false);
+                        // The awaits resume on the caller's (UI) thread, since the code after them
+                        // touches Office objects.
+                        response = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
+                        await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, response);
 
                         requestMessage = null;
                     }
@@ -1118,25 +1118,25 @@ namespace Ralmevik.Core.RestAPIProofing
                         requestMessage = new HttpRequestMessage(HttpMethod.Post, baseUrl + dictionaryUrl);
                         requestMessage.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
 
-                        await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage).ConfigureAwait(false);
+                        await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage);
 
                         HttpResponseMessage responseMessage;
-                        responseMessage = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient).ConfigureAwait(false);
-                        await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, responseMessage).ConfigureAwait(false);
+                        responseMessage = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
+                        await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, responseMessage);
 
                         requestMessage = null;
                     }
 
                     // Re-read the current selection after the request
                     selectionRange = appManager.GetDocument().Application.Selection.Range;
-                    // If no card covers the selection, response is null, and the s lookup below
-                    // throws into the general catch.
+                    // If no card covers the selection, response is null, nothing is removed and
+                    // the selection is still collapsed.
                     var response = HandleMultipleInstances.GetGlobalApiResponseFromDictionary()
                         .Where(i => i.WordRange.Start <= selectionRange.Start && !(i.WordRange.End < selectionRange.End))
                         .FirstOrDefault();
 
                     var itemsToRemove = HandleMultipleInstances.GetGlobalApiResponseFromDictionary()
-                        .Where(i => i.s == response.s)
+                        .Where(i => response != null && i.s == response.s)
                         .ToList();
 
                     foreach (var item in itemsToRemove)
@@ -1262,11 +1262,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
             // The window manager is kept in a field so it lives as long as the dialog.
             _wordWindowManager = new WordWindowManager(dialog, hwnd);
-            dialog.Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                Ralmevik.Core.Resources.ImageResource.sg_16_white_bg.GetHbitmap(),
-                IntPtr.Zero,
-                System.Windows.Int32Rect.Empty,
-                System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            dialog.Icon = DescriptionWindow.ConvertBitmapToImageSource(Ralmevik.Core.Resources.ImageResource.sg_16_white_bg);
 
             // ShowDialog blocks until the options window closes.
             dialog.ShowDialog();

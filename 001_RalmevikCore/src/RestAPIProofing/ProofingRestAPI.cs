@@ -679,7 +679,7 @@ namespace Ralmevik.Core.RestAPIProofing
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                logger.Error(GetType().Name + ".RemoveUnderlines_If_DynamicRangesChanged()", ex);
             }
         }
 
@@ -702,7 +702,9 @@ namespace Ralmevik.Core.RestAPIProofing
                 else
                 {
                     actionTaken = false;
-                    lastChar = lastChar.Previous();
+                    // A run that reaches the end of the document has no next character; its last
+                    // character is then the current one.
+                    lastChar = lastChar?.Previous() ?? firstChar;
                 }
             }
             while (actionTaken);

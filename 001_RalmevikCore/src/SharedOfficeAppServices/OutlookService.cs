@@ -616,7 +616,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"Error closing login pane: {ex.Message}");
+                logger.Error("Error closing login pane", ex);
             }
         }
 

@@ -130,14 +130,22 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 					desc.LoadDescriptionPanelUI(response, jsonData, false);
 					return;
 				}
+
+				// Not a description pane (the login pane from before the sign-in), hide/remove and
+				// recreate as description pane
+				existingPane.Visible = false;
+				_taskPanes.Remove(key);
+				RemoveCustomTaskPaneEvent?.Invoke(existingPane);
 			}
 
 			// If we couldn't reuse an existing pane, create a fresh one and show
 			CreateTaskPaneForPresentation(presentation);
-			// This recursion ends because the pane that was just created is found on the next
-			// pass. If the key is null, or the add failed and was only logged, nothing is stored
-			// and the method calls itself again without end.
-			ToggleCustomTaskPaneVisibility(presentation, response);
+			// The pane that was just created is found on the next pass. If the key is null, or the
+			// add failed and was only logged, nothing is stored and there is nothing to show.
+			if (key != null && _taskPanes.ContainsKey(key))
+			{
+				ToggleCustomTaskPaneVisibility(presentation, response);
+			}
 		}
 
 		public void CreateTaskPaneForPresentation(Microsoft.Office.Interop.PowerPoint.Presentation presentation)

@@ -325,7 +325,7 @@ namespace Ralmevik.Core.SidePanels
                             break;
 
                         default:
-                            if (fonts != "" && fonts.ToLower().IndexOf("webster") > -1)
+                            if (!string.IsNullOrEmpty(fonts) && fonts.ToLower().IndexOf("webster") > -1)
                             {
                                 style = "imgWebster imgDisplay spriteImages";
                             }

@@ -134,6 +134,15 @@ namespace Ralmevik.Core.SidePanels
                         webBrowser.Navigating += CancelWebBrowserNavigation;
                     };
                 }
+
+                // The counts can be written now; one asked for before the page was ready is
+                // written here.
+                isWebBrowserReady = true;
+                if (pendingCountUpdate)
+                {
+                    pendingCountUpdate = false;
+                    LoadPositionAndTotalCount();
+                }
             }
         }
 
@@ -331,6 +340,8 @@ namespace Ralmevik.Core.SidePanels
 
             if (response != null)
             {
+                // A card without a two-character code takes no type from the card before it.
+                correctionType = string.Empty;
                 if (!string.IsNullOrEmpty(response.b))
                 {
                     if (response.b.Length >= 2)
@@ -493,9 +504,10 @@ namespace Ralmevik.Core.SidePanels
                 <script>
                     function openMorePopup(options) {
                         var existing = document.getElementById('morePopup');
-                        if (existing && existing.parentNode) {
+                        // The card's hidden container of the same id is not an open popup.
+                        if (existing && existing.parentNode && existing.style.display !== 'none') {
                             existing.parentNode.removeChild(existing);
-                            document.removeEventListener('click', outsideClickHandler);
+                            document.removeEventListener('mousedown', window.moreOutsideClickHandler);
                             return; // Toggle: if already open, just close and exit
                         }
 
@@ -510,7 +522,7 @@ namespace Ralmevik.Core.SidePanels
                             if (currentPopup.parentNode) {
                                 currentPopup.parentNode.removeChild(currentPopup);
                             }
-                            document.removeEventListener('click', outsideClickHandler);
+                            document.removeEventListener('mousedown', outsideClickHandler);
                             }
                         }
 
@@ -543,7 +555,7 @@ namespace Ralmevik.Core.SidePanels
                                     popup.parentNode.removeChild(popup);
                                 }
 
-                                document.removeEventListener('click', outsideClickHandler);
+                                document.removeEventListener('mousedown', outsideClickHandler);
                             });
                             popup.appendChild(ignoreThisBtn);
                             //addedFirst = true;
@@ -566,7 +578,7 @@ namespace Ralmevik.Core.SidePanels
                                     popup.parentNode.removeChild(popup);
                                 }
 
-                                document.removeEventListener('click', outsideClickHandler);
+                                document.removeEventListener('mousedown', outsideClickHandler);
                             });
                             popup.appendChild(addToStyleBtn);
                         }
@@ -582,7 +594,7 @@ namespace Ralmevik.Core.SidePanels
                                 popup.parentNode.removeChild(popup);
                             }
 
-                            document.removeEventListener('click', outsideClickHandler);
+                            document.removeEventListener('mousedown', outsideClickHandler);
                         });
                         popup.appendChild(aboutBtn);
 
@@ -626,6 +638,8 @@ namespace Ralmevik.Core.SidePanels
                         // Restore visibility
                         popup.style.visibility = 'visible';
                     
+                        // Kept so that the toggle above removes this call's listener.
+                        window.moreOutsideClickHandler = outsideClickHandler;
                         document.addEventListener('mousedown', outsideClickHandler);
                     }
                 </script>";
@@ -743,7 +757,7 @@ namespace Ralmevik.Core.SidePanels
                         break;
                     }
             }
-            if (sourceIconPath == null && !String.IsNullOrEmpty(response.i))
+            if (String.IsNullOrEmpty(sourceIconPath) && !String.IsNullOrEmpty(response.i))
             {
                 sourceIconPath = pl_U_S_IconPath;
             }

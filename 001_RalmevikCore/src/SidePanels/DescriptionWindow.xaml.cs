@@ -256,10 +256,17 @@ namespace Ralmevik.Core.SidePanels
         {
             if (ReferenceEquals(Instance, this))
                 RegisterInstance(null);
+            // The ribbon's static event would keep an unloaded panel alive; Loaded takes it again.
+            Ribbon.RefreshAutoScanButtonEvent -= Ribbon_RefreshAutoScanButtonEvent;
         }
 
-        private void DescriptionWindow_Loaded(object sender, RoutedEventArgs e) =>
+        private void DescriptionWindow_Loaded(object sender, RoutedEventArgs e)
+        {
             RegisterInstance(this);
+            // Taken off first, so that the constructor's subscription is not doubled.
+            Ribbon.RefreshAutoScanButtonEvent -= Ribbon_RefreshAutoScanButtonEvent;
+            Ribbon.RefreshAutoScanButtonEvent += Ribbon_RefreshAutoScanButtonEvent;
+        }
 
         private void StopFullScanAnimation()
         {
@@ -447,18 +454,26 @@ namespace Ralmevik.Core.SidePanels
 
 
         /// <summary>
-        /// The animation is reset only after the scan completes. If the scan throws, the animated
-        /// icon stays visible.
+        /// The animation is reset once the scan ends, also when it throws; the error is logged.
         /// </summary>
         private async void btnFullScan_Click(object sender, RoutedEventArgs e)
         {
             AnimatedScanControl.Visibility = Visibility.Visible;
             StaticScanControl.Visibility = Visibility.Collapsed;
 
-            await ribbon.RunFullScanFromRibbonAsync();
-
-            AnimatedScanControl.Visibility = Visibility.Collapsed;
-            StaticScanControl.Visibility = Visibility.Visible;
+            try
+            {
+                await ribbon.RunFullScanFromRibbonAsync();
+            }
+            catch (Exception ex)
+            {
+                logger.Error("DescriptionWindow.btnFullScan_Click()", ex);
+            }
+            finally
+            {
+                AnimatedScanControl.Visibility = Visibility.Collapsed;
+                StaticScanControl.Visibility = Visibility.Visible;
+            }
         }
 
         private void btnOptionsForm_Click(object sender, RoutedEventArgs e)
@@ -537,7 +552,7 @@ namespace Ralmevik.Core.SidePanels
                 Ribbon.InvalidateControl("autoScanButton");
 
             }
-            catch (Exception ex) { Console.WriteLine(ex.Message); }
+            catch (Exception ex) { logger.Error("DescriptionWindow.cbAutoScan_Click()", ex); }
         }
 
         public void Show_Error_UserMessage()
@@ -1146,7 +1161,7 @@ namespace Ralmevik.Core.SidePanels
 
                 // Background callers skip rendering once a full-scan cancel is pending;
                 // user-initiated callers always render.
-                if (!userInitiated && Ribbon._fullScanCancellationTokenSource?.Token.IsCancellationRequested == true)
+                if (!userInitiated && Ribbon._fullScanCancellationTokenSource?.IsCancellationRequested == true)
                 {
                     return;
                 }
@@ -1173,7 +1188,7 @@ namespace Ralmevik.Core.SidePanels
                 // Ribbon._fullScanCancellationTokenSource, as btnClear_Click does, between the
                 // null test and the token read.
                 var currentToken = Ribbon._fullScanCancellationTokenSource;
-                if (currentToken != null && currentToken.Token.IsCancellationRequested)
+                if (currentToken != null && currentToken.IsCancellationRequested)
                     return;
             }
 

@@ -236,10 +236,9 @@ namespace Ralmevik.Core.Text
 
                 if (appManager.IsRalmevikMode)
                 {
-                    // In Ralmevik mode the cutoff is the Word range start. This dereferences
-                    // range, so the PowerPoint caller, which passes null, must not reach this
-                    // branch.
-                    if(bc.Start >= range.Start)
+                    // In Ralmevik mode the cutoff is the Word range start; the PowerPoint caller
+                    // passes no range, and its cutoff is the paragraph start.
+                    if(bc.Start >= (range != null ? range.Start : paraStart))
                     {
                         int indexDiff = (bc.End - bc.Start) - bc.PlainText.Length;
 
@@ -597,8 +596,8 @@ namespace Ralmevik.Core.Text
             {
                 int startPos = range.Start - hyperLinkRange.Start;
                 startPos = startPos < 0 ? 0 : startPos;
-                // Substring takes startPos + 1 characters, one more than the offset itself.
-                string firstPart = startPos > 0 ? hyperLinkText.Substring(0, startPos + 1) : string.Empty;
+                // The display text before the replaced span: startPos characters.
+                string firstPart = startPos > 0 ? hyperLinkText.Substring(0, startPos) : string.Empty;
                 startPos += textToReplaceLength;
                 string lastPart = startPos < hyperLinkText.Length ? hyperLinkText.Substring(startPos) : string.Empty;
                 string newText = firstPart + replacement + lastPart;
@@ -614,7 +613,7 @@ namespace Ralmevik.Core.Text
             {
                 // A range that starts before the hyperlink, or that is out of bounds, leaves the
                 // first part empty instead of throwing.
-                firstPartTxt = startPosTxt > 0 ? hyperLinkText.Substring(0, startPosTxt + 1) : string.Empty;
+                firstPartTxt = startPosTxt > 0 ? hyperLinkText.Substring(0, startPosTxt) : string.Empty;
             }
             catch (Exception)
             {

@@ -95,7 +95,7 @@ namespace Ralmevik.Core.Utils
         {
             var api = ApplicationManager.GetInstance();
             var editorObj = api.GetEditorObject(null);
-            if (editorObj != null && _globalAPIResponseDictionary.Count > 0 && _globalAPIResponseDictionary.TryGetValue(GenerateUniqueKey(editorObj), out var valuelist))
+            if (editorObj != null && _globalAPIResponseDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _globalAPIResponseDictionary.TryGetValue(editorKey, out var valuelist))
             {
                 return valuelist;
             }
@@ -153,7 +153,7 @@ namespace Ralmevik.Core.Utils
         {
             var api = ApplicationManager.GetInstance();
             var editorObj = api.GetEditorObject(null);
-            if (editorObj != null && _globalIgnoredWordsDictionary.Count > 0 && _globalIgnoredWordsDictionary.TryGetValue(GenerateUniqueKey(editorObj), out var valuelist))
+            if (editorObj != null && _globalIgnoredWordsDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _globalIgnoredWordsDictionary.TryGetValue(editorKey, out var valuelist))
             {
                 return valuelist;
             }
@@ -266,7 +266,7 @@ namespace Ralmevik.Core.Utils
         {
             var api = ApplicationManager.GetInstance();
             var editorObj = api.GetEditorObject(null);
-            if (editorObj != null && _tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(GenerateUniqueKey(editorObj), out var count))
+            if (editorObj != null && _tempParaCountDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _tempParaCountDictionary.TryGetValue(editorKey, out var count))
             {
                 return count;
             }

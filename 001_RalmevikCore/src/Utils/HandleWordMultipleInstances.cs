@@ -78,7 +78,7 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_globalAPIResponseDictionary.Count > 0 && _globalAPIResponseDictionary.TryGetValue(GenerateUniqueKey(currentDoc), out var apiResponseList)))
+                    (_globalAPIResponseDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _globalAPIResponseDictionary.TryGetValue(editorKey, out var apiResponseList)))
             {
                 // Returns the live stored list, so changes made by the caller change the stored
                 // state.
@@ -113,7 +113,7 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_globalIgnoredWordsDictionary.Count > 0 && _globalIgnoredWordsDictionary.TryGetValue(GenerateUniqueKey(currentDoc), out var apiResponseList)))
+                    (_globalIgnoredWordsDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _globalIgnoredWordsDictionary.TryGetValue(editorKey, out var apiResponseList)))
             {
                 return apiResponseList;
             }
@@ -151,7 +151,7 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempCurposDictionary.Count > 0 && _tempCurposDictionary.TryGetValue(GenerateUniqueKey(currentDoc), out var _temp_Curpos)))
+                    (_tempCurposDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempCurposDictionary.TryGetValue(editorKey, out var _temp_Curpos)))
             {
                 return _temp_Curpos;
             }
@@ -185,7 +185,7 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(GenerateUniqueKey(currentDoc), out var _temp_paraCount)))
+                    (_tempParaCountDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempParaCountDictionary.TryGetValue(editorKey, out var _temp_paraCount)))
             {
                 return _temp_paraCount;
             }
@@ -213,7 +213,7 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempEachDocumentText.Count > 0 && _tempEachDocumentText.TryGetValue(GenerateUniqueKey(currentDoc), out var _temp_text)))
+                    (_tempEachDocumentText.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempEachDocumentText.TryGetValue(editorKey, out var _temp_text)))
             {
                 return _temp_text;
             }
@@ -224,8 +224,8 @@ namespace Ralmevik.Core.Utils
         /// <summary>
         /// Builds the dictionary key for an editor object: Outlook items use EntryID, Word
         /// documents and presentations use FullName. Any other type, or a COM call that throws,
-        /// yields null, and a null key makes the Add/TryGetValue calls in this class throw
-        /// ArgumentNullException.
+        /// yields null; a null key makes the Add calls in this class throw ArgumentNullException,
+        /// and the getters find nothing for it.
         /// </summary>
         public static string GenerateUniqueKey(object editorObj)
         {

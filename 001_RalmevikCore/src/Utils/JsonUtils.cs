@@ -54,15 +54,15 @@ namespace Ralmevik.Core.Utils
                     yield return new Run(System.Web.HttpUtility.HtmlDecode(beforeText));
                 }
 
-                // Create hyperlink
-                string url = match.Groups[1].Value;
+                // Create hyperlink; the href is HTML text, so its entities (such as &amp;) are
+                // decoded.
+                string url = System.Web.HttpUtility.HtmlDecode(match.Groups[1].Value);
                 string linkText = match.Groups[2].Value;
 
-                // new Uri throws on a relative or malformed href, which ends the enumeration at
-                // that link.
+                // A relative href is kept as a relative Uri, which the handler below does not open.
                 var hyperlink = new Hyperlink(new Run(linkText))
                 {
-                    NavigateUri = new Uri(url)
+                    NavigateUri = new Uri(url, UriKind.RelativeOrAbsolute)
                 };
 
                 // Only http, https and mailto links are opened through the shell; any other scheme

@@ -93,7 +93,7 @@ namespace Ralmevik.Core.Utils
         {
             html = html.Trim();
             // Remove trailing incomplete tags or empty lines
-            html = Regex.Replace(html, @"(<br\s*/?>|\s+)+$", "", RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, @"(<br\s*/?>|\s)+$", "", RegexOptions.IgnoreCase);
             return html;
         }
 

@@ -189,13 +189,13 @@ namespace Ralmevik.Core.Utils
 
         public static String GetServerAddress()
         {
-            // Dev mode always uses the default server address.
-            if (appManager.IsStyleGuardDevMode)
+            // Dev mode always uses the default server address, and so do the StyleGuard and
+            // Ralmevik modes, whose settings come from the user's properties and hold no
+            // ServerAddress.
+            if (appManager.IsStyleGuardDevMode || !settings.ContainsKey(PELRILOR_SETTINGS_SERVER_ADDRESS_REG_KEY))
             {
                 return GetDefaultServerAddress();
             }
-            // This throws KeyNotFoundException when settings hold no ServerAddress. That happens
-            // in StyleGuard or Ralmevik modes, where settings come from the user's properties.
             return settings[PELRILOR_SETTINGS_SERVER_ADDRESS_REG_KEY].ToString();
         }
 
@@ -325,8 +325,9 @@ namespace Ralmevik.Core.Utils
                         }
                     }
                 });
-                pelrilorSettingsKey.Close();
             }
+            // The key is released in every mode, including the ones that do not read it.
+            pelrilorSettingsKey.Close();
 
             return settings;
         }
@@ -396,8 +397,9 @@ namespace Ralmevik.Core.Utils
 
                 // The cached user is reloaded from the file just written, so LoggedInUser matches
                 // what is on disk. For an edition outside StyleGuard or Ralmevik, the path is
-                // empty and the read yields null.
-                LoggedInUser = JsonConvert.DeserializeObject<PelrilorLoggedInUser>(GetUserInfoAsString());
+                // empty, the read yields null, and so does the cached user.
+                string userInfoAsString = GetUserInfoAsString();
+                LoggedInUser = userInfoAsString == null ? null : JsonConvert.DeserializeObject<PelrilorLoggedInUser>(userInfoAsString);
 
                 return true;
             }
@@ -584,9 +586,9 @@ namespace Ralmevik.Core.Utils
             }
             else
             {
-                // In the other editions this throws when the key is absent, for example after
-                // ClearLoginDetails deleted the registry value and reloaded it.
-                return (PelrilorLoggedInUser)settings[PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY];
+                // In the other editions an absent value (after ClearLoginDetails) or the empty
+                // string of a newly created registry key means no user.
+                return settings.TryGetValue(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, out object user) ? user as PelrilorLoggedInUser : null;
             }
         }
 
@@ -612,6 +614,8 @@ namespace Ralmevik.Core.Utils
                 RegistryKey pelrilorSettingsKey = GetPelrilorSettingsKey();
                 pelrilorSettingsKey.DeleteValue(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, false);
                 pelrilorSettingsKey.SetValue(PELRILOR_SETTINGS_IS_USER_LOGGED_IN_REG_KEY, false);
+                // InitSettings only adds and updates entries, so the deleted user is dropped here.
+                settings?.Remove(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY);
                 InitSettings(pelrilorSettingsKey);
             }
         }

@@ -92,7 +92,9 @@ namespace Ralmevik.Core.Utils
                     XElement defaultServerElement = serverAddresses.FirstOrDefault(x => x.Attribute(StringResource.RALMEVIK_SERVER_NODE_ADDRESS_ATTRIBUTE_NAME).Value == StringResource.RALMEVIK_DEFAULT_SERVER_ADDRESS);
 
                     // A default server stored under plain http is dropped and recreated below as
-                    // https, so the default entry always ends up secure.
+                    // https, so the default entry always ends up secure; if it was the active
+                    // entry, it stays active.
+                    bool isDefaultServerActive = defaultServerElement?.Attribute(StringResource.RALMEVIK_SERVER_NODE_IS_ACTIVE_ATTRIBUTE_NAME)?.Value == "true";
                     if (defaultServerElement !=null && defaultServerElement.Attribute(StringResource.RALMEVIK_SERVER_NODE_URL_PROTOCOL_ATTRIBUTE_NAME).Value == Uri.UriSchemeHttp)
                     {
                         defaultServerElement.Remove();
@@ -106,9 +108,10 @@ namespace Ralmevik.Core.Utils
 
                         defaultServerElement.SetAttributeValue(StringResource.RALMEVIK_SERVER_NODE_ADDRESS_ATTRIBUTE_NAME, StringResource.RALMEVIK_DEFAULT_SERVER_ADDRESS);
                         defaultServerElement.SetAttributeValue(StringResource.RALMEVIK_SERVER_NODE_URL_PROTOCOL_ATTRIBUTE_NAME, Uri.UriSchemeHttps);
-                        // The new default is active only when the list had no other servers.
-                        // Otherwise whichever entry is already active stays active.
-                        defaultServerElement.SetAttributeValue(StringResource.RALMEVIK_SERVER_NODE_IS_ACTIVE_ATTRIBUTE_NAME, !serverAddresses.Any());
+                        // The new default is active when the list had no other servers, or when the
+                        // default it replaces was active. Otherwise whichever entry is already
+                        // active stays active.
+                        defaultServerElement.SetAttributeValue(StringResource.RALMEVIK_SERVER_NODE_IS_ACTIVE_ATTRIBUTE_NAME, isDefaultServerActive || !serverAddresses.Any());
 
                         xmlDoc.Root.Add(defaultServerElement);
 
@@ -423,7 +426,7 @@ namespace Ralmevik.Core.Utils
                 {
                     address = address.Substring(0, address.Length - 1);
                 }
-                if (!address.StartsWith("http"))
+                if (!address.StartsWith(Uri.UriSchemeHttp + "://") && !address.StartsWith(Uri.UriSchemeHttps + "://"))
                 {
                     address = "https://" + address;
                 }

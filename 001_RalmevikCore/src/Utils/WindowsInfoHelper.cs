@@ -16,6 +16,8 @@ namespace Ralmevik.Core.Utils
                 // passes, e.g. build 26150 gives 24H2.
                 if (version.Build >= 26200) return "Windows 11 2025 Update (25H2)";
                 if (version.Build >= 26100) return "Windows 11 2024 Update (24H2)";
+                if (version.Build >= 22631) return "Windows 11 2023 Update (23H2)";
+                if (version.Build >= 22621) return "Windows 11 2022 Update (22H2)";
                 if (version.Build >= 22000) return "Windows 11 (Original Release)";
                 // Any major-10 build below 22000.
                 return "Windows 10";

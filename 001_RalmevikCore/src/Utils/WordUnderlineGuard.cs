@@ -182,8 +182,8 @@ namespace Ralmevik.Core.Utils
                     messages.Add(message, identity);
                 }
                 // Records the alias after saving, so a draft first seen without an id keeps its
-                // generated key once it gets one.
-                if (!string.IsNullOrEmpty(entryId)) savedAliases[entryId] = identity.Key;
+                // generated key once it gets one; an alias already recorded is kept.
+                if (!string.IsNullOrEmpty(entryId) && !savedAliases.ContainsKey(entryId)) savedAliases[entryId] = identity.Key;
                 return identity.Key;
             }
         }

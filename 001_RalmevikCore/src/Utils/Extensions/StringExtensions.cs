@@ -46,11 +46,13 @@ namespace Ralmevik.Core.Utils.Extensions
             return armedString;
         }
         /// <summary>
-        /// Start is one-based: "hello" with 2 and 3 gives "ell".
+        /// Start is one-based: "hello" with 2 and 3 gives "ell". As VB6's Mid, a length past the
+        /// end gives the rest of the string, and a start past the end gives "".
         /// </summary>
         public static string StrMidVb6Func(this string target, int start, int length)
         {
-            return target.Substring(start - 1, length);
+            int from = Math.Min(start - 1, target.Length);
+            return target.Substring(from, Math.Min(length, target.Length - from));
         }
     }
 }
