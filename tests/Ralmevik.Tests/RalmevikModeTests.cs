@@ -1,6 +1,7 @@
 using System.IO;
 using System.Reflection;
 using Ralmevik.Core.Enums;
+using Ralmevik.Core.Manager;
 using Ralmevik.Core.Utils;
 using Ralmevik.Core.Utils.Extensions;
 using Ralmevik.Stubs.Office;
@@ -66,6 +67,18 @@ namespace Ralmevik.Tests
                 File.WriteAllText(file, saved);
                 Restart();
             }
+        }
+
+        [Fact]
+        public void FinishingACheckWithNoOutlookWindowOpenForgetsThePassageItMarked()
+        {
+            var appManager = AddIn.Start(ApplicationMode.RALMEVIK);
+            // What SelectText keeps of a passage it marked in an Outlook item's field.
+            FieldInfo marked = typeof(ApplicationManager).GetField("customSelectionStart", BindingFlags.NonPublic | BindingFlags.Instance);
+            marked.SetValue(appManager, 3);
+
+            appManager.RalmevikFinishSession();
+            Assert.Null(marked.GetValue(appManager));
         }
 
         [Fact]

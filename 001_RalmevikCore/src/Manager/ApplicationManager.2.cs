@@ -25,7 +25,8 @@ namespace Ralmevik.Core.Manager
             // presentation and its application were found.
             if (application != null && HasTextSelection(application))
             {
-                AddRalmevikWordRangeTextObjectsAndText(application.Selection.Range, textObjects, texts);
+                // PowerPoint keeps its selection on the active window, as HasTextSelection reads it.
+                AddRalmevikWordRangeTextObjectsAndText(presentation.Application.ActiveWindow.Selection.TextRange2, textObjects, texts);
             }
             else
             {
