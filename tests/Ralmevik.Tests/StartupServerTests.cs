@@ -15,9 +15,11 @@ namespace Ralmevik.Tests
         [Fact]
         public void TheStyleGuardModeAddressesTheProofingServer()
         {
-            AddIn.Start(ApplicationMode.STYLEGUARD);
+            var appManager = AddIn.Start(ApplicationMode.STYLEGUARD);
 
             Assert.Equal(fixture.Server.BaseAddress, PelrilorSettingsUtils.GetDefaultServerAddress());
+            // The base URL of RalmevikServiceManager's menu request.
+            Assert.Equal(fixture.Server.BaseAddress, appManager.GetRalmevikBaseURL());
         }
 
         [Fact]
