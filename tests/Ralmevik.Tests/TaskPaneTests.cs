@@ -30,7 +30,7 @@ namespace Ralmevik.Tests
             OnOfficeUIThread(() =>
             {
                 var addInPanes = new CustomTaskPaneCollection();
-                // What ExplorerWrapper.RemoveCustomTaskPanes does for the Outlook start (ExplorerWrapper.2.cs:19);
+                // What ExplorerWrapper.RemoveCustomTaskPanes does for the Outlook start (ExplorerWrapper.EventSubscriptions.cs:19);
                 // ExplorerWrapper can't load here (its LoginWindow field).
                 RemoveCustomTaskPaneEventHandler remove = pane => addInPanes.Remove(pane);
                 OutlookService.RemoveCustomTaskPaneEvent += remove;
