@@ -64,9 +64,9 @@ public partial class ExplorerWrapper
     private void EventsOn_ReplyForward(MailItem mailItem)
     {
         ItemEvents_10_Event itemEvents = mailItem;
-        itemEvents.Reply += MailItem_SubItems;
-        itemEvents.ReplyAll += MailItem_SubItems;
-        itemEvents.Forward += MailItem_SubItems;
+        itemEvents.Reply += MailItem_ReplyOrForward;
+        itemEvents.ReplyAll += MailItem_ReplyOrForward;
+        itemEvents.Forward += MailItem_ReplyOrForward;
     }
 
     /// <summary>

@@ -21,7 +21,6 @@ using Action = System.Action;
 using Exception = System.Exception;
 using Task = System.Threading.Tasks.Task;
 using CustomTaskPane = Microsoft.Office.Tools.CustomTaskPane;
-using _CustomTaskPane = Microsoft.Office.Tools.CustomTaskPane;
 using Document = Microsoft.Office.Interop.Word.Document;
 using Selection = Microsoft.Office.Interop.Word.Selection;
 
@@ -309,8 +308,7 @@ public partial class ExplorerWrapper
 
     private async void RunIfOpenNewEditor()
     {
-        var version = Assembly.GetExecutingAssembly().GetName().Version;
-        Ralmevik.Core.RestAPIProofing.ContextMenuFunctions.BuildVersion = $"{version}";
+        Ralmevik.Core.RestAPIProofing.ContextMenuFunctions.BuildVersion = $"{Assembly.GetExecutingAssembly().GetName().Version}";
         await PelrilorSettingsUtils.GetDisplayType();
     }
     private void Inspector_Activate(Inspector inspector)
@@ -468,7 +466,7 @@ public partial class ExplorerWrapper
         }
     }
 
-    private void MailItem_SubItems(object Response, ref bool Cancel)
+    private void MailItem_ReplyOrForward(object Response, ref bool Cancel)
     {
     }
 
@@ -925,12 +923,12 @@ public partial class ExplorerWrapper
         {
             _isHandlingRightClick = true;
 
-            var WordRange = Sel.Range;
-            if (PelrilorSettingsUtils.UserId != null && WordRange.Font.Underline != Microsoft.Office.Interop.Word.WdUnderline.wdUnderlineNone)
+            var selectedRange = Sel.Range;
+            if (PelrilorSettingsUtils.UserId != null && selectedRange.Font.Underline != Microsoft.Office.Interop.Word.WdUnderline.wdUnderlineNone)
             {
                 // Only these four underline colours mark proofing findings; other underlines are
                 // left to Word's normal right-click handling.
-                if ((int)WordRange.Font.UnderlineColor == appManager.RGB(239, 0, 24) || (int)WordRange.Font.UnderlineColor == appManager.RGB(0, 128, 0) || (int)WordRange.Font.UnderlineColor == appManager.RGB(244, 162, 41) || (int)WordRange.Font.UnderlineColor == appManager.RGB(128, 0, 128))
+                if ((int)selectedRange.Font.UnderlineColor == appManager.RGB(239, 0, 24) || (int)selectedRange.Font.UnderlineColor == appManager.RGB(0, 128, 0) || (int)selectedRange.Font.UnderlineColor == appManager.RGB(244, 162, 41) || (int)selectedRange.Font.UnderlineColor == appManager.RGB(128, 0, 128))
                 {
                     ThisAddInOutlook.ribbon.SelectRangeInParagraph(Sel);
                 }
@@ -957,7 +955,7 @@ public partial class ExplorerWrapper
         // The pane is looked up under the editor's unique key, so the ribbon button follows the
         // current Inspector's pane.
         if ((object)OutlookService.currentInspector?.WordEditor != null &&
-            TaskPanes.TryGetValue(Ralmevik.Core.Utils.HandleMultipleInstances.GenerateUniqueKey((object)OutlookService.currentInspector.WordEditor), out _CustomTaskPane taskPane))
+            TaskPanes.TryGetValue(Ralmevik.Core.Utils.HandleMultipleInstances.GenerateUniqueKey((object)OutlookService.currentInspector.WordEditor), out CustomTaskPane taskPane))
         {
             Ribbon.IsDescPaneEnabled = taskPane.Visible;
             Ribbon.InvalidateControl("descriptionButton");
@@ -973,17 +971,17 @@ public partial class ExplorerWrapper
     }
     private void Item_Close(ref bool Cancel)
     {
-        foreach (var kvTaskPane in _itemInspectorMap)
+        foreach (var itemAndDocument in _itemInspectorMap)
         {
-            var _item = kvTaskPane.Key;
-            var _doc = kvTaskPane.Value;
+            var item = itemAndDocument.Key;
+            var doc = itemAndDocument.Value;
 
-            if (TaskPanes.TryGetValue(HandleMultipleInstances.GenerateUniqueKey(_doc), out var taskPane))
+            if (TaskPanes.TryGetValue(HandleMultipleInstances.GenerateUniqueKey(doc), out var taskPane))
             {
                 StyleGuardProOutlook.Globals.ThisAddIn.CustomTaskPanes.Remove(taskPane);
-                TaskPanes.Remove(HandleMultipleInstances.GenerateUniqueKey(_doc));
+                TaskPanes.Remove(HandleMultipleInstances.GenerateUniqueKey(doc));
             }
-            _itemInspectorMap.Remove(_item);
+            _itemInspectorMap.Remove(item);
             // Only the first entry is handled; the break also avoids continuing to enumerate the
             // dictionary after removing an entry.
             break;
