@@ -13,12 +13,12 @@ namespace WpfUI
         public SpellCheckerWindow()
         {
             InitializeComponent();
-            this.Deactivated += MainWindow_Deactivated;
+            this.Deactivated += SpellCheckerWindow_Deactivated;
             // A window that is already closing loses focus too; it must not be closed again.
-            this.Closing += (s, e) => this.Deactivated -= MainWindow_Deactivated;
+            this.Closing += (s, e) => this.Deactivated -= SpellCheckerWindow_Deactivated;
         }
 
-        private void MainWindow_Deactivated(object sender, EventArgs e)
+        private void SpellCheckerWindow_Deactivated(object sender, EventArgs e)
         {
             // Close the window when it is no longer in focus
             this.Close();
