@@ -261,14 +261,13 @@ namespace Ralmevik.Core.Login
                     matchingAPIResponse.WordRange.Select();
                     string wordRangeText = matchingAPIResponse.WordRange.Text;
 
-                    var Obj_AddToDictionary = new AddToDictionaryData()
+                    var addToDictionaryData = new AddToDictionaryData()
                     {
                         search = null,
                         replace = wordRangeText,
                         comment = ""
                     };
-                    var toBeAddedItem = JsonConvert.SerializeObject(Obj_AddToDictionary);
-                    return toBeAddedItem;
+                    return JsonConvert.SerializeObject(addToDictionaryData);
                 }
                 return null;
             }
@@ -299,8 +298,7 @@ namespace Ralmevik.Core.Login
                     replace = replaceText,
                     comment = ""
                 };
-                var toBeAddedItem = JsonConvert.SerializeObject(addToDictionaryData);
-                return toBeAddedItem;
+                return JsonConvert.SerializeObject(addToDictionaryData);
             }
             catch (Exception e)
             {
@@ -318,14 +316,13 @@ namespace Ralmevik.Core.Login
             try
             {
                 bool tokenOfficeLogin = OfficeAuthSession.IsEnabled;
-                var Obj_AddToDictionary = new LoginAPIRequestProperties.AutoLogonParams
+                var autoLogonParams = new LoginAPIRequestProperties.AutoLogonParams
                 {
                     RoutePath = routePath,
                     UserId = tokenOfficeLogin ? null : PelrilorSettingsUtils.UserId,
                     IsTokenBasedAuth = tokenOfficeLogin ? "true" : null
                 };
-                var queryString = Obj_AddToDictionary.ToQueryString();
-                return queryString;
+                return autoLogonParams.ToQueryString();
             }
             catch (Exception e)
             {

@@ -262,8 +262,8 @@ namespace Ralmevik.Core.Login
                 try
                 {
                     string baseUrl = PelrilorSettingsUtils.GetBaseServerAddress() + URLResource.WEB_CLIENT_APP_NAME + "/" + URLResource.SSO_URL;
-                    string getUrl = ApiParametersMapper.MappingAutoLogonParams(userId, routePath);
-                    string url = baseUrl + getUrl;
+                    string queryString = ApiParametersMapper.MappingAutoLogonParams(userId, routePath);
+                    string url = baseUrl + queryString;
 
                     httpClient.Timeout = TimeSpan.FromSeconds(10); // Set timeout to 10 seconds
                     using var request = new HttpRequestMessage(HttpMethod.Get, url);
