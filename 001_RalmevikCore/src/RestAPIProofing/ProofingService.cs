@@ -181,7 +181,7 @@ namespace Ralmevik.Core.RestAPIProofing
         /// Elapsed fires on a thread-pool thread, so the Office work is marshalled to the UI
         /// thread. Exceptions are caught here because this is async void.
         /// </summary>
-        private async void GetMenuContent(object sender, ElapsedEventArgs e)
+        private async void OnProofingTimerElapsed(object sender, ElapsedEventArgs e)
         {
             if (IsShuttingDown || !timer.Enabled)
             {
@@ -210,7 +210,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 {
                     if (!IsShuttingDown)
                     {
-                        GetMenuContentOnCurrentContext(sender, e);
+                        OnProofingTimerElapsedOnCurrentContext(sender, e);
                     }
                     return Task.CompletedTask;
                 }).ConfigureAwait(false);
@@ -242,7 +242,7 @@ namespace Ralmevik.Core.RestAPIProofing
         /// Runs on the UI thread. It decides from the change state and the 3 second debounce
         /// whether this tick starts a proofing run.
         /// </summary>
-        private void GetMenuContentOnCurrentContext(object sender, ElapsedEventArgs e)
+        private void OnProofingTimerElapsedOnCurrentContext(object sender, ElapsedEventArgs e)
         {
             if (IsShuttingDown || !timer.Enabled)
             {
@@ -265,10 +265,10 @@ namespace Ralmevik.Core.RestAPIProofing
                 {
                     return;
                 }
-                bool user_loggedIn = OfficeAuthSession.IsEnabled
+                bool isUserLoggedIn = OfficeAuthSession.IsEnabled
                     ? OfficeAuthSession.HasAccessToken
                     : PelrilorSettingsUtils.isUserLoggedIn;
-                if (!user_loggedIn)
+                if (!isUserLoggedIn)
                 {
                     return;
                 }
@@ -282,8 +282,7 @@ namespace Ralmevik.Core.RestAPIProofing
                     return;
                 }
 
-                bool isTextChanged;
-                isTextChanged = false;
+                bool isTextChanged = false;
                 // Paragraph-workflow hosts (Word, Outlook, PowerPoint) skip whole-text comparison,
                 // so isTextChanged stays false for them and the debounce does not apply.
                 if (!UsesParagraphWorkflow && editor is Document document)
@@ -420,7 +419,7 @@ namespace Ralmevik.Core.RestAPIProofing
             timer.Interval = UsesParagraphWorkflow ? 100 : 600;
             // Adds a handler on each call; calling this more than once makes every tick dispatch
             // more than once.
-            timer.Elapsed += GetMenuContent;
+            timer.Elapsed += OnProofingTimerElapsed;
             timer.AutoReset = true;
             timer.Start();
         }
