@@ -561,8 +561,8 @@ namespace Ralmevik.Core.RestAPIProofing
                         logger.Debug($"[SG-RemoveUL] Finding range start={docRange.Start}, rangeChars={rangeText.Length}, sourceChars={flagged.s?.Length ?? 0}, textChanged={textChanged}, isSGUnderlined={appManager.IsAlreadyUnderlinedByStyleGuard(docRange)}");
                     }
 
+                    bool hasFollowingLetterOrDigit = false;
                     bool hasPrecedingLetterOrDigit = false;
-                    bool hasTrailingLetterOrDigit = false;
                     try
                     {
                         // The next character is one past the range end. A letter or digit on both
@@ -574,7 +574,7 @@ namespace Ralmevik.Core.RestAPIProofing
                             !string.IsNullOrEmpty(nextCharRange.Text) &&
                             char.IsLetterOrDigit(nextCharRange.Text[0]))
                         {
-                            hasPrecedingLetterOrDigit = true;
+                            hasFollowingLetterOrDigit = true;
                         }
 
                         var prevCharRange = docRange.Duplicate;
@@ -586,10 +586,10 @@ namespace Ralmevik.Core.RestAPIProofing
                             !string.IsNullOrEmpty(prevCharRange.Text) &&
                             char.IsLetterOrDigit(prevCharRange.Text[0]))
                         {
-                            hasTrailingLetterOrDigit = true;
+                            hasPrecedingLetterOrDigit = true;
                         }
 
-                        if (textChanged || hasPrecedingLetterOrDigit || hasTrailingLetterOrDigit)
+                        if (textChanged || hasFollowingLetterOrDigit || hasPrecedingLetterOrDigit)
                         {
                             // Underlining is traced forward from the finding's last character and
                             // the character after it, to clear an underline that was extended by
@@ -607,7 +607,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
                     // A finding is removed when its text changed or it merged with a neighbouring
                     // letter or digit.
-                    if (textChanged || hasPrecedingLetterOrDigit || hasTrailingLetterOrDigit)
+                    if (textChanged || hasFollowingLetterOrDigit || hasPrecedingLetterOrDigit)
                     {
                         // Preserve underline when overlapping another finding
                         bool hasOverlap = flaggedWordsSnapshot.Any(other =>
@@ -1926,8 +1926,8 @@ namespace Ralmevik.Core.RestAPIProofing
                         }
 
                         var tr2 = appManagerPpt.GetParagraphByGlobalIndex(f.occurance.e)?.Shape?.TextFrame2?.TextRange;
+                        bool hasFollowingLetterOrDigit = false;
                         bool hasPrecedingLetterOrDigit = false;
-                        bool hasTrailingLetterOrDigit = false;
                         // Characters are 1-based. The bounds check keeps both lookups inside the
                         // text frame.
                         if (tr2 != null && pEnd - 1 >= 1 && pEnd <= tr2.Length)
@@ -1935,17 +1935,17 @@ namespace Ralmevik.Core.RestAPIProofing
                             var prevChar = tr2.get_Characters(pEnd - 1, 1);
                             var nextChar = tr2.get_Characters(pEnd, 1);
 
-                            hasPrecedingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[text.Length - 1]) &&
+                            hasFollowingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[text.Length - 1]) &&
                                 !string.IsNullOrEmpty(nextChar.Text) && char.IsLetterOrDigit(nextChar.Text[0]);
 
                             if (pStart > 1)
                             {
                                 var prevChar2 = tr2.get_Characters(pStart - 1, 1);
-                                hasTrailingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[0]) &&
+                                hasPrecedingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[0]) &&
                                     !string.IsNullOrEmpty(prevChar2.Text) && char.IsLetterOrDigit(prevChar2.Text[0]);
                             }
 
-                            if (textChanged || hasPrecedingLetterOrDigit || hasTrailingLetterOrDigit)
+                            if (textChanged || hasFollowingLetterOrDigit || hasPrecedingLetterOrDigit)
                             {
                                 FindAndRemoveUnderline_PPT(f, presentation, prevChar, nextChar, itemsToBeRemoved, toRemove);
                             }
