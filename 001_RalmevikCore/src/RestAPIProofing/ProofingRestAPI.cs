@@ -255,11 +255,11 @@ namespace Ralmevik.Core.RestAPIProofing
                 // The caret offset is relative to the paragraph start. In Outlook it is recomputed
                 // as the normalized text length up to the caret, so it lines up with the
                 // normalized paragraph text in the snapshot.
-                int caretLocalStart = selection.Start - ((Range)document.Paragraphs[currentParagraph].Range).Start;
+                int caretLocalStart = selection.Start - document.Paragraphs[currentParagraph].Range.Start;
                 if (appManager.IsOutlookApplication)
                 {
                     caretLocalStart = TextServiceAPIMapper.GetNormalizedWordRangeText(document.Range(
-                        ((Range)document.Paragraphs[currentParagraph].Range).Start,
+                        document.Paragraphs[currentParagraph].Range.Start,
                         selection.Start)).Length;
                 }
                 // With a collapsed caret, only the text GetCompletedText returns for that offset
@@ -742,13 +742,9 @@ namespace Ralmevik.Core.RestAPIProofing
                     responseItemCount++;
                 }
 
-                ReConstructedApiResponse _occurance = !appManager.IsPowerPointApplication
+                return !appManager.IsPowerPointApplication
                     ? ReConstructedApiMapper.MappingReConstructedAPI(appManager, item, element, paragraphs, docRange, paraStart, token)
                     : ReConstructedApiMapper.MappingReConstructedAPI_PPT(appManager, appManagerPpt, item, element, pastedParagraphs);
-
-                if (_occurance == null) return null;
-
-                return _occurance;
             }
             catch (Exception ex)
             {
