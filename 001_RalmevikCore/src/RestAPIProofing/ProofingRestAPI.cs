@@ -1154,11 +1154,11 @@ namespace Ralmevik.Core.RestAPIProofing
         private string SanitizeForLog(string s, int max = 120)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
-            var t = s.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
+            var escaped = s.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
             // Long values keep their tail with a "..." prefix. With max 120, a 200-character value
             // keeps its last 120 characters.
-            if (t.Length > max) return "..." + t.Substring(t.Length - max);
-            return t;
+            if (escaped.Length > max) return "..." + escaped.Substring(escaped.Length - max);
+            return escaped;
         }
 
         private async Task<StatusResponse> RunStatusRestAPI(string sessionId, string profileLangCode, CancellationToken token)
@@ -2007,8 +2007,8 @@ namespace Ralmevik.Core.RestAPIProofing
                 // The length is at least 1 and is cut at the end of the text frame.
                 int len = Math.Max(1, Math.Min(rightEnd.Value, tr2.Length + 1) - startPos);
 
-                var rr = tr2.get_Characters(startPos, len);
-                rangeToRemoveUnderlines.Add(rr);
+                var underlinedRun = tr2.get_Characters(startPos, len);
+                rangeToRemoveUnderlines.Add(underlinedRun);
 
                 if (!itemsToBeRemoved.Contains(correction)) itemsToBeRemoved.Add(correction);
             }
@@ -2143,13 +2143,13 @@ namespace Ralmevik.Core.RestAPIProofing
 
                         try
                         {
-                            var _occurance = await AddItemToInMemoryResponseList(item, element, null, null, null, 0, token, paragraphSnapshot);
-                            if (_occurance == null) continue;
+                            var mapped = await AddItemToInMemoryResponseList(item, element, null, null, null, 0, token, paragraphSnapshot);
+                            if (mapped == null) continue;
 
                             // Skip if identical (slide, shape, paragraph, position, text) already marked Ignore.
-                            if (ignoreSet.Count > 0 && ignoreSet.Contains((_occurance.SlideIndex, _occurance.ShapeId, _occurance.ParagraphIndexInShape, _occurance.occurance.p, item.s))) continue;
+                            if (ignoreSet.Count > 0 && ignoreSet.Contains((mapped.SlideIndex, mapped.ShapeId, mapped.ParagraphIndexInShape, mapped.occurance.p, item.s))) continue;
 
-                            mappedItems.Add(_occurance);
+                            mappedItems.Add(mapped);
                         }
                         catch (Exception ex)
                         {
@@ -2242,8 +2242,8 @@ namespace Ralmevik.Core.RestAPIProofing
 
                                 if (matchOld != null)
                                 {
-                                    int rInd = existingItems.IndexOf(matchOld);
-                                    if (rInd >= 0) existingItems[rInd] = mapped;
+                                    int oldIndex = existingItems.IndexOf(matchOld);
+                                    if (oldIndex >= 0) existingItems[oldIndex] = mapped;
                                     availableOld.Remove(matchOld);
                                 }
                                 else
@@ -2264,21 +2264,21 @@ namespace Ralmevik.Core.RestAPIProofing
                             var existingItemsToRemove = existingItems.Where(x => x.occurance.e == paraKv.Key
                                                                               && !paraKv.Value.Contains(x.s)).ToList();
 
-                            foreach (var iten in existingItemsToRemove)
+                            foreach (var staleItem in existingItemsToRemove)
                             {
                                 try
                                 {
-                                    if (iten.PPRange != null)
+                                    if (staleItem.PPRange != null)
                                     {
-                                        bool textMatches = string.Equals(iten.PPRange.Text?.Trim(), (iten.s ?? string.Empty).Trim(), StringComparison.Ordinal);
-                                        if (textMatches && appManager.IsAlreadyUnderlinedByStyleGuard(iten.PPRange))
+                                        bool textMatches = string.Equals(staleItem.PPRange.Text?.Trim(), (staleItem.s ?? string.Empty).Trim(), StringComparison.Ordinal);
+                                        if (textMatches && appManager.IsAlreadyUnderlinedByStyleGuard(staleItem.PPRange))
                                         {
-                                            iten.PPRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline;
+                                            staleItem.PPRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline;
                                         }
                                     }
                                 }
                                 catch { }
-                                existingItems.Remove(iten);
+                                existingItems.Remove(staleItem);
                             }
                         }
                     }
