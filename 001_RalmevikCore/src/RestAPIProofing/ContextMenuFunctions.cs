@@ -115,9 +115,7 @@ namespace Ralmevik.Core.RestAPIProofing
                                 {
                                     foreach (string suggestion in suggestions)
                                     {
-                                        string btnlabel = string.Empty;
-
-                                        btnlabel = arr[0] + new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion) + arr[1];
+                                        string btnlabel = arr[0] + new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion) + arr[1];
                                         // The format arguments are {0} running index, {1} style
                                         // tag, {2} separator, {3} suggestion and {4} label. The
                                         // caller's buttonXML must use these positions.
@@ -131,9 +129,7 @@ namespace Ralmevik.Core.RestAPIProofing
                         {
                             foreach (string suggestion in suggestions)
                             {
-                                string btnlabel = string.Empty;
-
-                                btnlabel = new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion);
+                                string btnlabel = new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion);
                                 contextMenuMenuXML.AppendFormat(buttonXML, count, "styleguardeMenuItem", separator, SecurityElement.Escape(suggestion), SecurityElement.Escape(btnlabel));
                                 count++;
                             }
@@ -321,8 +317,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 }
 
                 selectionRange = selection.Range;
-                int paraNumber = -1;
-                paraNumber = appManager.GetParagraphNumberFromSelection(selectionRange);
+                int paraNumber = appManager.GetParagraphNumberFromSelection(selectionRange);
 
                 // A lone space selection matches cards whose s contains a space and whose range
                 // covers the selection's last position.
@@ -1065,10 +1060,9 @@ namespace Ralmevik.Core.RestAPIProofing
 
                         await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage);
 
-                        HttpResponseMessage response;
                         // The awaits resume on the caller's (UI) thread, since the code after them
                         // touches Office objects.
-                        response = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
+                        HttpResponseMessage response = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
                         await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, response);
 
                         requestMessage = null;
@@ -1120,8 +1114,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
                         await HttpLoggingUtils.LogPostRequestAsync(logger, "AddToDictionary", requestMessage);
 
-                        HttpResponseMessage responseMessage;
-                        responseMessage = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
+                        HttpResponseMessage responseMessage = await OfficeAuthSession.SendProtectedAsync(requestMessage, httpClient);
                         await HttpLoggingUtils.ReadAndLogPostResponseAsync(logger, "AddToDictionary", requestMessage, responseMessage);
 
                         requestMessage = null;
@@ -1182,7 +1175,7 @@ namespace Ralmevik.Core.RestAPIProofing
             ReConstructedApiResponse? itemResponse = null;
             if (!appManager.IsPowerPointApplication)
             {
-                var app = (Document)appManager.GetDocument();
+                var app = appManager.GetDocument();
                 var selectionRange = app.Application.Selection.Range;
                 itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(x => x.WordRange.Start <= selectionRange.Start && !(x.WordRange.End < selectionRange.End)).FirstOrDefault();
             }
