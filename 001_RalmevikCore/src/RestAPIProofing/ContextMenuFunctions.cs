@@ -109,13 +109,13 @@ namespace Ralmevik.Core.RestAPIProofing
                                 // The selection text is split around s. Only an exact single
                                 // occurrence (two parts) builds labels that show the surrounding
                                 // link text.
-                                string[] arr = Regex.Split(selection.Range.Text, Regex.Escape(responseItem.s));
-                                var range1 = link.Range;
-                                if (arr.Count() == 2)
+                                string[] selectionParts = Regex.Split(selection.Range.Text, Regex.Escape(responseItem.s));
+                                var linkRange = link.Range;
+                                if (selectionParts.Count() == 2)
                                 {
                                     foreach (string suggestion in suggestions)
                                     {
-                                        string btnlabel = arr[0] + new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion) + arr[1];
+                                        string btnlabel = selectionParts[0] + new DescriptionWindowHelper().FormatCorrection(responseItem, suggestion) + selectionParts[1];
                                         // The format arguments are {0} running index, {1} style
                                         // tag, {2} separator, {3} suggestion and {4} label. The
                                         // caller's buttonXML must use these positions.
@@ -350,8 +350,8 @@ namespace Ralmevik.Core.RestAPIProofing
                         {
                             int start = 0;
                             int end = 0;
-                            var targetTitleSplitBySpaceFirstWord = itemResponse.s.Split(' ')[0];
-                            if (targetTitleSplitBySpaceFirstWord != targetTitleSplitBySpace[0])
+                            var findingFirstWord = itemResponse.s.Split(' ')[0];
+                            if (findingFirstWord != targetTitleSplitBySpace[0])
                             {
                                 start = itemResponse.WordRange.Start;
                                 // The end is whichever is further: the link end or the card end.
@@ -444,15 +444,15 @@ namespace Ralmevik.Core.RestAPIProofing
 
                 // The number is used as occurance.e, the same index the Word path uses for
                 // paragraphs.
-                int shapeNumber = appManagerPpt.GetParagraphNumberFromSelection_PPT(selection.TextRange2);
+                int paraNumber = appManagerPpt.GetParagraphNumberFromSelection_PPT(selection.TextRange2);
 
                 if (selection.TextRange2.Text == " ")
                 {
-                    itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(i => i.occurance.e == shapeNumber && i.s.Contains(" ") && ((i.PPRange.Start <= (selection.TextRange2.Start + selection.TextRange2.Length - 1)) && !(i.PPRange.Start + i.PPRange.Length < selection.TextRange2.Start + selection.TextRange2.Length))).FirstOrDefault();
+                    itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(i => i.occurance.e == paraNumber && i.s.Contains(" ") && ((i.PPRange.Start <= (selection.TextRange2.Start + selection.TextRange2.Length - 1)) && !(i.PPRange.Start + i.PPRange.Length < selection.TextRange2.Start + selection.TextRange2.Length))).FirstOrDefault();
                 }
                 else
                 {
-                    itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(i => i.occurance.e == shapeNumber && i.s.Contains(targetText.TrimEnd()) && ((i.PPRange.Start <= duplicateRange.Start) && !(i.PPRange.Start + i.PPRange.Length < duplicateRange.Start))).FirstOrDefault();
+                    itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(i => i.occurance.e == paraNumber && i.s.Contains(targetText.TrimEnd()) && ((i.PPRange.Start <= duplicateRange.Start) && !(i.PPRange.Start + i.PPRange.Length < duplicateRange.Start))).FirstOrDefault();
 
                     string[] targetTitleSplitBySpace = hyperlinkTitle.Split(' ');
                     //Find Word to add to dictionary
@@ -971,9 +971,9 @@ namespace Ralmevik.Core.RestAPIProofing
                 }
                 else
                 {
-                    var app = appManager.GetDocument();
+                    var document = appManager.GetDocument();
                     var resolvedResponse = ResolveWordIgnoreItem(
-                        app,
+                        document,
                         appManager.GetDocument().Application.Selection,
                         cardFinding);
                     if (resolvedResponse == null)
@@ -1175,8 +1175,8 @@ namespace Ralmevik.Core.RestAPIProofing
             ReConstructedApiResponse? itemResponse = null;
             if (!appManager.IsPowerPointApplication)
             {
-                var app = appManager.GetDocument();
-                var selectionRange = app.Application.Selection.Range;
+                var document = appManager.GetDocument();
+                var selectionRange = document.Application.Selection.Range;
                 itemResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().Where(x => x.WordRange.Start <= selectionRange.Start && !(x.WordRange.End < selectionRange.End)).FirstOrDefault();
             }
             else
@@ -1267,25 +1267,25 @@ namespace Ralmevik.Core.RestAPIProofing
         /// <returns> Window Handle Safely </returns>
         public IntPtr GetOfficeWindowHandle()
         {
-            IntPtr wordWindowHandle = IntPtr.Zero;
+            IntPtr officeWindowHandle = IntPtr.Zero;
 
             try
             {
-                var apmanager = ApplicationManager.GetInstance();
+                var applicationManager = ApplicationManager.GetInstance();
 
-                if (apmanager.IsWordApplication)
+                if (applicationManager.IsWordApplication)
                 {
                     // FindWindow returns the first top-level window with that class name, which
                     // may not be the window hosting this add-in when several are open.
-                    wordWindowHandle = FindWindow("OpusApp", null);
+                    officeWindowHandle = FindWindow("OpusApp", null);
                 }
-                else if (apmanager.IsPowerPointApplication)
+                else if (applicationManager.IsPowerPointApplication)
                 {
-                    wordWindowHandle = FindWindow("PPTFrameClass", null);
+                    officeWindowHandle = FindWindow("PPTFrameClass", null);
                 }
-                else if (apmanager.IsOutlookApplication)
+                else if (applicationManager.IsOutlookApplication)
                 {
-                    wordWindowHandle = FindWindow("rctrl_renwnd32", null);
+                    officeWindowHandle = FindWindow("rctrl_renwnd32", null);
                 }
             }
             catch (Exception e)
@@ -1294,7 +1294,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 logger.Error(string.Format("GetOfficeWindowHandle failed: {0}", e));
             }
 
-            return wordWindowHandle;
+            return officeWindowHandle;
         }
 
         internal void OpenAboutForm()
