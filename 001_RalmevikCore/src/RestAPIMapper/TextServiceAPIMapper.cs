@@ -66,12 +66,12 @@ namespace Ralmevik.Core.RestAPIMapper
             }
             else
             {
-                string[] ACPParagraphs = applicationManager.GetParagraphArray(pastedRange);
+                string[] paragraphTexts = applicationManager.GetParagraphArray(pastedRange);
                 if (pastedRange is null && paraNum != -1)
                 {
                     // paraNum is 1-based, so paraNum 3 replaces array slot 2 with the latest text
                     // before sending.
-                    ACPParagraphs[paraNum - 1] = texts;
+                    paragraphTexts[paraNum - 1] = texts;
                 }
                 textItems = new List<AnalyseApiTextInputParams>();
                 if (oldParaNum_PastedInto != 0)
@@ -79,27 +79,27 @@ namespace Ralmevik.Core.RestAPIMapper
                     // Pasted paragraphs get consecutive Ids starting at the paste point. For
                     // example, pasting 3 paragraphs at 5 gives Ids 5, 6 and 7.
                     var index = oldParaNum_PastedInto;
-                    int ItemsIndex = 0;
-                    while (index < oldParaNum_PastedInto + ACPParagraphs.Length)
+                    int itemsIndex = 0;
+                    while (index < oldParaNum_PastedInto + paragraphTexts.Length)
                     {
                         textItems.Add(new AnalyseApiTextInputParams
                         {
                             Id = index,
-                            Text = Regex.Replace(ACPParagraphs[ItemsIndex], "%22", "\"")
+                            Text = Regex.Replace(paragraphTexts[itemsIndex], "%22", "\"")
                         });
                         index++;
-                        ItemsIndex++;
+                        itemsIndex++;
                     }
                 }
                 else if (paraNum == -1)
                 {
                     // For a full-document send, Ids are the 1-based positions of the paragraphs.
-                    for (int i = 0; i < ACPParagraphs.Length; i++)
+                    for (int i = 0; i < paragraphTexts.Length; i++)
                     {
                         textItems.Add(new AnalyseApiTextInputParams()
                         {
                             Id = i + 1,
-                            Text = Regex.Replace(ACPParagraphs[i], "%22", "\"")
+                            Text = Regex.Replace(paragraphTexts[i], "%22", "\"")
                         });
                     }
                 }
@@ -108,7 +108,7 @@ namespace Ralmevik.Core.RestAPIMapper
                     textItems.Add(new AnalyseApiTextInputParams()
                     {
                         Id = paraNum,
-                        Text = Regex.Replace(ACPParagraphs[paraNum - 1], "%22", "\"")
+                        Text = Regex.Replace(paragraphTexts[paraNum - 1], "%22", "\"")
                     });
                 }
             }
@@ -208,17 +208,17 @@ namespace Ralmevik.Core.RestAPIMapper
         private static List<AnalyseApiTextInputParams> BuildPowerPointTextItems(string texts, int paraNum, int oldParaNum_PastedInto, object? pastedRange)
         {
             var textItems = new List<AnalyseApiTextInputParams>();
-            string[] ACPParagraphs = ApplicationManager.GetInstance().GetParagraphArray(pastedRange) ?? Array.Empty<string>();
+            string[] paragraphTexts = ApplicationManager.GetInstance().GetParagraphArray(pastedRange) ?? Array.Empty<string>();
 
             if (oldParaNum_PastedInto != 0)
             {
                 // The second condition is redundant but keeps the array index within bounds.
-                for (int nextId = oldParaNum_PastedInto, itemsIndex = 0; nextId < oldParaNum_PastedInto + ACPParagraphs.Length && itemsIndex < ACPParagraphs.Length; nextId++, itemsIndex++)
+                for (int nextId = oldParaNum_PastedInto, itemsIndex = 0; nextId < oldParaNum_PastedInto + paragraphTexts.Length && itemsIndex < paragraphTexts.Length; nextId++, itemsIndex++)
                 {
                     textItems.Add(new AnalyseApiTextInputParams
                     {
                         Id = nextId,
-                        Text = NormalizePowerPointText(ACPParagraphs[itemsIndex])
+                        Text = NormalizePowerPointText(paragraphTexts[itemsIndex])
                     });
                 }
 
@@ -228,22 +228,21 @@ namespace Ralmevik.Core.RestAPIMapper
             if (paraNum != -1)
             {
                 // A single paragraph sends the supplied text, not the array entry.
-                string singleText = texts;
                 textItems.Add(new AnalyseApiTextInputParams
                 {
                     Id = paraNum,
-                    Text = NormalizePowerPointText(singleText)
+                    Text = NormalizePowerPointText(texts)
                 });
 
                 return textItems;
             }
 
-            for (int i = 0; i < ACPParagraphs.Length; i++)
+            for (int i = 0; i < paragraphTexts.Length; i++)
             {
                 textItems.Add(new AnalyseApiTextInputParams
                 {
                     Id = i + 1,
-                    Text = NormalizePowerPointText(ACPParagraphs[i])
+                    Text = NormalizePowerPointText(paragraphTexts[i])
                 });
             }
 
