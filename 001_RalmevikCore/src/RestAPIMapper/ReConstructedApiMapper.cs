@@ -361,7 +361,7 @@ namespace Ralmevik.Core.RestAPIMapper
             // absolute positions for the distance test and the range.
             var docOffset = document.Content.Start;
 
-            var foundAbsolute = -1;
+            var foundIndex = -1;
             var bestDist = int.MaxValue;
 
             foreach (var candidate in GetSearchTextCandidates(expectedText))
@@ -379,7 +379,7 @@ namespace Ralmevik.Core.RestAPIMapper
                     var dist = Math.Abs(absolute - expectedStart);
                     if (dist < bestDist)
                     {
-                        foundAbsolute = idx;
+                        foundIndex = idx;
                         bestDist = dist;
                     }
 
@@ -387,12 +387,12 @@ namespace Ralmevik.Core.RestAPIMapper
                 }
             }
 
-            if (foundAbsolute < 0)
+            if (foundIndex < 0)
             {
                 return null;
             }
 
-            var foundRangeStart = docOffset + foundAbsolute;
+            var foundRangeStart = docOffset + foundIndex;
             var foundRangeEnd = foundRangeStart + expectedText.Length;
 
             object start = foundRangeStart;
@@ -501,17 +501,16 @@ namespace Ralmevik.Core.RestAPIMapper
 
                 if (appManager.textObjects.Count > 0)
                 {
-                    foreach (var tmpPpRange in appManager.textObjects)
+                    foreach (var textObject in appManager.textObjects)
                     {
-                        var ppr = tmpPpRange as RalmevikWordRange;
+                        var wordRange = textObject as RalmevikWordRange;
                         // Only the first entry is looked at. The loop either stops on a
                         // non-RalmevikWordRange entry or breaks after one pass.
-                        if (ppr == null) break;
+                        if (wordRange == null) break;
 
-                        if (ppr.BloatedChars.Count == 0)
+                        if (wordRange.BloatedChars.Count == 0)
                             appManager.GetTexts(null);
 
-                        _ = para.ParagraphStart;
                         finding.SlideIndex = para.SlideIndex;
                         finding.ShapeId = para.ShapeIndex;
                         finding.ParagraphIndexInShape = para.ParagraphIndexInShape;
@@ -524,7 +523,6 @@ namespace Ralmevik.Core.RestAPIMapper
 
                     if (finding.PPRange != null)
                     {
-                        _ = para.ParagraphStart;
                         finding.occurance.p = element.p;
                         finding.EndOfRange = element.p + item.l;
                         finding.SlideIndex = para.SlideIndex;
@@ -534,7 +532,6 @@ namespace Ralmevik.Core.RestAPIMapper
                 }
                 else
                 {
-                    _ = para.ParagraphStart;
                     finding.occurance.p = element.p;
                     finding.EndOfRange = element.p + item.l;
 
