@@ -692,7 +692,7 @@ namespace Ralmevik.Core.RestAPIProofing
             // current one. The loop ends at the first character that differs.
             do
             {
-                if (lastChar != null && lastChar.Font.Underline != 0 && lastChar.Font.Underline == firstChar.Font.Underline)
+                if (lastChar != null && lastChar.Font.Underline != WdUnderline.wdUnderlineNone && lastChar.Font.Underline == firstChar.Font.Underline)
                 {
                     firstChar = lastChar;
                     lastChar = lastChar.Next();
