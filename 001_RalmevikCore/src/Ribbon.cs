@@ -963,14 +963,14 @@ namespace Ralmevik.Core
 
             contextMenuXML.Append("<menuSeparator id=\"MenuSeparator_AfterDescription2\"/>");
 
-            string seeMoreFormat = @"<button id=""SGButtonAddToDict"" tag=""AddToDict"" getImage=""GetButtonImages"" getLabel=""GetButtonLabel"" onAction=""OnContextMenuClick"" />";
-            contextMenuXML.AppendFormat(seeMoreFormat);
+            string addToDictFormat = @"<button id=""SGButtonAddToDict"" tag=""AddToDict"" getImage=""GetButtonImages"" getLabel=""GetButtonLabel"" onAction=""OnContextMenuClick"" />";
+            contextMenuXML.AppendFormat(addToDictFormat);
 
             string ignoreFormat = @"<button id=""SGButtonIgnore"" tag=""Ignore"" getLabel=""GetButtonLabel"" onAction=""OnContextMenuClick"" />";
             contextMenuXML.AppendFormat(ignoreFormat);
 
-            string replaceFormat = @"<button id=""SGButtonIgnoreAll"" tag=""IgnoreAll"" getLabel=""GetButtonLabel"" onAction=""OnContextMenuClick"" />";
-            contextMenuXML.AppendFormat(replaceFormat);
+            string ignoreAllFormat = @"<button id=""SGButtonIgnoreAll"" tag=""IgnoreAll"" getLabel=""GetButtonLabel"" onAction=""OnContextMenuClick"" />";
+            contextMenuXML.AppendFormat(ignoreAllFormat);
 
             contextMenuXML.Append("<menuSeparator id=\"MenuSeparator_AfterIgnoreAll\"/>");
 
@@ -1596,7 +1596,7 @@ namespace Ralmevik.Core
             progressVisibility = false;
         }
 
-        public async Task SomeLongRunningOperationAsync(object sender, ElapsedEventArgs e)
+        public async Task UpdateFullScanProgressAsync(object sender, ElapsedEventArgs e)
         {
             // On each tick during a scan, the progress label is pushed to the status bar. After
             // completion, the timer stops, the counters reset, and an empty label clears the
@@ -1620,7 +1620,7 @@ namespace Ralmevik.Core
 
         private async void ProgressTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            await this.SomeLongRunningOperationAsync(sender, e);
+            await this.UpdateFullScanProgressAsync(sender, e);
         }
 
         public void StartTimerForProgress(CancellationToken token)
