@@ -923,7 +923,6 @@ namespace Ralmevik.Core
 
                 if (menuItems != null && menuItems.Any())
                 {
-                    menuBuilder = new StringBuilder();
                     menuBuilder.AppendLine("<menu xmlns=\"http://schemas.microsoft.com/office/2006/01/customui\" >");
 
                     string buttonFormat = @"<button id=""{0}"" tag=""{1}"" label=""{2}"" onAction=""OnRalmevikMenuClick"" />";
@@ -953,7 +952,6 @@ namespace Ralmevik.Core
         {
             char replaceDelimiter = '紂';
             StringBuilder contextMenuXML = new StringBuilder();
-            contextMenuXML = new StringBuilder();
             contextMenuXML.AppendLine(@"<menu xmlns=""http://schemas.microsoft.com/office/2009/07/customui"" >");
 
             // The suggestion tag joins three parts; {2} is the delimiter passed in. The click
@@ -1272,7 +1270,7 @@ namespace Ralmevik.Core
             // gives null.
             imageResource = resource.GetObject(iconName + displayType) as Image;
 
-            return imageResource ?? null;
+            return imageResource;
         }
 
         public async Task OnSGAutoScanButtonClick(IRibbonControl control, bool isPressed)
