@@ -150,18 +150,18 @@ namespace Ralmevik.Core.SidePanels
             }
             else
             {
-                string connersID;
+                string correctionType;
                 if (!string.IsNullOrEmpty(response.b))
                 {
-                    connersID = response.b.Substring(Math.Max(0, response.b.Length - 2));
+                    correctionType = response.b.Substring(Math.Max(0, response.b.Length - 2));
                 }
                 else
                 {
-                    connersID = "";
+                    correctionType = "";
                 }
 
                 cardData = "<div>" +
-                           "<div class=\"card " + (response.t == 6 && connersID != "85" && connersID != "80" ? "warning" : "") + (response.t == 5 ? "unknown" : "") + (response.t != 5 && response.t != 6 ? "other" : "") + "\"" + ">" +
+                           "<div class=\"card " + (response.t == 6 && correctionType != "85" && correctionType != "80" ? "warning" : "") + (response.t == 5 ? "unknown" : "") + (response.t != 5 && response.t != 6 ? "other" : "") + "\"" + ">" +
                            "<div style=\"width: 100%;\">" +
                            "<div>" +
                                "<table style=\"width: 100%;\">" +
@@ -247,21 +247,21 @@ namespace Ralmevik.Core.SidePanels
                     {
                         string countryCode = ProofingRestAPI.ProfileLangCode.Substring(0, 2);
 
-                        string connersID;
+                        string correctionType;
                         if (!string.IsNullOrEmpty(response.b))
                         {
-                            connersID = response.b.Substring(Math.Max(0, response.b.Length - 2));
+                            correctionType = response.b.Substring(Math.Max(0, response.b.Length - 2));
                         }
                         else
                         {
-                            connersID = "";
+                            correctionType = "";
                         }
 
                         switch (response.t)
                         {
                             case (int)Enums.CardType.PlainLanguage: // Plain Language Suggestions
 
-                                if (connersID == "90" || connersID == "91")
+                                if (correctionType == "90" || correctionType == "91")
                                 {
                                     switch (countryCode.ToLower())
                                     {
@@ -279,7 +279,7 @@ namespace Ralmevik.Core.SidePanels
                                 break;
                             case 6: // Usage/Punctuation
 
-                                if (connersID == "80")
+                                if (correctionType == "80")
                                 {
                                     switch (countryCode.ToLower())
                                     {
@@ -294,7 +294,7 @@ namespace Ralmevik.Core.SidePanels
                                             break;
                                     };
                                 }
-                                else if (connersID == "85") // Tones
+                                else if (correctionType == "85") // Tones
                                 {
                                     style = (countryCode.ToLower() == "en") ? "imgSynonyms-EN-US imgDisplay spriteImages" : "imgSynonyms-EN-US imgDisplay spriteImages";
                                 }
@@ -307,8 +307,8 @@ namespace Ralmevik.Core.SidePanels
                     style = "primaryDictionary imgDisplay spriteImages";
                     break;
                 case (int)Enums.PointOfOrderStatus.PrecisePartnerList: // Precise partner dictionaries
-                    string fonts = response.n;
-                    switch (fonts)
+                    string sourceName = response.n;
+                    switch (sourceName)
                     {
                         case "AP":
                         case "Associated Press Stylebook":
@@ -325,7 +325,7 @@ namespace Ralmevik.Core.SidePanels
                             break;
 
                         default:
-                            if (!string.IsNullOrEmpty(fonts) && fonts.ToLower().IndexOf("webster") > -1)
+                            if (!string.IsNullOrEmpty(sourceName) && sourceName.ToLower().IndexOf("webster") > -1)
                             {
                                 style = "imgWebster imgDisplay spriteImages";
                             }

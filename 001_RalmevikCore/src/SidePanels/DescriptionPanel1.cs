@@ -733,18 +733,18 @@ namespace Ralmevik.Core.SidePanels
                 case (int)EngineSuggestionSource.AustralianDictionary:
                 case (int)EngineSuggestionSource.GermanDictionary:
                     {
-                        string sald = response.n;
-                        if (sald == "AP" || sald == "Associated Press Stylebook")
+                        string sourceName = response.n;
+                        if (sourceName == "AP" || sourceName == "Associated Press Stylebook")
                         {
                             imgClass = "imgDisplay";
                             sourceIconPath = APIconPath;
                         }
-                        else if (sald == "CP" || sald == "Canadian Press stylebooks")
+                        else if (sourceName == "CP" || sourceName == "Canadian Press stylebooks")
                         {
                             imgClass = "imgDisplay";
                             sourceIconPath = CPIconPath;
                         }
-                        else if (sald == "NYT")
+                        else if (sourceName == "NYT")
                         {
                             imgClass = "imgDisplay";
                             sourceIconPath = NYTIconPath;                            
