@@ -182,7 +182,7 @@ namespace Ralmevik.Core.SidePanels
         private async void Button_Click(object sender, HtmlElementEventArgs e)
         {
             HtmlElement clickedElement = sender as HtmlElement;
-            if (clickedElement == null || clickedElement == null)
+            if (clickedElement == null)
             {
                 return;
             }
