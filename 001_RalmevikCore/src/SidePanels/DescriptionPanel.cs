@@ -161,15 +161,15 @@ namespace Ralmevik.Core.SidePanels
                 }
 
                 cardData = "<div>" +
-                           "<div class=\"card " + (response.t == 6 && correctionType != "85" && correctionType != "80" ? "warning" : "") + (response.t == 5 ? "unknown" : "") + (response.t != 5 && response.t != 6 ? "other" : "") + "\"" + ">" +
+                           "<div class=\"card " + (response.t == (int)EngineSuggestionType.Protection && correctionType != "85" && correctionType != "80" ? "warning" : "") + (response.t == (int)EngineSuggestionType.Unknown ? "unknown" : "") + (response.t != (int)EngineSuggestionType.Unknown && response.t != (int)EngineSuggestionType.Protection ? "other" : "") + "\"" + ">" +
                            "<div style=\"width: 100%;\">" +
                            "<div>" +
                                "<table style=\"width: 100%;\">" +
                                    "<tr>" +
-                                       "<td style=\"width: 85%;\">" + (response.t != 5 && response.t != 6 && response.s != response.c ? "<span style='color:red;text-decoration:line-through' class=\"find\"><span style=\"color: black\">" + WebUtility.HtmlEncode(GetModifiedResponseString(response.s)) + "</span>" : "<span class=\"find\">" + WebUtility.HtmlEncode(response.s)) + "</span>" + "</td>" +
+                                       "<td style=\"width: 85%;\">" + (response.t != (int)EngineSuggestionType.Unknown && response.t != (int)EngineSuggestionType.Protection && response.s != response.c ? "<span style='color:red;text-decoration:line-through' class=\"find\"><span style=\"color: black\">" + WebUtility.HtmlEncode(GetModifiedResponseString(response.s)) + "</span>" : "<span class=\"find\">" + WebUtility.HtmlEncode(response.s)) + "</span>" + "</td>" +
                                        "<td style=\"width: 15%;\">" + "<span class=\"" + GetCSSStyleClass(response) + "\"></span>" + "</td>" +
                                    "</tr>" +
-                                    (response.t != 5 && response.t != 6 && response.s != response.c ? "<tr><td style=\"width= 100%\">" + "<span class=\"find\">" + GetParagraphData(response.c) + "</span>" + "</td></tr>" : "") +
+                                    (response.t != (int)EngineSuggestionType.Unknown && response.t != (int)EngineSuggestionType.Protection && response.s != response.c ? "<tr><td style=\"width= 100%\">" + "<span class=\"find\">" + GetParagraphData(response.c) + "</span>" + "</td></tr>" : "") +
                                "</table>" +
                            "</div>" +
                            "<hr></hr>" +

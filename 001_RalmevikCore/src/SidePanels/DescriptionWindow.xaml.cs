@@ -693,7 +693,7 @@ namespace Ralmevik.Core.SidePanels
         {
             // Skip token types 5 and 6
             // Only show correction buttons when response.s != response.c (text has actually changed)
-            if (response.t != 5 && response.t != 6 && response.s != response.c)
+            if (response.t != (int)EngineSuggestionType.Unknown && response.t != (int)EngineSuggestionType.Protection && response.s != response.c)
             {
                 // ItemsSource is reset before the new list is built so the control drops the old
                 // items.
@@ -848,7 +848,7 @@ namespace Ralmevik.Core.SidePanels
         {
             // Must match the test in LoadCorrectionButtons so the styled text and the buttons
             // agree.
-            bool showCorrections = response.t != 5 && response.t != 6 && response.s != response.c;
+            bool showCorrections = response.t != (int)EngineSuggestionType.Unknown && response.t != (int)EngineSuggestionType.Protection && response.s != response.c;
             TextBlock styledTextBlock = windowHelper.BuildStyledTextBlock(response, response.s, showCorrections);
             tbErrorString.Inlines.Clear();
             foreach (var inline in styledTextBlock.Inlines)
