@@ -171,8 +171,8 @@ namespace Ralmevik.Core.SidePanels
                 return Instance;
 
             // 2) Fallback: search live WPF windows for a DescriptionWindow that's visible
-            var dispatcher = Application.Current;
-            if (dispatcher != null)
+            var application = Application.Current;
+            if (application != null)
             {
                 var found = Application.Current.Windows
                                             .OfType<DescriptionWindow>()
