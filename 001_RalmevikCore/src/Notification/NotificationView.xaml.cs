@@ -162,10 +162,10 @@ namespace Ralmevik.Core.Notification
                 {
                     if (_appManager.IsStyleGuardMode || _appManager.IsStyleGuardDevMode)
                     {
-                        NotificationAPI NotificationAPI = new NotificationAPI(_appManager);
+                        NotificationAPI notificationAPI = new NotificationAPI(_appManager);
 
                         // set some service values
-                        await NotificationAPI.CheckForUpdatedVersionAsync();
+                        await notificationAPI.CheckForUpdatedVersionAsync();
 
                         if (NotificationAPI.NotificationResponse != null)
                         {
@@ -256,14 +256,14 @@ namespace Ralmevik.Core.Notification
             {
                 _fadeOutTimer.Stop();
             }
-            FadOutAndClose();
+            FadeOutAndClose();
         }
 
         /// <summary>
         /// Fades from 1 to 0 over 0.5 s, then hides and drops the animation, so that a later
         /// opacity set shows the window again.
         /// </summary>
-        public void FadOutAndClose()
+        public void FadeOutAndClose()
         {
             try
             {
