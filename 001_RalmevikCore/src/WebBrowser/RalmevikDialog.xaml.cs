@@ -28,7 +28,7 @@ namespace Ralmevik.Core.WebBrowser
         {
             InitializeComponent();
             appManager = ApplicationManager.GetInstance();
-            Loaded += MainWindow_Loaded;
+            Loaded += RalmevikDialog_Loaded;
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Ralmevik.Core.WebBrowser
         /// SizeChanged is wired only after initialisation ends, whether it succeeded or failed, so
         /// width enforcement never runs before that.
         /// </summary>
-        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void RalmevikDialog_Loaded(object sender, RoutedEventArgs e)
         {
             await InitializeWebView2Async();
             SizeChanged += RalmevikDialog_SizeChanged;
@@ -140,12 +140,12 @@ namespace Ralmevik.Core.WebBrowser
                 parameters += "&ui=" + canShowUI.ToString();
             }
             parameters += content;
-            Uri url2 = new Uri(url, UriKind.RelativeOrAbsolute);
+            Uri uri = new Uri(url, UriKind.RelativeOrAbsolute);
             // The header block ends with a line break, which is "\r\n" on Windows.
             string headers = $"Content-Type: application/x-www-form-urlencoded{Environment.NewLine}";
             MemoryStream postDataStream = new MemoryStream(Encoding.UTF8.GetBytes(parameters));
-            CoreWebView2WebResourceRequest request2 = webView.CoreWebView2.Environment.CreateWebResourceRequest(url2.ToString(), "POST", postDataStream, headers);
-            webView.CoreWebView2.NavigateWithWebResourceRequest(request2);
+            CoreWebView2WebResourceRequest request = webView.CoreWebView2.Environment.CreateWebResourceRequest(uri.ToString(), "POST", postDataStream, headers);
+            webView.CoreWebView2.NavigateWithWebResourceRequest(request);
         }
 
         /// <summary>
@@ -172,11 +172,11 @@ namespace Ralmevik.Core.WebBrowser
                 parameters += "&ui=" + canShowUI.ToString();
             }
             parameters += content;
-            Uri url2 = new Uri(url, UriKind.RelativeOrAbsolute);
+            Uri uri = new Uri(url, UriKind.RelativeOrAbsolute);
             string headers = $"Content-Type: application/x-www-form-urlencoded{Environment.NewLine}";
             MemoryStream postDataStream = new MemoryStream(Encoding.UTF8.GetBytes(parameters));
-            CoreWebView2WebResourceRequest request2 = webView.CoreWebView2.Environment.CreateWebResourceRequest(url2.ToString(), "POST", postDataStream, headers);
-            webView.CoreWebView2.NavigateWithWebResourceRequest(request2);
+            CoreWebView2WebResourceRequest request = webView.CoreWebView2.Environment.CreateWebResourceRequest(uri.ToString(), "POST", postDataStream, headers);
+            webView.CoreWebView2.NavigateWithWebResourceRequest(request);
         }
 
         public void NavigateToURL(string url)
@@ -249,7 +249,7 @@ namespace Ralmevik.Core.WebBrowser
         /// Fires on every navigation's DOMContentLoaded, so the script for the current Id runs
         /// again after each page load.
         /// </summary>
-        private async void CoreWebView2_DOMContentLoaded(object sender, CoreWebView2DOMContentLoadedEventArgs evtAgrs)
+        private async void CoreWebView2_DOMContentLoaded(object sender, CoreWebView2DOMContentLoadedEventArgs e)
         {
             if (IsRalmevikAboutDialog || IsPelrilorAboutDialog)
             {
