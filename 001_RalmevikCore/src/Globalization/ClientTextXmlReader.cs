@@ -88,7 +88,7 @@ namespace Ralmevik.Core.Globalization
 
                 // The stylesheet is applied to built-in and downloaded texts alike, so both must
                 // share the element layout it expects.
-                Stream xsLTStream = AssemblyUtils.GetResourceStream("Ralmevik.Core.Resources.Langauge.convertClientTexts2AppSpecific.xslt");
+                Stream xsltStream = AssemblyUtils.GetResourceStream("Ralmevik.Core.Resources.Langauge.convertClientTexts2AppSpecific.xslt");
 
                 Processor processor = new Processor();
                 DocumentBuilder builder = processor.NewDocumentBuilder();
@@ -100,7 +100,7 @@ namespace Ralmevik.Core.Globalization
 
                 // Compile the XSLT stylesheet
                 XsltCompiler compiler = processor.NewXsltCompiler();
-                XsltExecutable exec = compiler.Compile(xsLTStream);
+                XsltExecutable exec = compiler.Compile(xsltStream);
                 XsltTransformer transformer = exec.Load();
                 transformer.InitialContextNode = source;
                 // The stylesheet receives the mode in lower case, such as "pelrilor" for PELRILOR,
@@ -182,7 +182,7 @@ namespace Ralmevik.Core.Globalization
                 return styleGuardInstance;
             }
             // Any other mode has no texts and gets null.
-            return null; ;
+            return null;
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace Ralmevik.Core.Globalization
                         HttpLoggingUtils.LogRequestAsync(logger, "GetUrlStreamSynchronously", request).GetAwaiter().GetResult();
                         using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
                         {
-                            var response_stream = HttpLoggingUtils.ReadAndLogResponseAsync(logger, "GetUrlStreamSynchronously", request, response).GetAwaiter().GetResult();
+                            var responseBody = HttpLoggingUtils.ReadAndLogResponseAsync(logger, "GetUrlStreamSynchronously", request, response).GetAwaiter().GetResult();
 
                             // The response body is read and logged before the status check, so
                             // failed responses are logged too.
@@ -236,7 +236,7 @@ namespace Ralmevik.Core.Globalization
                                 return null;
 
                             // Convert JSON to XML
-                            var xmlDocument = JsonConvert.DeserializeXNode(response_stream, "root");
+                            var xmlDocument = JsonConvert.DeserializeXNode(responseBody, "root");
                             // Access the properties within the outer JSON object
                             var rootElement = xmlDocument?.Root; //root
                             var clientNode = rootElement?.Element("client");
