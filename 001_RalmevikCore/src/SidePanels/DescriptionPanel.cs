@@ -185,9 +185,7 @@ namespace Ralmevik.Core.SidePanels
 
             }
 
-            string htmlData = WrapIntoHTML(cardData);
-
-            return htmlData;
+            return WrapIntoHTML(cardData);
         }
 
         private string GetParagraphData(string c)

@@ -1187,9 +1187,7 @@ namespace Ralmevik.Core.SidePanels
 
                 // Convert the image bytes to a Base64 string
                 byte[] imageBytes = ms.ToArray();
-                string base64String = "data:image/png;base64," + Convert.ToBase64String(imageBytes);
-
-                return base64String;
+                return "data:image/png;base64," + Convert.ToBase64String(imageBytes);
             }
         }
 
