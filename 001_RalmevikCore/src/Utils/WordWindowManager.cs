@@ -101,8 +101,7 @@ namespace Ralmevik.Core.Utils
 				lpwndpl.length = Marshal.SizeOf(typeof(WINDOWPLACEMENT));
 				if (GetWindowPlacement(_wordHandle, ref lpwndpl))
 				{
-					// 2 is the minimised show command, the same value as SW_SHOWMINIMIZED.
-					if (lpwndpl.showCmd == 2)
+					if (lpwndpl.showCmd == SW_SHOWMINIMIZED)
 					{
 						if (_attachedWindow.WindowState != WindowState.Minimized)
 						{
