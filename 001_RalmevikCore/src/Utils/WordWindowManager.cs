@@ -96,12 +96,12 @@ namespace Ralmevik.Core.Utils
 			// restores it to Normal, and Topmost is re-evaluated on each tick.
 			_stateTimer.Tick += delegate
 			{
-				WINDOWPLACEMENT lpwndpl = default(WINDOWPLACEMENT);
+				WINDOWPLACEMENT placement = default(WINDOWPLACEMENT);
 				// GetWindowPlacement needs length set to the struct size before the call.
-				lpwndpl.length = Marshal.SizeOf(typeof(WINDOWPLACEMENT));
-				if (GetWindowPlacement(_wordHandle, ref lpwndpl))
+				placement.length = Marshal.SizeOf(typeof(WINDOWPLACEMENT));
+				if (GetWindowPlacement(_wordHandle, ref placement))
 				{
-					if (lpwndpl.showCmd == SW_SHOWMINIMIZED)
+					if (placement.showCmd == SW_SHOWMINIMIZED)
 					{
 						if (_attachedWindow.WindowState != WindowState.Minimized)
 						{
@@ -135,12 +135,12 @@ namespace Ralmevik.Core.Utils
 			}
 			// A dialog or other window of the same process in front still counts as the word
 			// processor being in the foreground.
-			GetWindowThreadProcessId(wordHandle, out var lpdwProcessId);
-			GetWindowThreadProcessId(foregroundWindow, out var lpdwProcessId2);
+			GetWindowThreadProcessId(wordHandle, out var wordProcessId);
+			GetWindowThreadProcessId(foregroundWindow, out var foregroundProcessId);
 			// A process id of 0 means the handle could not be resolved, so it never matches.
-			if (lpdwProcessId != 0)
+			if (wordProcessId != 0)
 			{
-				return lpdwProcessId == lpdwProcessId2;
+				return wordProcessId == foregroundProcessId;
 			}
 			return false;
 		}
