@@ -19,14 +19,14 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static List<int> RemoveChanged(Document document, Selection selection, IList<Tuple<Range, string>> findings)
         {
-            // Despite its name, retiredSpans holds the findings that stay, and their underline is
+            // keptSpans holds the findings that stay, and their underline is
             // protected.
             List<int> removed = new List<int>();
-            List<Tuple<int, int>> retiredSpans = new List<Tuple<int, int>>();
+            List<Tuple<int, int>> keptSpans = new List<Tuple<int, int>>();
             for (int i = 0; i < findings.Count; i++)
             {
                 Range range = findings[i].Item1;
-                string suggestion = findings[i].Item2;
+                string findingText = findings[i].Item2;
                 try
                 {
                     // A null range is not checked against the document; it counts as retired
@@ -39,17 +39,17 @@ namespace Ralmevik.Core.Utils
                     }
 
                     string rangeText = range == null ? null : range.Text;
-                    // Kept when either the raw or the normalized text still equals the suggestion.
+                    // Kept when either the raw or the normalized text still equals the finding's text.
                     bool retired = range == null
-                        || (!string.Equals(rangeText, suggestion, StringComparison.Ordinal)
-                            && !string.Equals(WordTextOffsetMapper.ReadNormalized(range), suggestion, StringComparison.Ordinal));
+                        || (!string.Equals(rangeText, findingText, StringComparison.Ordinal)
+                            && !string.Equals(WordTextOffsetMapper.ReadNormalized(range), findingText, StringComparison.Ordinal));
 
                     // The text still starts with the finding: narrow the range back to it.
-                    if (retired && range != null && !string.IsNullOrEmpty(suggestion) && WordTextOffsetMapper.ReadNormalized(range).StartsWith(suggestion, StringComparison.Ordinal))
+                    if (retired && range != null && !string.IsNullOrEmpty(findingText) && WordTextOffsetMapper.ReadNormalized(range).StartsWith(findingText, StringComparison.Ordinal))
                     {
-                        // Narrows the range to the suggestion and keeps the finding, but only when
+                        // Narrows the range to the finding's text and keeps the finding, but only when
                         // the mapped range checks out again.
-                        Range hull = WordTextOffsetMapper.TryMap(range, 0, suggestion.Length, suggestion);
+                        Range hull = WordTextOffsetMapper.TryMap(range, 0, findingText.Length, findingText);
                         if (hull != null)
                         {
                             range.SetRange(hull.Start, hull.End);
@@ -58,15 +58,15 @@ namespace Ralmevik.Core.Utils
                     }
 
                     // A finding that now touches a letter or digit on either side has become part of a longer word.
-                    if (!retired && !string.IsNullOrEmpty(suggestion))
+                    if (!retired && !string.IsNullOrEmpty(findingText))
                     {
-                        // Checks word boundaries only when the suggestion itself starts or ends in
+                        // Checks word boundaries only when the finding's text itself starts or ends in
                         // a letter or digit.
-                        if (char.IsLetterOrDigit(suggestion[0]) && range.Start > document.Content.Start
+                        if (char.IsLetterOrDigit(findingText[0]) && range.Start > document.Content.Start
                             && IsWord(document.Range(range.Start - 1, range.Start).Text))
                             retired = true;
 
-                        if (!retired && char.IsLetterOrDigit(suggestion[suggestion.Length - 1])
+                        if (!retired && char.IsLetterOrDigit(findingText[findingText.Length - 1])
                             && range.End < document.Content.End
                             && IsWord(document.Range(range.End, range.End + 1).Text))
                             retired = true;
@@ -80,7 +80,7 @@ namespace Ralmevik.Core.Utils
                     {
                         // The spans of kept findings are recorded so that clearing never touches
                         // their underline.
-                        retiredSpans.Add(Tuple.Create(range.Start, range.End));
+                        keptSpans.Add(Tuple.Create(range.Start, range.End));
                     }
                 }
                 catch (System.Runtime.InteropServices.COMException)
@@ -115,8 +115,8 @@ namespace Ralmevik.Core.Utils
                         // typed text.
                         while (position < document.Content.End)
                         {
-                            bool retiredSpan = retiredSpans.Any(span => span.Item1 <= position && span.Item2 > position);
-                            bool looksLikeOurs = !retiredSpan && WordUnderlineGuard.IsStyleGuard(document.Range(position, position + 1));
+                            bool inKeptSpan = keptSpans.Any(span => span.Item1 <= position && span.Item2 > position);
+                            bool looksLikeOurs = !inKeptSpan && WordUnderlineGuard.IsStyleGuard(document.Range(position, position + 1));
                             if (looksLikeOurs && styleStart < 0) styleStart = position;
                             if (!looksLikeOurs && styleStart >= 0)
                             {
@@ -144,7 +144,7 @@ namespace Ralmevik.Core.Utils
                         // A collapsed caret inside the cleared area would carry the underline on into new typing.
                         if (selection != null && selection.Start == selection.End
                             && selection.Start >= start && selection.Start <= lastReadEnd
-                            && !retiredSpans.Any(span => span.Item1 <= selection.Start && span.Item2 > selection.Start)
+                            && !keptSpans.Any(span => span.Item1 <= selection.Start && span.Item2 > selection.Start)
                             && WordUnderlineGuard.IsStyleGuard(selection.Font.Underline, (int)selection.Font.UnderlineColor))
                             selection.Font.Underline = WdUnderline.wdUnderlineNone;
                     }
