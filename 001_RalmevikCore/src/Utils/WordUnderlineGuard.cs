@@ -100,12 +100,12 @@ namespace Ralmevik.Core.Utils
                 {
                     continue;
                 }
-                var replacement = document.Range(found.Start, end);
-                if (!string.Equals(replacement.Text, expected, StringComparison.Ordinal))
+                var expectedRange = document.Range(found.Start, end);
+                if (!string.Equals(expectedRange.Text, expected, StringComparison.Ordinal))
                 {
                     continue;
                 }
-                found.SetRange(replacement.Start, replacement.End);
+                found.SetRange(expectedRange.Start, expectedRange.End);
                 ranges.Add(found);
             }
             foreach (var marked in ranges)
