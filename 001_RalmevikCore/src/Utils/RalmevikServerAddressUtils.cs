@@ -388,13 +388,13 @@ namespace Ralmevik.Core.Utils
 
         public static void RemoveServerAddress(string serverAddress)
         {
-            XElement allServerAddress = GetServerAddressXMLElement(serverAddress);
+            XElement serverElement = GetServerAddressXMLElement(serverAddress);
 
-            if (allServerAddress != null)
+            if (serverElement != null)
             {
-                XDocument document = allServerAddress.Document;
+                XDocument document = serverElement.Document;
 
-                allServerAddress.Remove();
+                serverElement.Remove();
 
                 document.Save(GetServerAddressesFilePath());
 
