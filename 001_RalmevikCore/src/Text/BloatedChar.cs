@@ -24,9 +24,9 @@ namespace Ralmevik.Core.Text
             bool isObjectEquals = false;
             if(obj is BloatedChar)
             {
-                BloatedChar temp = obj as BloatedChar;
-                if (this.Start == temp.Start && this.End == temp.End &&
-                    this.PlainText == temp.PlainText)
+                BloatedChar other = obj as BloatedChar;
+                if (this.Start == other.Start && this.End == other.End &&
+                    this.PlainText == other.PlainText)
                     isObjectEquals = true;
             }
             return isObjectEquals;

@@ -25,10 +25,10 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static string NormalizeText(string text)
         {
-            char inlineImage = CharacterUtils.GetPlaceHolderChar();
+            char placeHolder = CharacterUtils.GetPlaceHolderChar();
             // Placeholder, hyphen and hyphen substitute come from CharacterUtils, and mapping
             // works only while both sides use the same ones.
-            return text.ReplaceTableDefinationChars(inlineImage).DisarmString(inlineImage, CharacterUtils.GetHyphenChar(), CharacterUtils.GetHyphenSubstitute());
+            return text.ReplaceTableDefinationChars(placeHolder).DisarmString(placeHolder, CharacterUtils.GetHyphenChar(), CharacterUtils.GetHyphenSubstitute());
         }
 
         /// <summary>

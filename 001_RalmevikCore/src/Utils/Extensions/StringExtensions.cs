@@ -12,9 +12,9 @@ namespace Ralmevik.Core.Utils.Extensions
         {
             try
             {
-                char tempAsChar = Convert.ToChar(7);
-                plainString = plainString.Replace(new string(tempAsChar, 3), new string(placeHolderChar, 3));
-                plainString = plainString.Replace(tempAsChar.ToString(), string.Empty);
+                char cellMark = Convert.ToChar(7);
+                plainString = plainString.Replace(new string(cellMark, 3), new string(placeHolderChar, 3));
+                plainString = plainString.Replace(cellMark.ToString(), string.Empty);
 
                 return plainString;
             }
@@ -33,13 +33,13 @@ namespace Ralmevik.Core.Utils.Extensions
             {
                 if (chr == 30)
                 {
-                    char tempAsChar = Convert.ToChar(chr);
-                    armedString = armedString.Replace(tempAsChar, '-');                    
+                    char controlChar = Convert.ToChar(chr);
+                    armedString = armedString.Replace(controlChar, '-');                    
                 }
                 else if (chr != 9)
                 {
-                    char tempAsChar = Convert.ToChar(chr);
-                    armedString = armedString.Replace(tempAsChar, cR);
+                    char controlChar = Convert.ToChar(chr);
+                    armedString = armedString.Replace(controlChar, cR);
                 }
             }
             armedString = armedString.Replace(hyphenChar, hyphenSubstitute);
