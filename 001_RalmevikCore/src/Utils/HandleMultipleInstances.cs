@@ -93,8 +93,8 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static List<ReConstructedApiResponse> GetGlobalApiResponseFromDictionary()
         {
-            var api = ApplicationManager.GetInstance();
-            var editorObj = api.GetEditorObject(null);
+            var appManager = ApplicationManager.GetInstance();
+            var editorObj = appManager.GetEditorObject(null);
             if (editorObj != null && _globalAPIResponseDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _globalAPIResponseDictionary.TryGetValue(editorKey, out var valuelist))
             {
                 return valuelist;
@@ -151,8 +151,8 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static List<ReConstructedApiResponse> GetGlobalIgnoredWordsFromDictionary()
         {
-            var api = ApplicationManager.GetInstance();
-            var editorObj = api.GetEditorObject(null);
+            var appManager = ApplicationManager.GetInstance();
+            var editorObj = appManager.GetEditorObject(null);
             if (editorObj != null && _globalIgnoredWordsDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _globalIgnoredWordsDictionary.TryGetValue(editorKey, out var valuelist))
             {
                 return valuelist;
@@ -176,7 +176,7 @@ namespace Ralmevik.Core.Utils
         {
             // Overwrites the existing text or adds it. The TryGetValue check only chooses between
             // indexer and Add.
-            if (_tempEachDocumentText.Count > 0 && _tempEachDocumentText.TryGetValue(key, out var curpos))
+            if (_tempEachDocumentText.Count > 0 && _tempEachDocumentText.TryGetValue(key, out var existingText))
             {
                 _tempEachDocumentText[key] = text;
             }
@@ -187,8 +187,8 @@ namespace Ralmevik.Core.Utils
         }
         public static string Get_TempEachDocumentTextDictionary()
         {
-            var api = ApplicationManager.GetInstance();
-            var editorObj = api.GetEditorObject(null);
+            var appManager = ApplicationManager.GetInstance();
+            var editorObj = appManager.GetEditorObject(null);
             // GenerateUniqueKey tolerates null and returns null, which the key check below
             // catches.
             var key = GenerateUniqueKey(editorObj);
@@ -228,8 +228,8 @@ namespace Ralmevik.Core.Utils
         {
             try
             {
-                var api = ApplicationManager.GetInstance();
-                var editorObj = api.GetEditorObject(null);
+                var appManager = ApplicationManager.GetInstance();
+                var editorObj = appManager.GetEditorObject(null);
                 var key = editorObj == null ? null : GenerateUniqueKey(editorObj);
                 if (!string.IsNullOrWhiteSpace(key))
                 {
@@ -253,7 +253,7 @@ namespace Ralmevik.Core.Utils
         }
         public static async Task AddTo_TempParaCountDictionary(string key, int paraCount)
         {
-            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var curpos))
+            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var existingParaCount))
             {
                 _tempParaCountDictionary[key] = paraCount;
             }
@@ -264,8 +264,8 @@ namespace Ralmevik.Core.Utils
         }
         public static int Get_TempParaCountDictionary()
         {
-            var api = ApplicationManager.GetInstance();
-            var editorObj = api.GetEditorObject(null);
+            var appManager = ApplicationManager.GetInstance();
+            var editorObj = appManager.GetEditorObject(null);
             if (editorObj != null && _tempParaCountDictionary.Count > 0 && GenerateUniqueKey(editorObj) is string editorKey && _tempParaCountDictionary.TryGetValue(editorKey, out var count))
             {
                 return count;
@@ -278,7 +278,7 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static async Task ClearTempParaCountDictionary(string key)
         {
-            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var valuelist))
+            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var existingParaCount))
             {
                 _tempParaCountDictionary[key] = 0;
             }
@@ -384,16 +384,16 @@ namespace Ralmevik.Core.Utils
                 else if (editorObj is NoteItem noteForKey) { docKey = noteForKey.EntryID; }
                 else if (editorObj is Microsoft.Office.Interop.Word.Document wordDocObj)
                 {
-                    var outlookApp = ApplicationManager.GetInstance();
+                    var appManager = ApplicationManager.GetInstance();
                     // In Outlook the compose body is a Word document, so the message key is
                     // preferred. If fetching the mail fails, it falls back to the document name.
-                    if (outlookApp.IsOutlookApplication)
+                    if (appManager.IsOutlookApplication)
                     {
                         // Prefer the compose message's key over the document name, so
                         // content addressing the same message always resolves to the same key.
                         try
                         {
-                            var mail = outlookApp.GetActiveComposeMailItem();
+                            var mail = appManager.GetActiveComposeMailItem();
                             if (mail != null)
                             {
                                 return OutlookService.GetMessageKey(mail);
