@@ -831,7 +831,7 @@ public partial class ExplorerWrapper
             if (token.IsCancellationRequested ||
                 (inspectorForDocument != null && closingInspectors.Contains(inspectorForDocument)) ||
                 (document != null && ReferenceEquals(document, _closingInlineResponseDocument)) ||
-                selectionStart == HandleMultipleInstances.Get_TemCurposDictionary()) return;
+                selectionStart == HandleMultipleInstances.Get_TempCurposDictionary()) return;
 
             await HandleMultipleInstances.AddTo_TempCurposDictionary(
                 HandleMultipleInstances.GenerateUniqueKey(document), selectionStart);

@@ -479,7 +479,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 
             // The cursor position is stored when nothing has been stored yet or when the stored
             // value lies beyond the current cursor. The writes are started without awaiting them.
-            if (HandleMultipleInstances.Get_TemCurposDictionary() == 0 || HandleMultipleInstances.Get_TemCurposDictionary() > cursorPosition)
+            if (HandleMultipleInstances.Get_TempCurposDictionary() == 0 || HandleMultipleInstances.Get_TempCurposDictionary() > cursorPosition)
             {
                 _ = HandleMultipleInstances.AddTo_TempCurposDictionary(HandleMultipleInstances.GenerateUniqueKey(doc), cursorPosition).GetAwaiter();
             }

@@ -224,7 +224,7 @@ namespace Ralmevik.Core.Utils
                 _tempCurposDictionary[key] = curpos;
             }
         }
-        public static int Get_TemCurposDictionary()
+        public static int Get_TempCurposDictionary()
         {
             try
             {

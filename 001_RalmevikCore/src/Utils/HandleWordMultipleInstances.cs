@@ -147,7 +147,7 @@ namespace Ralmevik.Core.Utils
             }
         }
 
-        public static int Get_TemCurposDictionary()
+        public static int Get_TempCurposDictionary()
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
