@@ -135,7 +135,7 @@ namespace Ralmevik.Core.Utils
         private static Dictionary<string, int> _tempCurposDictionary = new Dictionary<string, int>();
         public static async Task AddTo_TempCurposDictionary(string key, int curpos)
         {
-            if (_tempCurposDictionary.Count > 0 && _tempCurposDictionary.TryGetValue(key, out var _temp_curpos))
+            if (_tempCurposDictionary.Count > 0 && _tempCurposDictionary.TryGetValue(key, out var existingCurpos))
             {
                 // An existing key is overwritten, so only the latest cursor position per document
                 // is kept.
@@ -151,9 +151,9 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempCurposDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempCurposDictionary.TryGetValue(editorKey, out var _temp_Curpos)))
+                    (_tempCurposDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempCurposDictionary.TryGetValue(editorKey, out var curpos)))
             {
-                return _temp_Curpos;
+                return curpos;
             }
 
             // With no stored position the fallback is 1 in PowerPoint and 0 elsewhere, so callers
@@ -167,7 +167,7 @@ namespace Ralmevik.Core.Utils
         private static Dictionary<string, int> _tempParaCountDictionary = new Dictionary<string, int>();
         public static async Task AddTo_TempParaCountDictionary(string key, int paraCount)
         {
-            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var _temp_paraCount))
+            if (_tempParaCountDictionary.Count > 0 && _tempParaCountDictionary.TryGetValue(key, out var existingParaCount))
             {
                 _tempParaCountDictionary[key] = paraCount;
             }
@@ -185,9 +185,9 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempParaCountDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempParaCountDictionary.TryGetValue(editorKey, out var _temp_paraCount)))
+                    (_tempParaCountDictionary.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempParaCountDictionary.TryGetValue(editorKey, out var paraCount)))
             {
-                return _temp_paraCount;
+                return paraCount;
             }
 
             return 0;
@@ -196,7 +196,7 @@ namespace Ralmevik.Core.Utils
         private static Dictionary<string, string> _tempEachDocumentText = new Dictionary<string, string>();
         public static async Task AddTo_TempEachDocumentTextDictionary(string key, string text)
         {
-            if (_tempEachDocumentText.Count > 0 && _tempEachDocumentText.TryGetValue(key, out string _temp_text))
+            if (_tempEachDocumentText.Count > 0 && _tempEachDocumentText.TryGetValue(key, out string existingText))
             {
                 _tempEachDocumentText[key] = text;
             }
@@ -213,9 +213,9 @@ namespace Ralmevik.Core.Utils
         {
             var currentDoc = ApplicationManager.GetInstance().GetEditorObject();
             if (currentDoc != null &&
-                    (_tempEachDocumentText.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempEachDocumentText.TryGetValue(editorKey, out var _temp_text)))
+                    (_tempEachDocumentText.Count > 0 && GenerateUniqueKey(currentDoc) is string editorKey && _tempEachDocumentText.TryGetValue(editorKey, out var text)))
             {
-                return _temp_text;
+                return text;
             }
 
             return "";
