@@ -768,13 +768,13 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             }
             return pane?.Control as T;
         }
-        private bool IsDescriptionWindow(CustomTaskPane window)
+        private bool IsDescriptionWindow(CustomTaskPane pane)
         {
-            return GetHostedControl<DescriptionWindow>(window) != null;
+            return GetHostedControl<DescriptionWindow>(pane) != null;
         }
-        private bool IsLoginWindow(CustomTaskPane window)
+        private bool IsLoginWindow(CustomTaskPane pane)
         {
-            return GetHostedControl<LoginWindow>(window) != null;
+            return GetHostedControl<LoginWindow>(pane) != null;
         }
 
         /// <summary>

@@ -71,9 +71,9 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 				? OfficeAuthSession.HasAccessToken
 				: PelrilorSettingsUtils.isUserLoggedIn;
 
-		private bool IsDescriptionWindow(CustomTaskPane window) => GetHostedControl<DescriptionWindow>(window) != null;
+		private bool IsDescriptionWindow(CustomTaskPane pane) => GetHostedControl<DescriptionWindow>(pane) != null;
 
-		private bool IsLoginWindow(CustomTaskPane window) => GetHostedControl<LoginWindow>(window) != null;
+		private bool IsLoginWindow(CustomTaskPane pane) => GetHostedControl<LoginWindow>(pane) != null;
 
 		public void ToggleCustomTaskPaneVisibility(Microsoft.Office.Interop.PowerPoint.Presentation presentation, ReConstructedApiResponse response = null)
 		{
@@ -274,16 +274,16 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 		{
 			try
 			{
-				foreach (CustomTaskPane window in _ctpCollection)
+				foreach (CustomTaskPane pane in _ctpCollection)
 				{
 					// Panes are compared by reference against the caller's dictionary. Panes that
 					// are not listed and host neither window are left untouched.
-					if (!taskPanes.Values.Contains(window))
+					if (!taskPanes.Values.Contains(pane))
 					{
-						if (GetHostedControl<DescriptionWindow>(window) != null ||
-							GetHostedControl<LoginWindow>(window) != null)
+						if (GetHostedControl<DescriptionWindow>(pane) != null ||
+							GetHostedControl<LoginWindow>(pane) != null)
 						{
-							window.Visible = false;
+							pane.Visible = false;
 						}
 					}
 				}

@@ -360,13 +360,13 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         {
             try
             {
-                foreach (CustomTaskPane chrome in _ctpCollection)
+                foreach (CustomTaskPane pane in _ctpCollection)
                 {
-                    if (!taskPanes.Values.Contains(chrome))
+                    if (!taskPanes.Values.Contains(pane))
                     {
-                        if (GetHostedControl<DescriptionWindow>(chrome) != null || GetHostedControl<LoginWindow>(chrome) != null)
+                        if (GetHostedControl<DescriptionWindow>(pane) != null || GetHostedControl<LoginWindow>(pane) != null)
                         {
-                            chrome.Visible = false;
+                            pane.Visible = false;
                         }
                     }
                 }
@@ -567,14 +567,14 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             return pane?.Control as T;
         }
 
-        private bool IsDescriptionWindow(CustomTaskPane window)
+        private bool IsDescriptionWindow(CustomTaskPane pane)
         {
-            return GetHostedControl<DescriptionWindow>(window) != null;
+            return GetHostedControl<DescriptionWindow>(pane) != null;
         }
 
-        private bool IsLoginWindow(CustomTaskPane window)
+        private bool IsLoginWindow(CustomTaskPane pane)
         {
-            return GetHostedControl<LoginWindow>(window) != null;
+            return GetHostedControl<LoginWindow>(pane) != null;
         }
 
     }
