@@ -357,8 +357,8 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                 else
                 {
 
-                    var pane = new LoginWindow();
-                    var wpfControl = new LoginPane(pane);
+                    var loginWindow = new LoginWindow();
+                    var wpfControl = new LoginPane(loginWindow);
                     // A persisted refresh cookie without an access token means a silent session
                     // restore may still succeed. The login pane is therefore created hidden, to
                     // avoid flashing it before the restore finishes.
@@ -376,7 +376,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                         // The pane is shown only if the restore fails. The reference check stops
                         // it from showing a pane that has since been replaced or removed for this
                         // key.
-                        pane.SessionInitializationCompleted += initialized =>
+                        loginWindow.SessionInitializationCompleted += initialized =>
                         {
                             if (initialized)
                             {
@@ -410,7 +410,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         private void LoginPane_VisibleChanged(object sender, EventArgs e)
         {
             // Only handle login pane visibility when descriptionbox is enabled i.e. user is logged in
-            if (sender is CustomTaskPane taskPane && taskPane.Control is LoginPane loginWindow && Ribbon.IsAddinEnabled && !taskPane.Visible && IsUserAuthenticated)
+            if (sender is CustomTaskPane taskPane && taskPane.Control is LoginPane loginPane && Ribbon.IsAddinEnabled && !taskPane.Visible && IsUserAuthenticated)
             {
                 Ribbon_CloseLoginCustomTaskPaneEvent();
             }
@@ -907,8 +907,8 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                     // This fallback runs when the property can't be read. A year outside 1900–4000
                     // is treated as an unsent draft, since unsent items carry a placeholder
                     // received time instead of a real one.
-                    var creationTime = mail.ReceivedTime;
-                    return creationTime.Year < 1900 || creationTime.Year > 4000;
+                    var receivedTime = mail.ReceivedTime;
+                    return receivedTime.Year < 1900 || receivedTime.Year > 4000;
                 }
             }
             catch (COMException)
@@ -959,8 +959,8 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         {
             try
             {
-                var customTaskPaneCollection = OutlookApp;
-                string docKey = GetDocumentKey(customTaskPaneCollection?.ActiveWindow() as Inspector);
+                var outlookApp = OutlookApp;
+                string docKey = GetDocumentKey(outlookApp?.ActiveWindow() as Inspector);
                 return _taskPanes.TryGetValue(docKey, out var customTaskPane)
                     && customTaskPane.Visible
                     && customTaskPane.Control is WpfHostControl wpfHostControl

@@ -119,15 +119,15 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 					Ribbon.InvalidateControl("descriptionButton");
 
 					// An empty string is passed when there is no response, so the panel always
-					// receives non-null JSON text.
-					string jsonData = response?.s ?? string.Empty;
+					// receives non-null text.
+					string selectedText = response?.s ?? string.Empty;
 					if (response != null)
 					{
 						ContextMenuFunctions.responseItem = response;
 						ContextMenuFunctions.ppRange = response.PPRange;
 					}
 
-					desc.LoadDescriptionPanelUI(response, jsonData, false);
+					desc.LoadDescriptionPanelUI(response, selectedText, false);
 					return;
 				}
 

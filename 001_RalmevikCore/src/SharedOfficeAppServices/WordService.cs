@@ -139,7 +139,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                     // The response's error text goes to the panel, or an empty string when there
                     // is no response. The final argument tells the panel whether a response was
                     // supplied.
-                    string combinedError = response?.s ?? string.Empty;
+                    string selectedText = response?.s ?? string.Empty;
 
                     if (response != null)
                     {
@@ -149,7 +149,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                         ContextMenuFunctions.responseItem = response;
                         ContextMenuFunctions.range = response.WordRange;
                     }
-                    descWindow.LoadDescriptionPanelUI(response, combinedError, response != null);
+                    descWindow.LoadDescriptionPanelUI(response, selectedText, response != null);
                     return;
                 }
             }
