@@ -100,7 +100,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             // The constructor subscribes to static events. Each new instance adds another handler
             // and none are ever removed, so building more instances multiplies the responses to
             // each event.
-            LoginWindow.OpenCustomTaskPaneEvent += Ribbon_OpenCustomTaskPaneEvent; ;
+            LoginWindow.OpenCustomTaskPaneEvent += Ribbon_OpenCustomTaskPaneEvent;
             LoginWindow.CloseLoginCustomTaskPaneEvent += Ribbon_CloseLoginCustomTaskPaneEvent;
             Ribbon.OpenLoginCustomTaskPaneEvent += Ribbon_OpenLoginCustomTaskPaneEvent;
             RibbonEventManager.RefreshCustomTaskPaneEvent += Ribbon_OpenCustomTaskPaneEvent;
@@ -338,7 +338,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 
                     taskPane = _ctpCollection.Add(wpfControl, (!appManager.IsStyleGuardDevMode
                         ? appManager.GetLanguageStringValue("general.longSystemName") ?? "StyleGuard Pro"
-                        : "StyleGuard Dev"), inspector ?? null );
+                        : "StyleGuard Dev"), inspector);
 
                     taskPane.DockPosition = MsoCTPDockPosition.msoCTPDockPositionRight;
                     taskPane.Width = PelrilorSettingsUtils.GetScreenWidth();
@@ -365,7 +365,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
                     bool showAfterSessionRestore = OfficeAuthSession.HasPersistedRefreshCookie
                         && !OfficeAuthSession.HasAccessToken;
 
-                    taskPane = _ctpCollection.Add(wpfControl, appManager.GetLanguageStringValue("loginDialog.title") ?? "Login", inspector ?? null);
+                    taskPane = _ctpCollection.Add(wpfControl, appManager.GetLanguageStringValue("loginDialog.title") ?? "Login", inspector);
                     taskPane.DockPosition = MsoCTPDockPosition.msoCTPDockPositionRight;
                     taskPane.Visible = !showAfterSessionRestore;
                     taskPane.VisibleChanged += LoginPane_VisibleChanged;
