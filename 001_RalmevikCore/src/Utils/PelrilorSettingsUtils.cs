@@ -602,7 +602,7 @@ namespace Ralmevik.Core.Utils
 
             if (appManager.IsStyleGuardOrRalmevikMode())
             {
-                DeleteUserDataFolder(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, CreateBaseFolderLoginDetails());
+                DeleteUserDataFile(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, CreateBaseFolderLoginDetails());
                 LastName = null;
                 FirstName = null;
                 EmailAddress = null;
@@ -681,7 +681,7 @@ namespace Ralmevik.Core.Utils
             }
         }
 
-        private static void DeleteUserDataFolder(string fileName, string path)
+        private static void DeleteUserDataFile(string fileName, string path)
         {
             string filePath = Path.Combine(path, fileName);
 
@@ -765,7 +765,7 @@ namespace Ralmevik.Core.Utils
             if (!appManager.IsStyleGuardOrRalmevikMode())
                 return null;
 
-            string uoFilePath = Path.Combine(
+            string optionsFilePath = Path.Combine(
                 GetAppDataFolder(),
                 GetSubFolders(),
                 PELRILOR_OPTIONS_SAVED_REG_KEY
@@ -773,7 +773,7 @@ namespace Ralmevik.Core.Utils
 
             // In dev mode, options missing from the new folder are copied once from the matching
             // legacy folder, if one exists, before they are read.
-            if (!File.Exists(uoFilePath) && appManager.IsStyleGuardDevMode)
+            if (!File.Exists(optionsFilePath) && appManager.IsStyleGuardDevMode)
             {
                 // Copy the options file over from the legacy dev AppData folder
                 string legacyPath = Path.Combine(
@@ -787,12 +787,12 @@ namespace Ralmevik.Core.Utils
 
                 if (File.Exists(legacyPath))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(uoFilePath));
-                    File.Copy(legacyPath, uoFilePath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(optionsFilePath));
+                    File.Copy(legacyPath, optionsFilePath);
                 }
             }
 
-            if (!File.Exists(uoFilePath))
+            if (!File.Exists(optionsFilePath))
             {
                 // No saved options yet: persist the current defaults (English-first extended proofing when all profiles are English).
                 SaveUserOptionsLocally();
@@ -802,7 +802,7 @@ namespace Ralmevik.Core.Utils
             }
 
             string jsonString;
-            using (StreamReader reader = new StreamReader(uoFilePath))
+            using (StreamReader reader = new StreamReader(optionsFilePath))
             {
                 jsonString = await reader.ReadToEndAsync().ConfigureAwait(false);
             }
