@@ -747,8 +747,7 @@ namespace Ralmevik.Core.Utils
                 // writing.
                 savedUserOptions.IsAddinEnabled = Ribbon.IsAddinEnabled;
 
-                string jsonString = string.Empty;
-                jsonString = JsonConvert.SerializeObject(savedUserOptions);
+                string jsonString = JsonConvert.SerializeObject(savedUserOptions);
                 CreateUserDataFile(PELRILOR_OPTIONS_SAVED_REG_KEY, jsonString, savedBaseFilePath);
 
                 return true;
