@@ -600,8 +600,7 @@ namespace Ralmevik.Core.Text
                 string firstPart = startPos > 0 ? hyperLinkText.Substring(0, startPos) : string.Empty;
                 startPos += textToReplaceLength;
                 string lastPart = startPos < hyperLinkText.Length ? hyperLinkText.Substring(startPos) : string.Empty;
-                string newText = firstPart + replacement + lastPart;
-                hyperLink.TextToDisplay = newText;
+                hyperLink.TextToDisplay = firstPart + replacement + lastPart;
                 return;
             }
 
@@ -622,8 +621,7 @@ namespace Ralmevik.Core.Text
 
             startPosTxt += textToReplaceLength;
             string lastPartTxt = startPosTxt < hyperLinkText.Length ? hyperLinkText.Substring(startPosTxt) : string.Empty;
-            string newTextString = firstPartTxt + replacement + lastPartTxt;
-            hyperLink.TextToDisplay = newTextString;
+            hyperLink.TextToDisplay = firstPartTxt + replacement + lastPartTxt;
         }
 
         /// <summary>
