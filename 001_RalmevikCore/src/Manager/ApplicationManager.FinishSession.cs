@@ -122,16 +122,16 @@ namespace Ralmevik.Core.Manager
 
                 // The stored value is 2 when the check was cancelled and 1 when it finished, so
                 // readers of the message can tell the two outcomes apart.
-                int val = isCancelled == true ? 2 : 1;
+                int proofingStatus = isCancelled == true ? 2 : 1;
                 // The property is added on first use and overwritten afterwards, so the message
                 // holds a single status entry.
                 if (ralmevikCustomPropertyInDoc == null)
                 {
-                    customDocumentProperties.Add(ralmevikCustomPropertyName, false, Microsoft.Office.Core.MsoDocProperties.msoPropertyTypeNumber, val, Type.Missing);
+                    customDocumentProperties.Add(ralmevikCustomPropertyName, false, Microsoft.Office.Core.MsoDocProperties.msoPropertyTypeNumber, proofingStatus, Type.Missing);
                 }
                 else
                 {
-                    ralmevikCustomPropertyInDoc.Value = val;
+                    ralmevikCustomPropertyInDoc.Value = proofingStatus;
                 }
             }
             catch (Exception ex)

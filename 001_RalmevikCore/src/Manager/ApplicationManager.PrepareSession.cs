@@ -55,26 +55,26 @@ namespace Ralmevik.Core.Manager
                 var outlookWordDocument = GetOutlookWordEditor();
                 if (outlookWordDocument != null)
                 {
-                    dynamic ow = outlookWordDocument.Application;
-                    StoreSelection(ow);
-                    isSmartCutPaste = ow.Options.SmartCutPaste;
+                    dynamic outlookWordApplication = outlookWordDocument.Application;
+                    StoreSelection(outlookWordApplication);
+                    isSmartCutPaste = outlookWordApplication.Options.SmartCutPaste;
                     // The user's setting is saved first so it can be restored after the check.
-                    ow.Options.SmartCutPaste = false;
+                    outlookWordApplication.Options.SmartCutPaste = false;
                     // The setting is only logged, never changed, because turning it off makes Word
                     // 2007 crash on exit.
                     if (outlookWordDocument.Compatibility(WD_SELECT_FIELD_WITH_FIRST_OR_LAST_CHAR))
                     {
-                        var logmsgstr = "This is just a log entry. The user did not see an error: \n" +
+                        var logMessage = "This is just a log entry. The user did not see an error: \n" +
                             "OutlookApp.ActiveInspector.WordEditor.Compatibility(WD_SELECT_FIELD_WITH_FIRST_OR_LAST_CHAR) = True and turning this off (False) \n" +
                             "will cause Word 2007 to crash on exit because of a bug in Word 2007. This user might experience problems when Ralmevik replaces text that partially covers hyperlinks or other objects.";
 
                         // Pelrilor
                         if (this.IsPelrilorMode || this.IsPelrilorDevMode)
                         {
-                            logmsgstr = logmsgstr.Replace("Ralmevik", GetShortSystemName());
+                            logMessage = logMessage.Replace("Ralmevik", GetShortSystemName());
                         }
 
-                        logger.Error(logmsgstr);
+                        logger.Error(logMessage);
                     }
                 }
             }
@@ -82,15 +82,15 @@ namespace Ralmevik.Core.Manager
 
         private void StoreSelection(dynamic application)
         {
-            dynamic sellecton = application.Selection;
-            if (sellecton != null)
+            dynamic selection = application.Selection;
+            if (selection != null)
             {
-                selectionStart = sellecton.Start;
+                selectionStart = selection.Start;
                 // selectionEnd is only updated when text is selected, so it may keep a value from
                 // an earlier call.
                 if (HasTextSelection(application))
                 {
-                    selectionEnd = sellecton.End;
+                    selectionEnd = selection.End;
                 }
             }
         }
