@@ -27,8 +27,8 @@ namespace Ralmevik.Core.Manager
         {
             try
             {
-                dynamic ol = GetOutlookApplication().ActiveInspector().CurrentItem;
-                dynamic userProperties = ol.UserProperties;
+                dynamic currentItem = GetOutlookApplication().ActiveInspector().CurrentItem;
+                dynamic userProperties = currentItem.UserProperties;
                 string userPropertyName = "RALMEVIK";
                 // The named yes/no property is created on first use. It then records whether the
                 // check finished without being cancelled.
@@ -157,9 +157,9 @@ namespace Ralmevik.Core.Manager
             RalmevikCustomTaskPane.VisibleChanged += (sender, e) => RalmevikCustomTaskPane_VisibleChanged(sender, e, wpfUserControl);
         }
 
-        private void RalmevikCustomTaskPane_VisibleChanged(object sender, EventArgs e, System.Windows.Controls.UserControl wpfUserCpntrol)
+        private void RalmevikCustomTaskPane_VisibleChanged(object sender, EventArgs e, System.Windows.Controls.UserControl wpfUserControl)
         {
-            if (wpfUserCpntrol is RalmevikDialog ralmevikDialog && ralmevikDialog.Id == RalmevikDialogId.STARTUP)
+            if (wpfUserControl is RalmevikDialog ralmevikDialog && ralmevikDialog.Id == RalmevikDialogId.STARTUP)
             {
                 // The startup dialog must stay open, so hiding it re-shows it at once on a new
                 // thread and skips the close prompt. No prompt is shown while a replacement is in
@@ -394,14 +394,14 @@ namespace Ralmevik.Core.Manager
         }
 
 
-        public bool IsSelectionMatch(Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties.ReConstructedApiResponse x, object selection)
+        public bool IsSelectionMatch(Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties.ReConstructedApiResponse finding, object selection)
         {
             if (IsPowerPointApplication)
             {
                 try
                 {
                     PowerPoint.Selection pptSelection = selection as PowerPoint.Selection;
-                    if (pptSelection == null || x?.PPRange == null)
+                    if (pptSelection == null || finding?.PPRange == null)
                     {
                         return false;
                     }
@@ -420,13 +420,13 @@ namespace Ralmevik.Core.Manager
                     // the first shape of the selection is compared.
                     int currentSlideId = pptSelection.Application.ActiveWindow.View.Slide.SlideIndex;
                     int currentShapeId = pptSelection.ShapeRange[1].Id;
-                    if (x.SlideIndex != currentSlideId || x.ShapeId != currentShapeId)
+                    if (finding.SlideIndex != currentSlideId || finding.ShapeId != currentShapeId)
                     {
                         return false;
                     }
 
-                    int findingStart = x.PPRange.Start;
-                    int findingEnd = x.PPRange.Start + x.PPRange.Length;
+                    int findingStart = finding.PPRange.Start;
+                    int findingEnd = finding.PPRange.Start + finding.PPRange.Length;
                     int selectionStart = pptTextRange.Start;
                     int selectionEnd = pptTextRange.Start + pptTextRange.Length;
                     // A caret with nothing selected matches when it lies anywhere in the finding,
@@ -445,7 +445,7 @@ namespace Ralmevik.Core.Manager
                 }
             }
 
-            return WordEditorSelection.MatchesFinding(x?.WordRange, x?.s, selection as Word.Range);
+            return WordEditorSelection.MatchesFinding(finding?.WordRange, finding?.s, selection as Word.Range);
         }
 
         public Word.Document GetDocument(object inspector = null)
@@ -544,10 +544,10 @@ namespace Ralmevik.Core.Manager
                     {
                         // The inline response is read by late binding. Unlike the Inspector
                         // branch, it is not checked for being editable.
-                        Microsoft.Office.Interop.Outlook.MailItem mi = explorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.GetProperty, null, explorer, null) as Microsoft.Office.Interop.Outlook.MailItem;
-                        if (mi != null)
+                        Microsoft.Office.Interop.Outlook.MailItem inlineResponseMail = explorer.GetType().InvokeMember("ActiveInlineResponse", BindingFlags.GetProperty, null, explorer, null) as Microsoft.Office.Interop.Outlook.MailItem;
+                        if (inlineResponseMail != null)
                         {
-                            return mi;
+                            return inlineResponseMail;
                         }
                     }
                 }
