@@ -86,10 +86,10 @@ namespace Ralmevik.Core.Manager
 		{
 			Word.Selection selection = null;
 			dynamic app = GetApplication();
-			Outlook.Inspector inspect = app.ActiveInspector();
-			if (inspect != null && inspect.CurrentItem is Outlook.MailItem)
+			Outlook.Inspector inspector = app.ActiveInspector();
+			if (inspector != null && inspector.CurrentItem is Outlook.MailItem)
 			{
-				if (inspect.WordEditor is Microsoft.Office.Interop.Word.Document document)
+				if (inspector.WordEditor is Microsoft.Office.Interop.Word.Document document)
 				{
 					selection = document.Application.Selection;
 				}
@@ -113,8 +113,8 @@ namespace Ralmevik.Core.Manager
 					var window = app.ActiveWindow();
 					if (window is Outlook.Inspector)
 					{
-						Outlook.Inspector inspect = window as Outlook.Inspector;
-						item = inspect.CurrentItem;
+						Outlook.Inspector inspector = window as Outlook.Inspector;
+						item = inspector.CurrentItem;
 					}
 					else if (window is Outlook.Explorer)
 					{
@@ -198,28 +198,28 @@ namespace Ralmevik.Core.Manager
 					}
 				}
 			}
-			catch (NullReferenceException Exception)
+			catch (NullReferenceException exception)
 			{
-				logger.Error("ApplicationManager.RemoveUnderlines: " + Exception);
+				logger.Error("ApplicationManager.RemoveUnderlines: " + exception);
 			}
 		}
 
 		private void AddTextRangeAndTextFromShape(Microsoft.Office.Interop.Word.Shape shape, IList<IRalmevikRange> textObjects, StringBuilder texts)
 		{
-			Microsoft.Office.Interop.Word.TextFrame tFrame = shape.TextFrame;
+			Microsoft.Office.Interop.Word.TextFrame textFrame = shape.TextFrame;
 			// Word reports HasText as an int, and -1 is true.
-			if (tFrame.HasText == -1)
+			if (textFrame.HasText == -1)
 			{
-				if (tFrame.TextRange.StoryType == Microsoft.Office.Interop.Word.WdStoryType.wdTextFrameStory)
+				if (textFrame.TextRange.StoryType == Microsoft.Office.Interop.Word.WdStoryType.wdTextFrameStory)
 				{
-					string Text = tFrame.TextRange.Text;
-					if (!string.IsNullOrEmpty(Text))
+					string text = textFrame.TextRange.Text;
+					if (!string.IsNullOrEmpty(text))
 					{
 						// A frame whose whole text is a single paragraph mark counts as empty and
 						// is skipped.
-						if (Text != System.Convert.ToString('\r'))
+						if (text != System.Convert.ToString('\r'))
 						{
-							AddRalmevikWordRangeTextObjectsAndText(GetRange(tFrame.TextRange), textObjects, texts);
+							AddRalmevikWordRangeTextObjectsAndText(GetRange(textFrame.TextRange), textObjects, texts);
 						}
 					}
 				}
