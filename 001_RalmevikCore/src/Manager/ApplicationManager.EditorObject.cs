@@ -208,7 +208,7 @@ namespace Ralmevik.Core.Manager
 		{
 			Microsoft.Office.Interop.Word.TextFrame textFrame = shape.TextFrame;
 			// Word reports HasText as an int, and -1 is true.
-			if (textFrame.HasText == -1)
+			if (textFrame.HasText == (int)MsoTriState.msoTrue)
 			{
 				if (textFrame.TextRange.StoryType == Microsoft.Office.Interop.Word.WdStoryType.wdTextFrameStory)
 				{
