@@ -36,7 +36,7 @@ namespace Ralmevik.Core.Manager
 
             // Each entry pairs a 1-based paragraph number with its text. The response is matched
             // back to the document through these ids.
-            var analyseAPIInputInput = new List<AnalyseApiTextInputParams>();
+            var paragraphTextInputs = new List<AnalyseApiTextInputParams>();
 
             // A non-zero oldParaNum_PastedInto takes priority over paraNum. Ids then continue from
             // the paragraph the paste landed in: pasting 3 paragraphs into paragraph 4 gives ids
@@ -48,7 +48,7 @@ namespace Ralmevik.Core.Manager
                 {
                     // i carries the document id and j the position in the pasted array, so the two
                     // always differ by oldParaNum_PastedInto.
-                    analyseAPIInputInput.Add(new AnalyseApiTextInputParams
+                    paragraphTextInputs.Add(new AnalyseApiTextInputParams
                     {
                         Id = i,
                         Text = Regex.Replace(paragraphArray[j], "%22", "\"")
@@ -62,7 +62,7 @@ namespace Ralmevik.Core.Manager
                 {
                     // Ids run from 1 to the paragraph count, so entry i is sent as paragraph i +
                     // 1.
-                    analyseAPIInputInput.Add(new AnalyseApiTextInputParams
+                    paragraphTextInputs.Add(new AnalyseApiTextInputParams
                     {
                         Id = i + 1,
                         Text = Regex.Replace(paragraphArray[i], "%22", "\"")
@@ -72,19 +72,19 @@ namespace Ralmevik.Core.Manager
             else
             {
                 // Scenario 1: Single paragraph modification
-                analyseAPIInputInput.Add(new AnalyseApiTextInputParams
+                paragraphTextInputs.Add(new AnalyseApiTextInputParams
                 {
                     Id = paraNum,
                     Text = Regex.Replace(paragraphArray[paraNum - 1], "%22", "\"")
                 });
             }
 
-            var obj = new
+            var requestBody = new
             {
-                ParagraphTextInput = analyseAPIInputInput
+                ParagraphTextInput = paragraphTextInputs
             };
             // The JSON has a single ParagraphTextInput array, indented for readability.
-            return JsonConvert.SerializeObject(obj, Formatting.Indented);
+            return JsonConvert.SerializeObject(requestBody, Formatting.Indented);
         }
 
         public string[] GetParaGraphArrayFromObject()
@@ -436,11 +436,11 @@ namespace Ralmevik.Core.Manager
             // cache.
             bool isTextContentEmpty = string.IsNullOrWhiteSpace(currentTextContent);
 
-            var cachoedTextContent = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
+            var cachedTextContent = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
 
             // Outlook email needs to be considered per Draft mail so making temp_Cache field dictionary
 
-            if (!isTextContentEmpty && cachoedTextContent != currentTextContent)
+            if (!isTextContentEmpty && cachedTextContent != currentTextContent)
             {
                 // The cache is updated synchronously under a key for the current editor object, so
                 // the next comparison sees this text.
@@ -459,11 +459,11 @@ namespace Ralmevik.Core.Manager
 
                 bool isTextContentEmpty = string.IsNullOrWhiteSpace(currentTextContent);
 
-                var cachoedTextContent = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
+                var cachedTextContent = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
 
                 // Outlook email needs to be considered per Draft mail so making temp_Cache field dictionary
 
-                if (!isTextContentEmpty && cachoedTextContent != currentTextContent)
+                if (!isTextContentEmpty && cachedTextContent != currentTextContent)
                 {
                     isChanged = true;
                 }
