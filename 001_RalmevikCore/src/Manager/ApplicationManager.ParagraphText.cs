@@ -272,7 +272,6 @@ namespace Ralmevik.Core.Manager
         {
             try
             {
-                string[] paragraphArray;
                 string newLineChar = string.Empty;
 
                 // "\r" is tested first, so text with "\r\n" endings is split on "\r" alone. Each
@@ -297,8 +296,7 @@ namespace Ralmevik.Core.Manager
 
                 // Empty pieces are kept, so consecutive separators and a trailing separator
                 // produce empty entries. Null text throws here and the method returns null.
-                paragraphArray = texts.Split(new string[] { newLineChar }, StringSplitOptions.None);
-                return paragraphArray;
+                return texts.Split(new string[] { newLineChar }, StringSplitOptions.None);
             }
             catch (Exception ex)
             {
