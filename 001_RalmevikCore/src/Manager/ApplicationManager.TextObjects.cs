@@ -98,7 +98,7 @@ namespace Ralmevik.Core.Manager
                         // The subject is read dynamically, so any item type exposing Subject
                         // works; if it lacks one, the outer catch skips it and the body is still
                         // added.
-                        dynamic subject = (item as dynamic).Subject;
+                        dynamic subject = item.Subject;
                         if (!String.IsNullOrEmpty(subject))
                         {
                             AddRalmevikTextRangeObjectsAndText(subject, item, ElementType.SUBJECT, textObjects, texts);
