@@ -162,13 +162,13 @@ namespace Ralmevik.Core.Manager
                 }
                 // Picks the finding with the lowest start among those with a range, or null when
                 // there are none; the panel refresh below also receives it.
-                var selectobject = items.Where(i => i.WordRange != null).OrderBy(i => i.WordRange.Start).FirstOrDefault(); // Get first from the list.
+                var firstFinding = items.Where(i => i.WordRange != null).OrderBy(i => i.WordRange.Start).FirstOrDefault(); // Get first from the list.
                 // In Outlook a partial scan does not move the selection; a full scan always does.
                 if (Ribbon.IsFullScan || (Ribbon.IsPartialScan && !IsOutlookApplication))
                 {
                     Ribbon.IsFullScan = false;
                     // Select the first finding.
-                    selectobject?.WordRange?.Select();
+                    firstFinding?.WordRange?.Select();
                 }
 
                 if (IsWordApplication)
@@ -179,7 +179,7 @@ namespace Ralmevik.Core.Manager
                     if (!Ralmevik.Core.SharedOfficeAppServices.WordService.DescPanelVisibility())
                     {
                         // Open the task pane only if Layout state is off
-                        RibbonEventManager.RaiseRefreshCustomTaskPaneEvent(selectobject);
+                        RibbonEventManager.RaiseRefreshCustomTaskPaneEvent(firstFinding);
                     }
                 }
                 else // For Outlook
@@ -187,7 +187,7 @@ namespace Ralmevik.Core.Manager
                     if (!Ralmevik.Core.SharedOfficeAppServices.OutlookService.DescPanelVisibility())
                     {
                         // Open the task pane only if Layout state is off
-                        RibbonEventManager.RaiseRefreshCustomTaskPaneEvent(selectobject);
+                        RibbonEventManager.RaiseRefreshCustomTaskPaneEvent(firstFinding);
                     }
                 }
 
