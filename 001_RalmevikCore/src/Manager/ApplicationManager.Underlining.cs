@@ -359,7 +359,7 @@ namespace Ralmevik.Core.Manager
         /// Unlike the overload above, this variant expects wavy, single or dash styles, which
         /// BatchUnderlineByParagraph never applies.
         /// </summary>
-        public bool IsAlreadyUnderlinedByStyleGuard1(Microsoft.Office.Interop.Word.Range rng)
+        public bool IsAlreadyUnderlinedByStyleGuardInCategoryStyle(Microsoft.Office.Interop.Word.Range rng)
         {
             WdColor DarkRed = (WdColor)RGB(239, 0, 24);
             WdColor Orange = (WdColor)RGB(244, 162, 41);
