@@ -190,12 +190,12 @@ namespace Ralmevik.Core.Manager
                         }
 
                         // Advanced Proofing Setting
-                        string advance_proofing = Utils.PelrilorSettingsUtils.ShouldUseExtendedProofing() ? "15" : "1"; // advanced proofing set to :"15" when extended proofing is allowed else "1"
+                        string advancedProofing = Utils.PelrilorSettingsUtils.ShouldUseExtendedProofing() ? "15" : "1"; // advanced proofing set to :"15" when extended proofing is allowed else "1"
 
                         await restAPI.RunRalmevikProofingRestAPI(
                             Ralmevik.Core.RestAPIProofing.ProofingRestAPI.ProfileId,
                             Ralmevik.Core.RestAPIProofing.ProofingRestAPI.ProfileLangCode,
-                            advance_proofing,
+                            advancedProofing,
                             scanToken,
                             adjustedWordRange ?? wordRange,
                             oldParaNum);
@@ -312,7 +312,7 @@ namespace Ralmevik.Core.Manager
             // The clipboard is read on a dedicated STA thread because WPF clipboard calls need a
             // single-threaded apartment; the caller blocks on Join, so this returns only after the
             // read finishes. Any failure or non-text content leaves the result empty.
-            var t = new System.Threading.Thread(() =>
+            var clipboardThread = new System.Threading.Thread(() =>
             {
                 try
                 {
@@ -324,9 +324,9 @@ namespace Ralmevik.Core.Manager
                 catch { }
             });
 
-            t.SetApartmentState(System.Threading.ApartmentState.STA);
-            t.Start();
-            t.Join();
+            clipboardThread.SetApartmentState(System.Threading.ApartmentState.STA);
+            clipboardThread.Start();
+            clipboardThread.Join();
 
             return result;
         }
@@ -395,7 +395,7 @@ namespace Ralmevik.Core.Manager
                     return;
                 }
 
-                var oEditorObject = GetEditorObject(null);
+                var editorObject = GetEditorObject(null);
                 var activeSpans = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var activeSpanRanges = new List<Tuple<int, int>>();
 
@@ -421,7 +421,7 @@ namespace Ralmevik.Core.Manager
                             // shifted by the paragraph's start position to become document
                             // positions that can be compared with the WordRange values.
                             var paraOffset = 0;
-                            var wordDoc = oEditorObject as Word.Document;
+                            var wordDoc = editorObject as Word.Document;
                             if (wordDoc != null && e > 0 && e <= wordDoc.Paragraphs.Count)
                             {
                                 paraOffset = wordDoc.Paragraphs[e].Range.Start;
@@ -435,7 +435,7 @@ namespace Ralmevik.Core.Manager
                             // dropped, so they never protect an existing entry from removal.
                             if (IsOutlookApplication)
                             {
-                                var currentDoc = oEditorObject as Word.Document;
+                                var currentDoc = editorObject as Word.Document;
                                 if (currentDoc != null)
                                 {
                                     if (e <= 0 || e > currentDoc.Paragraphs.Count)
@@ -496,9 +496,9 @@ namespace Ralmevik.Core.Manager
                     var hasOverlappingSpan = activeSpanRanges.Any(span => span.Item1 < itemEnd && span.Item2 > itemStart);
                     try
                     {
-                        if (oEditorObject is Word.Document && item.WordRange != null)
+                        if (editorObject is Word.Document && item.WordRange != null)
                         {
-                            var doc = (Word.Document)oEditorObject;
+                            var doc = (Word.Document)editorObject;
                             var start = item.WordRange.Start;
                             var end = item.WordRange.End;
                             // The underline is touched only when the range lies inside the
@@ -511,7 +511,7 @@ namespace Ralmevik.Core.Manager
                                 }
                             }
                         }
-                        else if (oEditorObject is Microsoft.Office.Interop.PowerPoint.Presentation && item.PPRange != null && !hasOverlappingSpan)
+                        else if (editorObject is Microsoft.Office.Interop.PowerPoint.Presentation && item.PPRange != null && !hasOverlappingSpan)
                         {
                             item.PPRange.Font.UnderlineStyle = Office.MsoTextUnderlineType.msoNoUnderline;
                         }
@@ -602,14 +602,14 @@ namespace Ralmevik.Core.Manager
             {
                 if (IsPowerPointApplication)
                 {
-                    var doc = (Microsoft.Office.Interop.PowerPoint.Presentation)GetEditorObject(null);
-                    if (doc == null)
+                    var presentation = (Microsoft.Office.Interop.PowerPoint.Presentation)GetEditorObject(null);
+                    if (presentation == null)
                     {
                         logger.Debug("RemoveAllUnderlinesFromCurrentDoc: No active PowerPoint presentation found");
                         return;
                     }
 
-                    await RemoveAllUnderlinesFromPresentation(doc);
+                    await RemoveAllUnderlinesFromPresentation(presentation);
                     return;
                 }
 
