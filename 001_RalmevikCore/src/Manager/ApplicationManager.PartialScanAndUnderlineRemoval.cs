@@ -166,7 +166,7 @@ namespace Ralmevik.Core.Manager
 
                         scanToken = Ribbon._fullScanCancellationTokenSource.Token;
 
-                        // AS-IS (Word): extend range to match partial scan paragraph range
+                        // Word: extend range to match partial scan paragraph range
                         try
                         {
                             var paraCount = wordDoc.Paragraphs.Count;
@@ -204,7 +204,7 @@ namespace Ralmevik.Core.Manager
                 }
                 else
                 {
-                    // PowerPoint partial scan - SIMPLE: enhance pptRange to full paragraph
+                    // PowerPoint partial scan: enhance pptRange to full paragraph
                     Ralmevik.Core.RestAPIProofing.ProofingService.StopTimer();
                     Ralmevik.Core.RestAPIProofing.ProofingRestAPI.isNewParagraph = true;
 
