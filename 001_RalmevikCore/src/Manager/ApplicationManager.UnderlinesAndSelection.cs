@@ -25,21 +25,21 @@ namespace Ralmevik.Core.Manager
             try
             {
                 bool isPptApplication = IsPowerPointApplication;
-                int iParaCount;
+                int paraCount;
 
                 if (isPptApplication)
                 {
-                    iParaCount = ApplicationManagerPpt.GetInstance().GetCountOfShapes_PPT();
+                    paraCount = ApplicationManagerPpt.GetInstance().GetCountOfShapes_PPT();
                 }
                 else
                 {
-                    iParaCount = GetDocument().Paragraphs.Count;
+                    paraCount = GetDocument().Paragraphs.Count;
                 }
 
-                for (int i = 1; i <= iParaCount; i++)
+                for (int i = 1; i <= paraCount; i++)
                 {
-                    var japiResponseList = reConstructedApiResponseList.Where(x => x.occurance.e == i).ToList();
-                    foreach (ReConstructedApiResponse apiResponse in japiResponseList)
+                    var paragraphResponses = reConstructedApiResponseList.Where(x => x.occurance.e == i).ToList();
+                    foreach (ReConstructedApiResponse apiResponse in paragraphResponses)
                     {
                         if (isPptApplication)
                         {
@@ -59,9 +59,9 @@ namespace Ralmevik.Core.Manager
                                     // the NullReferenceException handler does not catch.
                                     if (apiResponse.b.Substring(apiResponse.b.Length - 2) == "80" || apiResponse.b.Substring(apiResponse.b.Length - 2) == "85")
                                     {
-                                        int iColor2 = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
+                                        int greenUnderlineColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
                                         apiResponse.PPRange.Font.UnderlineStyle = MsoTextUnderlineType.msoUnderlineHeavyLine;
-                                        apiResponse.PPRange.Font.UnderlineColor.RGB = iColor2;
+                                        apiResponse.PPRange.Font.UnderlineColor.RGB = greenUnderlineColor;
                                         // Setting the underline can change the run's font colour,
                                         // so the colour saved before the change is written back on
                                         // this branch too before skipping the default style.
@@ -72,9 +72,9 @@ namespace Ralmevik.Core.Manager
 
                                 // ColorTranslator.ToOle yields the BGR-ordered integer Office
                                 // expects, e.g. (239, 0, 24) becomes 0x1800EF.
-                                int iColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
+                                int redUnderlineColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
                                 apiResponse.PPRange.Font.UnderlineStyle = MsoTextUnderlineType.msoUnderlineWavyLine;
-                                apiResponse.PPRange.Font.UnderlineColor.RGB = iColor;
+                                apiResponse.PPRange.Font.UnderlineColor.RGB = redUnderlineColor;
 
                                 //Restore the font color
                                 ApplicationManagerPpt.GetInstance().RestoreRangeFontColorRgb(apiResponse.PPRange, fontBeforeChanges);
@@ -118,12 +118,12 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         public void MoveCursorToTop()
         {
-            var ApplicationObj = GetApplication().ActiveDocument;
+            var activeDocument = GetApplication().ActiveDocument;
             object start = 0;
             object end = 0;
             // A zero-length range at position 0 puts the caret before the first character of the
             // active document.
-            ApplicationObj.Range(ref start, ref end).Select();
+            activeDocument.Range(ref start, ref end).Select();
         }
 
         /// <summary>
@@ -141,27 +141,27 @@ namespace Ralmevik.Core.Manager
                 {
                     if (IsOutlookApplication)
                     {
-                        dynamic ctxInfo = GetOutlookApplication().ActiveInspector()?.CurrentItem;
-                        if (ctxInfo != null)
+                        dynamic currentItem = GetOutlookApplication().ActiveInspector()?.CurrentItem;
+                        if (currentItem != null)
                         {
                             if (CustomSelectionElementType != null)
                             {
                                 switch (CustomSelectionElementType)
                                 {
                                     case ElementType.SUBJECT:
-                                        ctxInfo.Subject = RemoveCustomSelection(ctxInfo.Subject);
+                                        currentItem.Subject = RemoveCustomSelection(currentItem.Subject);
                                         break;
 
                                     case ElementType.CONTACT_ITEM_FULL_NAME:
-                                        ctxInfo.FullName = RemoveCustomSelection(ctxInfo.FullName);
+                                        currentItem.FullName = RemoveCustomSelection(currentItem.FullName);
                                         break;
 
                                     case ElementType.CONTACT_ITEM_COMPANY_NAME:
-                                        ctxInfo.CompanyName = RemoveCustomSelection(ctxInfo.CompanyName);
+                                        currentItem.CompanyName = RemoveCustomSelection(currentItem.CompanyName);
                                         break;
 
                                     case ElementType.CONTACT_ITEM_JOB_TITLE:
-                                        ctxInfo.JobTitle = RemoveCustomSelection(ctxInfo.JobTitle);
+                                        currentItem.JobTitle = RemoveCustomSelection(currentItem.JobTitle);
                                         break;
 
                                     default:
@@ -225,15 +225,15 @@ namespace Ralmevik.Core.Manager
                 }
                 if (IsPowerPointApplication)
                 {
-                    Microsoft.Office.Interop.PowerPoint.Presentation pres = GetEditorObject() as Microsoft.Office.Interop.PowerPoint.Presentation;
-                    if (pres != null)
+                    Microsoft.Office.Interop.PowerPoint.Presentation presentation = GetEditorObject() as Microsoft.Office.Interop.PowerPoint.Presentation;
+                    if (presentation != null)
                     {
                         Microsoft.Office.Interop.PowerPoint.Selection selection = null;
                         try
                         {
                             // Reading ActiveWindow or Selection can throw when no window is
                             // active; in that case the selection is left as it is.
-                            selection = pres.Application?.ActiveWindow?.Selection;
+                            selection = presentation.Application?.ActiveWindow?.Selection;
                         }
                         catch
                         {
@@ -248,26 +248,26 @@ namespace Ralmevik.Core.Manager
                         {
                             return;
                         }
-                        Microsoft.Office.Core.TextRange2 tr = null;
+                        Microsoft.Office.Core.TextRange2 textRange = null;
                         try
                         {
-                            tr = selection.TextRange2;
+                            textRange = selection.TextRange2;
                         }
                         catch
                         {
                             return;
                         }
-                        if (tr == null)
+                        if (textRange == null)
                         {
                             return;
                         }
 
                         // Collapse the PowerPoint selection by re-selecting the last character of the range;
                         // Characters counts from the range's own first character.
-                        int charIndex = Math.Max(1, tr.Length);
+                        int charIndex = Math.Max(1, textRange.Length);
                         try
                         {
-                            tr.Characters[charIndex, 1].Select();
+                            textRange.Characters[charIndex, 1].Select();
                         }
                         catch
                         {
@@ -275,7 +275,7 @@ namespace Ralmevik.Core.Manager
                             // reselected as a fallback and any failure there is ignored.
                             try
                             {
-                                tr.Select();
+                                textRange.Select();
                             }
                             catch
                             {
