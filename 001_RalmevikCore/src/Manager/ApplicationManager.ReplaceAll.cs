@@ -182,11 +182,11 @@ namespace Ralmevik.Core.Manager
             var screenUpdatable = IsWordApplication;
             if (IsOutlookApplication)
             {
-                var currentActiveInspector = GetOutlookWordEditor();
+                var outlookWordEditor = GetOutlookWordEditor();
 
-                if (currentActiveInspector != null)
+                if (outlookWordEditor != null)
                 {
-                    application = currentActiveInspector.Application;
+                    application = outlookWordEditor.Application;
                     screenUpdatable = true;
                 }
             }
