@@ -256,16 +256,16 @@ namespace Ralmevik.Core.Manager
             dynamic app = appManager.GetApplication();
             Selection selection = app.ActiveWindow.Selection;
             // Any selection that is not text reports position 1.
-            int text = 1;
+            int cursorPosition = 1;
             if (selection.Type == PpSelectionType.ppSelectionText)
             {
                 TextRange2 selectionRange = selection.TextRange2;
                 int selectionStart = selectionRange.Start;
                 int selectionLength = selectionRange.Length;
-                text = selectionStart;
+                cursorPosition = selectionStart;
             }
 
-            return text;
+            return cursorPosition;
         }
 
         public string GetPPTextContent()
@@ -668,17 +668,17 @@ namespace Ralmevik.Core.Manager
                 // accepted by IsItemToBeUnderlined.
                 if (!(!string.IsNullOrEmpty(lastTwoDigits) && lastTwoDigits != "0") || appManager.IsItemToBeUnderlined(lastTwoDigits) == true)
                 {
-                    TextRange2 pr = item.PPRange;
+                    TextRange2 findingRange = item.PPRange;
 
                     // The stored range must still read exactly the finding's text s. This skips
                     // findings whose text was edited after the check, and ranges that already
                     // carry an underline.
-                    if (pr?.Text == item.s && !appManager.IsAlreadyUnderlinedByStyleGuard(pr))
+                    if (findingRange?.Text == item.s && !appManager.IsAlreadyUnderlinedByStyleGuard(findingRange))
                         {
                             // The original font state is captured before the underline style and
                             // colour are changed, and RestoreTo afterwards puts back the other
                             // formatting. Capture is passed false as its second argument.
-                            var originalState = PptFontState.Capture(pr, false);
+                            var originalState = PptFontState.Capture(findingRange, false);
                             // Branch order matters: t = 2 with o = 8 must be tested before plain t
                             // = 2. Likewise, t = 6 with an empty or "0" b is handled before the
                             // check on codes ending in 80 or 85.
@@ -687,41 +687,41 @@ namespace Ralmevik.Core.Manager
                                 // ToOle packs the colour in red-green-blue byte order for Office,
                                 // so (128, 0, 128) becomes 0x800080.
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(128, 0, 128));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyHeavyLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyHeavyLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
                             else if (item.t == 2)
                             {
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
                             else if (item.t == 5)
                             {
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(244, 162, 41));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
                             else if (item.t == 6 && (item.b == "" || item.b == "0"))
                             {
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineSingleLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineSingleLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
                             else if (item.t == 6 && (lastTwoDigits == "80" || lastTwoDigits == "85"))
                             {
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineDashLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineDashLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
                             else
                             {
                                 int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
-                                pr.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                pr.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
+                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
                             }
 
-                        originalState.RestoreTo(pr);
+                        originalState.RestoreTo(findingRange);
                         }
                     
                 }
@@ -1187,11 +1187,11 @@ namespace Ralmevik.Core.Manager
             try
             {
                 bool isPresentationEmpty = (string.IsNullOrWhiteSpace(currentPresentationText));
-                string currentPresentationTextHash = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
+                string cachedPresentationText = HandleMultipleInstances.Get_TempEachDocumentTextDictionary();
                 // A change is reported only for non-empty text that differs from the stored value.
                 // Empty or whitespace text never counts as changed, and an exception also yields
                 // false.
-                if (!(isPresentationEmpty) && (currentPresentationTextHash != currentPresentationText))
+                if (!(isPresentationEmpty) && (cachedPresentationText != currentPresentationText))
                 {
                     return true;
                 }
@@ -1282,17 +1282,17 @@ namespace Ralmevik.Core.Manager
                             if (shape.HasTextFrame != MsoTriState.msoTrue)
                                 continue;
 
-                            TextRange2 tr = shape.TextFrame2?.TextRange;
-                            if (tr == null)
+                            TextRange2 shapeTextRange = shape.TextFrame2?.TextRange;
+                            if (shapeTextRange == null)
                                 continue;
 
-                            int paraCount = tr.Paragraphs[-1, -1].Count;
+                            int paraCount = shapeTextRange.Paragraphs[-1, -1].Count;
 
                             for (int p = 1; p <= paraCount; p++)
                             {
                                 // Each paragraph range includes its trailing paragraph mark where
                                 // one is present, so ParagraphLength counts that character too.
-                                TextRange2 para = tr.Paragraphs[p, -1];
+                                TextRange2 para = shapeTextRange.Paragraphs[p, -1];
 
                                 result.Add(new PptParagraphInfo
                                 {
