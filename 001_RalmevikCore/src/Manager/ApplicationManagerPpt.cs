@@ -686,39 +686,39 @@ namespace Ralmevik.Core.Manager
                             {
                                 // ToOle packs the colour in red-green-blue byte order for Office,
                                 // so (128, 0, 128) becomes 0x800080.
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(128, 0, 128));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(128, 0, 128));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyHeavyLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
                             else if (item.t == 2)
                             {
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
                             else if (item.t == 5)
                             {
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(244, 162, 41));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(244, 162, 41));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
                             else if (item.t == 6 && (item.b == "" || item.b == "0"))
                             {
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineSingleLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
                             else if (item.t == 6 && (lastTwoDigits == "80" || lastTwoDigits == "85"))
                             {
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineDashLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
                             else
                             {
-                                int hexCodeForColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
+                                int underlineColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
-                                findingRange.Font.UnderlineColor.RGB = hexCodeForColor;
+                                findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
 
                         originalState.RestoreTo(findingRange);
