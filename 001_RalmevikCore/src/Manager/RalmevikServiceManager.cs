@@ -37,13 +37,13 @@ namespace Ralmevik.Core.Manager
 
         private RalmevikDialog ralmevikDialog;
 
-        private RestAPIProofing.ProofingRestAPI runProofingRestApi;
+        private RestAPIProofing.ProofingRestAPI proofingRestApi;
 
         #region SingletonCode
         private RalmevikServiceManager()
         {
             appManager = ApplicationManager.GetInstance();
-            runProofingRestApi = new ProofingRestAPI(appManager);
+            proofingRestApi = new ProofingRestAPI(appManager);
         }
 
         public static RalmevikServiceManager GetInstance()
@@ -184,14 +184,14 @@ namespace Ralmevik.Core.Manager
                 {
                     order++;
 
-                    var result = li.Element("a");
+                    var anchor = li.Element("a");
 
                     string GetAttr(string name)
                     {
-                        return result.Attribute(name)?.Value ?? string.Empty;
+                        return anchor.Attribute(name)?.Value ?? string.Empty;
                     }
 
-                    if (result != null)
+                    if (anchor != null)
                     {
                         string profileId = GetAttr("data-profileId");
                         string profileName = GetAttr("data-profileName");
@@ -203,7 +203,7 @@ namespace Ralmevik.Core.Manager
                         string hrefLink = GetAttr("href");
 
                         string id = GetAttr("id");
-                        string title = result.Value;
+                        string title = anchor.Value;
 
                         if (appManager.IsStyleGuardDevMode)
                         {
@@ -311,11 +311,11 @@ namespace Ralmevik.Core.Manager
                             {
                                 if (!appManager.IsPowerPointApplication)
                                 {
-                                    runProofingRestApi.RunRalmevikProofingRestAPI(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
+                                    proofingRestApi.RunRalmevikProofingRestAPI(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
                                 }
                                 else
                                 {
-                                    runProofingRestApi.RunStyleGuardProofingRestAPI_PPT(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
+                                    proofingRestApi.RunStyleGuardProofingRestAPI_PPT(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
                                 }
                             }
                             else
