@@ -274,9 +274,8 @@ namespace Ralmevik.Core.Manager
                     var profileId = listMenuData.FirstOrDefault(x => x.Key == "profileId").Value;
                     ProofingRestAPI.ProfileId = profileId;
                     
-                    var retProfileId = profileId;
                     var serviceName = listMenuData.FirstOrDefault(x => x.Key == "serviceName").Value;
-                    if (!string.IsNullOrEmpty(retProfileId) && !string.IsNullOrEmpty(serviceName))
+                    if (!string.IsNullOrEmpty(profileId) && !string.IsNullOrEmpty(serviceName))
                     {
                         appManager.IsHyphenationSession = serviceName == RalmevikServiceName.hyphenation.ToString();
                         if (!appManager.CheckIsTextProtected())
@@ -284,11 +283,9 @@ namespace Ralmevik.Core.Manager
                             appManager.RalmevikPrepareSession();
                             var profileLangCode = listMenuData.FirstOrDefault(x => x.Key == "profileLangCode").Value;
                             ProofingRestAPI.ProfileLangCode = profileLangCode;
-                            var retprofileLangCode = profileLangCode;
 
                             var serviceId = listMenuData.FirstOrDefault(x => x.Key == "serviceId").Value;
                             ProofingRestAPI.ServiceId = serviceId;
-                            var retserviceId = serviceId;
                             
                             var maxChars = listMenuData.FirstOrDefault(x => x.Key == "maxChars").Value;
                             var violationCode = listMenuData.FirstOrDefault(x => x.Key == "violationCode").Value;
@@ -297,7 +294,7 @@ namespace Ralmevik.Core.Manager
                             {
                                 if (eventArgs.IsSuccess)
                                 {
-                                    ralmevikDialog.RunRalmevikProofing(retProfileId, retprofileLangCode, serviceName, retserviceId, maxChars, violationCode, true);
+                                    ralmevikDialog.RunRalmevikProofing(profileId, profileLangCode, serviceName, serviceId, maxChars, violationCode, true);
                                 }
                             };
                             ralmevikDialog = new RalmevikDialog(new RalmevikProofingHelper(), OnWebInitializationCompleted);
@@ -311,11 +308,11 @@ namespace Ralmevik.Core.Manager
                             {
                                 if (!appManager.IsPowerPointApplication)
                                 {
-                                    proofingRestApi.RunRalmevikProofingRestAPI(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
+                                    proofingRestApi.RunRalmevikProofingRestAPI(profileId, profileLangCode, serviceId, Ribbon._fullScanCancellationTokenSource.Token);
                                 }
                                 else
                                 {
-                                    proofingRestApi.RunStyleGuardProofingRestAPI_PPT(retProfileId, retprofileLangCode, retserviceId, Ribbon._fullScanCancellationTokenSource.Token);
+                                    proofingRestApi.RunStyleGuardProofingRestAPI_PPT(profileId, profileLangCode, serviceId, Ribbon._fullScanCancellationTokenSource.Token);
                                 }
                             }
                             else
