@@ -81,7 +81,7 @@ namespace Ralmevik.Core.Manager
             {
                 string menuId = StringResource.RALMEVIK_CONNECTION_MENU_ID;
                 string menuTitle = appManager.GetLanguageStringValue("popupMenu.connection").Replace("&", "");
-                var menuData = string.Format("menuId={0};menuTitle={1};profileId={2};serviceName={3};hrefLink={4};profileLangCode={5};serviceId={6};maxChars={7};violationCode={8}", menuId, menuTitle, String.Empty, String.Empty, String.Empty, false, false, string.Empty, string.Empty);
+                var menuData = string.Format(Constants.MENU_TAG_FORMAT, menuId, menuTitle, String.Empty, String.Empty, String.Empty, false, false, string.Empty, string.Empty);
                 RalmevikMenuItem offlineItem = new RalmevikMenuItem(true, menuId, menuTitle, menuData);
 
                 menuItems.Add(offlineItem);
@@ -220,7 +220,7 @@ namespace Ralmevik.Core.Manager
                         }
 
                         var name = "Menu_" + (string.IsNullOrEmpty(id) ? order.ToString() : id);
-                        var menuData = string.Format("menuId={0};menuTitle={1};profileId={2};serviceName={3};hrefLink={4};profileLangCode={5};serviceId={6};maxChars={7};violationCode={8}", id, title, profileId, serviceName, hrefLink, profileLangCode, serviceId, maxChars, violationCode);
+                        var menuData = string.Format(Constants.MENU_TAG_FORMAT, id, title, profileId, serviceName, hrefLink, profileLangCode, serviceId, maxChars, violationCode);
 
                         var menuItem = new RalmevikMenuItem(order, name, SecurityElement.Escape(title), profileId, serviceName, SecurityElement.Escape(hrefLink), SecurityElement.Escape(menuData), profileName, profileLangCode);
 
