@@ -25,7 +25,7 @@ namespace Ralmevik.Core.Manager
             return instance;
         }
 
-        public LangaugeStringDictionary GetContent(string langaugeCode, ApplicationMode applicationMode)
+        public LangaugeStringDictionary GetContent(string languageCode, ApplicationMode applicationMode)
         {
             LangaugeStringDictionary stringDictionary = null;
 
@@ -35,7 +35,7 @@ namespace Ralmevik.Core.Manager
                 XmlNode node = null;
                 if (applicationMode == ApplicationMode.RALMEVIK)
                 {
-                    node = doc.DocumentElement.SelectSingleNode("/clientTexts/language[@code='" + langaugeCode + "']");
+                    node = doc.DocumentElement.SelectSingleNode("/clientTexts/language[@code='" + languageCode + "']");
                 }
                 else
                 {
