@@ -836,14 +836,14 @@ namespace Ralmevik.Core.Manager
 
                 try
                 {
-                    var selectedRange = GetResponseItemForDescPanel_PPT(next);
+                    var selectedResponse = GetResponseItemForDescPanel_PPT(next);
 
-                    if (selectedRange?.PPRange == null)
+                    if (selectedResponse?.PPRange == null)
                         return null;
 
                 // Navigation stops on a finding whose range is not currently underlined, instead
                 // of moving on to another finding.
-                if (!appManager.IsAlreadyUnderlinedByStyleGuard(selectedRange.PPRange))
+                if (!appManager.IsAlreadyUnderlinedByStyleGuard(selectedResponse.PPRange))
                     {
                         return null;
                     }
@@ -851,9 +851,9 @@ namespace Ralmevik.Core.Manager
                     // Navigate PowerPoint view to the selected shape
                     try
                     {
-                        if (selectedRange.SlideIndex > 0)
+                        if (selectedResponse.SlideIndex > 0)
                         {
-                            presentation.Application.ActiveWindow.View.GotoSlide(selectedRange.SlideIndex);
+                            presentation.Application.ActiveWindow.View.GotoSlide(selectedResponse.SlideIndex);
                         }
                     }
                     catch (Exception navEx)
@@ -862,12 +862,12 @@ namespace Ralmevik.Core.Manager
                     }
 
                     // Select the correct TextRange2 instead on whole shape
-                    selectedRange.PPRange.Select();
+                    selectedResponse.PPRange.Select();
 
                     // Reset the static reference for PPT operations
-                    ContextMenuFunctions.ppRange = selectedRange.PPRange;
-                    ContextMenuFunctions.responseItem = selectedRange;
-                    return selectedRange;
+                    ContextMenuFunctions.ppRange = selectedResponse.PPRange;
+                    ContextMenuFunctions.responseItem = selectedResponse;
+                    return selectedResponse;
                 }
                 catch (Exception ex)
                 {
