@@ -125,10 +125,10 @@ namespace Ralmevik.Core.Manager
             // Count + 1, and that value is returned.
             for (paraNumber = 1; paraNumber <= paragraphs.Count; paraNumber++)
             {
-                int paragraph_Start = paragraphs[paraNumber].Range.Start;
-                int paragraph_End = paragraphs[paraNumber].Range.End;
+                int paragraphStart = paragraphs[paraNumber].Range.Start;
+                int paragraphEnd = paragraphs[paraNumber].Range.End;
 
-                if (paragraph_Start <= selectionStart && selectionStart < paragraph_End)
+                if (paragraphStart <= selectionStart && selectionStart < paragraphEnd)
                 {
                     break;
                 }
