@@ -255,13 +255,13 @@ namespace Ralmevik.Core.Manager
                 }
 
                 ralmevikDialog = null;
-                var listMenuData = menuData.Split(';')
+                var menuDataFields = menuData.Split(';')
                     .Select(s => s.Split("=".ToCharArray(), 2))
                     .ToDictionary(key => key[0].Trim(),
                                   value => value[1].Trim());
 
-                string menuId = listMenuData.FirstOrDefault(x => x.Key == "menuId").Value;
-                string menuTitle = listMenuData.FirstOrDefault(x => x.Key == "menuTitle").Value;
+                string menuId = menuDataFields.FirstOrDefault(x => x.Key == "menuId").Value;
+                string menuTitle = menuDataFields.FirstOrDefault(x => x.Key == "menuTitle").Value;
 
                 if (menuId == StringResource.RALMEVIK_CONNECTION_MENU_ID)
                 {
@@ -270,25 +270,25 @@ namespace Ralmevik.Core.Manager
                 }
                 else
                 {
-                    var hrefLink = listMenuData.FirstOrDefault(x => x.Key == "hrefLink").Value;
-                    var profileId = listMenuData.FirstOrDefault(x => x.Key == "profileId").Value;
+                    var hrefLink = menuDataFields.FirstOrDefault(x => x.Key == "hrefLink").Value;
+                    var profileId = menuDataFields.FirstOrDefault(x => x.Key == "profileId").Value;
                     ProofingRestAPI.ProfileId = profileId;
                     
-                    var serviceName = listMenuData.FirstOrDefault(x => x.Key == "serviceName").Value;
+                    var serviceName = menuDataFields.FirstOrDefault(x => x.Key == "serviceName").Value;
                     if (!string.IsNullOrEmpty(profileId) && !string.IsNullOrEmpty(serviceName))
                     {
                         appManager.IsHyphenationSession = serviceName == RalmevikServiceName.hyphenation.ToString();
                         if (!appManager.CheckIsTextProtected())
                         {
                             appManager.RalmevikPrepareSession();
-                            var profileLangCode = listMenuData.FirstOrDefault(x => x.Key == "profileLangCode").Value;
+                            var profileLangCode = menuDataFields.FirstOrDefault(x => x.Key == "profileLangCode").Value;
                             ProofingRestAPI.ProfileLangCode = profileLangCode;
 
-                            var serviceId = listMenuData.FirstOrDefault(x => x.Key == "serviceId").Value;
+                            var serviceId = menuDataFields.FirstOrDefault(x => x.Key == "serviceId").Value;
                             ProofingRestAPI.ServiceId = serviceId;
                             
-                            var maxChars = listMenuData.FirstOrDefault(x => x.Key == "maxChars").Value;
-                            var violationCode = listMenuData.FirstOrDefault(x => x.Key == "violationCode").Value;
+                            var maxChars = menuDataFields.FirstOrDefault(x => x.Key == "maxChars").Value;
+                            var violationCode = menuDataFields.FirstOrDefault(x => x.Key == "violationCode").Value;
 
                             EventHandler<CoreWebView2InitializationCompletedEventArgs> OnWebInitializationCompleted = (targetObj, eventArgs) =>
                             {
