@@ -175,7 +175,7 @@ namespace Ralmevik.Core.Manager
 				{
 					PRESENTATION presentation = editorObject as PRESENTATION;
 
-					if (presentation != null && presentation != null)
+					if (presentation != null)
 					{
 						foreach (PowerPoint.Slide slide in presentation.Slides)
 						{
@@ -269,7 +269,7 @@ namespace Ralmevik.Core.Manager
 				{
 					PRESENTATION presentation = editorObject as PRESENTATION;
 
-					if (presentation != null && presentation != null)
+					if (presentation != null)
 					{
 						try
 						{

@@ -295,7 +295,6 @@ namespace Ralmevik.Core.Manager
             {
                 // Case 1: Check for a specific color underline (Red = 239, 0, 24 or Orange = 244, 162, 41)
                 if (rng.Font.UnderlineColor == (WdColor)RGB(239, 0, 24) ||
-                    rng.Font.UnderlineColor == (WdColor)RGB(239, 0, 24) ||
                     rng.Font.UnderlineColor == (WdColor)RGB(244, 162, 41))
                 {
                     return true;

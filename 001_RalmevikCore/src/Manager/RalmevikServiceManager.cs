@@ -97,7 +97,7 @@ namespace Ralmevik.Core.Manager
                 HttpWebResponse response = null;
                 if (!string.IsNullOrEmpty(ralmevikBaseURL))
                 {
-                    var url = ralmevikBaseURL + "ts4service/menu?langCode=" + appManager.GetLangaugeCode() + appManager.GetPlatformParentAppAndExtensionInfoQueryString(); ;
+                    var url = ralmevikBaseURL + "ts4service/menu?langCode=" + appManager.GetLangaugeCode() + appManager.GetPlatformParentAppAndExtensionInfoQueryString();
                     if (appManager.IsRalmevikMode)
                     {
                         url += "&connectionMenuRequired=true&userId=" + appManager.GetUserId() + "&userGuid=" + RalmevikUsernameUtils.GetUserGuid();
