@@ -29,7 +29,7 @@ namespace Ralmevik.Core.RestAPIProofing
         private static RalmevikServiceManager ralmevikServiceManager = null;
         private static IList<RalmevikMenuItem> menuItems;
         private ApplicationManagerPpt appManagerPpt;
-        private ProofingRestAPI runProofingRestApi;
+        private ProofingRestAPI proofingRestApi;
         private static UserMenuAPI userMenuAPI;
         private static ProofingService instance = null;
         /// <summary>
@@ -137,7 +137,7 @@ namespace Ralmevik.Core.RestAPIProofing
             appManager = ApplicationManager.GetInstance();
             appManagerPpt = ApplicationManagerPpt.GetInstance();
             userMenuAPI = new UserMenuAPI(appManager);
-            runProofingRestApi = new ProofingRestAPI(appManager);
+            proofingRestApi = new ProofingRestAPI(appManager);
             SetTimerAndRunProofingInLoop();
         }
 
@@ -168,12 +168,12 @@ namespace Ralmevik.Core.RestAPIProofing
 
         public void QueueOutlookParagraphScope(Document document, int start, int end)
         {
-            runProofingRestApi.QueueOutlookParagraphScope(document, start, end);
+            proofingRestApi.QueueOutlookParagraphScope(document, start, end);
         }
 
         public void ObservePowerPointParagraphs()
         {
-            runProofingRestApi.ObservePowerPointParagraphs();
+            proofingRestApi.ObservePowerPointParagraphs();
         }
 
 
@@ -524,13 +524,13 @@ namespace Ralmevik.Core.RestAPIProofing
                                          && updateEvent
                         ? "15"
                         : "1";
-                    await runProofingRestApi.RunRalmevikProofingRestAPI(
+                    await proofingRestApi.RunRalmevikProofingRestAPI(
                         selectedDictionary,
                         ProofingRestAPI.ProfileLangCode, updateParam, cancelToken, null);
                 }
                 else if (appManager.IsPowerPointApplication)
                 {
-                    await runProofingRestApi.RunStyleGuardProofingRestAPI_PPT(
+                    await proofingRestApi.RunStyleGuardProofingRestAPI_PPT(
                         selectedDictionary,
                         ProofingRestAPI.ProfileLangCode, ProofingRestAPI.ServiceId,
                         cancelToken, null);
@@ -538,7 +538,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 else
                 {
                     // Every other host uses the serviceId decoded from the menu response.
-                    await runProofingRestApi.RunRalmevikProofingRestAPI(
+                    await proofingRestApi.RunRalmevikProofingRestAPI(
                         selectedDictionary,
                         ProofingRestAPI.ProfileLangCode,
                         ProofingRestAPI.ServiceId, cancelToken, null);
