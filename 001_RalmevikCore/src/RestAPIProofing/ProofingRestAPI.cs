@@ -594,12 +594,12 @@ namespace Ralmevik.Core.RestAPIProofing
                             // Underlining is traced forward from the finding's last character and
                             // the character after it, to clear an underline that was extended by
                             // typing.
-                            var firstChar = flagged.WordRange?.Characters.Last;
-                            var lastChar = firstChar?.Next();
+                            var findingLastChar = flagged.WordRange?.Characters.Last;
+                            var nextChar = findingLastChar?.Next();
 
-                            if (firstChar != null && lastChar != null)
+                            if (findingLastChar != null && nextChar != null)
                             {
-                                FindAndRemoveUnderline(flagged, document, firstChar, lastChar);
+                                FindAndRemoveUnderline(flagged, document, findingLastChar, nextChar);
                             }
                         }
                     }
@@ -683,7 +683,7 @@ namespace Ralmevik.Core.RestAPIProofing
             }
         }
 
-        private void FindAndRemoveUnderline(ReConstructedApiResponse correction, Microsoft.Office.Interop.Word.Document document, Microsoft.Office.Interop.Word.Range firstChar, Microsoft.Office.Interop.Word.Range lastChar)
+        private void FindAndRemoveUnderline(ReConstructedApiResponse correction, Microsoft.Office.Interop.Word.Document document, Microsoft.Office.Interop.Word.Range currentChar, Microsoft.Office.Interop.Word.Range lastChar)
         {
             var actionTaken = false;
             var dataFound = false;
@@ -692,9 +692,9 @@ namespace Ralmevik.Core.RestAPIProofing
             // current one. The loop ends at the first character that differs.
             do
             {
-                if (lastChar != null && lastChar.Font.Underline != WdUnderline.wdUnderlineNone && lastChar.Font.Underline == firstChar.Font.Underline)
+                if (lastChar != null && lastChar.Font.Underline != WdUnderline.wdUnderlineNone && lastChar.Font.Underline == currentChar.Font.Underline)
                 {
-                    firstChar = lastChar;
+                    currentChar = lastChar;
                     lastChar = lastChar.Next();
                     actionTaken = true;
                     dataFound = true;
@@ -704,7 +704,7 @@ namespace Ralmevik.Core.RestAPIProofing
                     actionTaken = false;
                     // A run that reaches the end of the document has no next character; its last
                     // character is then the current one.
-                    lastChar = lastChar?.Previous() ?? firstChar;
+                    lastChar = lastChar?.Previous() ?? currentChar;
                 }
             }
             while (actionTaken);
@@ -1928,7 +1928,7 @@ namespace Ralmevik.Core.RestAPIProofing
                         // text frame.
                         if (tr2 != null && pEnd - 1 >= 1 && pEnd <= tr2.Length)
                         {
-                            var prevChar = tr2.get_Characters(pEnd - 1, 1);
+                            var findingLastChar = tr2.get_Characters(pEnd - 1, 1);
                             var nextChar = tr2.get_Characters(pEnd, 1);
 
                             hasFollowingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[text.Length - 1]) &&
@@ -1936,14 +1936,14 @@ namespace Ralmevik.Core.RestAPIProofing
 
                             if (pStart > 1)
                             {
-                                var prevChar2 = tr2.get_Characters(pStart - 1, 1);
+                                var prevChar = tr2.get_Characters(pStart - 1, 1);
                                 hasPrecedingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[0]) &&
-                                    !string.IsNullOrEmpty(prevChar2.Text) && char.IsLetterOrDigit(prevChar2.Text[0]);
+                                    !string.IsNullOrEmpty(prevChar.Text) && char.IsLetterOrDigit(prevChar.Text[0]);
                             }
 
                             if (textChanged || hasFollowingLetterOrDigit || hasPrecedingLetterOrDigit)
                             {
-                                FindAndRemoveUnderline_PPT(f, presentation, prevChar, nextChar, itemsToBeRemoved, toRemove);
+                                FindAndRemoveUnderline_PPT(f, presentation, findingLastChar, nextChar, itemsToBeRemoved, toRemove);
                             }
                         }
                     }
@@ -1972,23 +1972,23 @@ namespace Ralmevik.Core.RestAPIProofing
         private void FindAndRemoveUnderline_PPT(
     ReConstructedApiResponse correction,
     Microsoft.Office.Interop.PowerPoint.Presentation presentation,
-    Microsoft.Office.Core.TextRange2 firstChar,
-    Microsoft.Office.Core.TextRange2 lastChar,
+    Microsoft.Office.Core.TextRange2 findingLastChar,
+    Microsoft.Office.Core.TextRange2 nextChar,
     List<ReConstructedApiResponse> itemsToBeRemoved,
     List<PPText> rangeToRemoveUnderlines)
         {
             try
             {
-                if (correction?.PPRange == null || firstChar == null || lastChar == null) return;
+                if (correction?.PPRange == null || findingLastChar == null || nextChar == null) return;
 
-                var underlineStyle = firstChar.Font.UnderlineStyle;
+                var underlineStyle = findingLastChar.Font.UnderlineStyle;
                 if (underlineStyle == Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline) return;
 
                 var tr2 = appManagerPpt.GetParagraphByGlobalIndex(correction.occurance.e)?.Shape?.TextFrame2?.TextRange;
                 if (tr2 == null) return;
 
                 int? rightEnd = null;
-                int i = lastChar.Start;
+                int i = nextChar.Start;
                 while (i >= 1 && i <= tr2.Length)
                 {
                     var ch = tr2.get_Characters(i, 1);
