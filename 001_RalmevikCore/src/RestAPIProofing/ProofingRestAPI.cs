@@ -1118,14 +1118,14 @@ namespace Ralmevik.Core.RestAPIProofing
             // Maps the 1-based ordinal of each returned text to its id, keeping ids above 0. For
             // example, texts with ids 7 and 9 give {1→7, 2→9}, and an occurrence with e=2 becomes
             // 9.
-            var rangeIdsByText = statusResponse?.translatedOriginalTexts?
+            var textIdsByOrdinal = statusResponse?.translatedOriginalTexts?
                 .Select((text, index) => new { Ordinal = index + 1, id = text.id })
                 .Where(text => text.id > 0)
                 .ToDictionary(text => text.Ordinal, text => text.id);
 
-            if (rangeIdsByText == null ||
-                rangeIdsByText.Count == 0 ||
-                rangeIdsByText.All(text => text.Key == text.Value))
+            if (textIdsByOrdinal == null ||
+                textIdsByOrdinal.Count == 0 ||
+                textIdsByOrdinal.All(text => text.Key == text.Value))
             {
                 return false;
             }
@@ -1140,9 +1140,9 @@ namespace Ralmevik.Core.RestAPIProofing
 
                 foreach (var occurrence in item.occurrences)
                 {
-                    if (occurrence != null && rangeIdsByText.TryGetValue(occurrence.e, out var rangeId))
+                    if (occurrence != null && textIdsByOrdinal.TryGetValue(occurrence.e, out var textId))
                     {
-                        occurrence.e = rangeId;
+                        occurrence.e = textId;
                         normalized = true;
                     }
                 }
@@ -1710,7 +1710,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 // The key is paragraph id, range start and finding text. A result is suppressed
                 // only when all three match an ignored item, so the same word ignored at a
                 // different position is still shown.
-                var map_ignoreSet = ignoredListForMapRejection?
+                var ignoreSet = ignoredListForMapRejection?
                     .Select(i => (i.occurance.e, i.WordRange.Start, i.s))
                     .ToHashSet() ?? new HashSet<(int, int, string)>();
 
@@ -1749,8 +1749,8 @@ namespace Ralmevik.Core.RestAPIProofing
                             if (mapped == null) continue;
 
                             // Skip a result already marked "Ignore" at the same paragraph, start and text.
-                            if (map_ignoreSet.Count > 0 &&
-                                map_ignoreSet.Contains((mapped.occurance.e, mapped.WordRange.Start, item.s))) continue;
+                            if (ignoreSet.Count > 0 &&
+                                ignoreSet.Contains((mapped.occurance.e, mapped.WordRange.Start, item.s))) continue;
 
                             // The global list is modified under _dictLock because the Word and
                             // PowerPoint paths both write to it. The Wait inside the lock blocks
@@ -2167,18 +2167,18 @@ namespace Ralmevik.Core.RestAPIProofing
                     appManagerPpt.GetPPTextContent(),
                     StringComparison.Ordinal);
 
-                var toRemoveUnderlineInPptByApplyingAPILogics = new Dictionary<int, HashSet<string>>();
+                var validTextsByParagraph = new Dictionary<int, HashSet<string>>();
                 // The keys of the reconciliation map define which paragraphs get cleaned up. Each
                 // value set holds the finding texts that are still valid there.
                 if (autoParagraph != null)
                 {
-                    toRemoveUnderlineInPptByApplyingAPILogics[autoParagraph.Work.ParagraphNumber] = new HashSet<string>(StringComparer.Ordinal);
+                    validTextsByParagraph[autoParagraph.Work.ParagraphNumber] = new HashSet<string>(StringComparer.Ordinal);
                 }
                 else if (Ribbon.IsFullScan || pastedParagraphs?.Count > 0)
                 {
                     foreach (var para in paragraphSnapshot)
                     {
-                        toRemoveUnderlineInPptByApplyingAPILogics[para.GlobalParagraphIndex] =
+                        validTextsByParagraph[para.GlobalParagraphIndex] =
                             new HashSet<string>(StringComparer.Ordinal);
                     }
                 }
@@ -2189,10 +2189,10 @@ namespace Ralmevik.Core.RestAPIProofing
                     {
                         foreach (var o in item.occurrences)
                         {
-                            if (!toRemoveUnderlineInPptByApplyingAPILogics.TryGetValue(o.e, out var set))
+                            if (!validTextsByParagraph.TryGetValue(o.e, out var set))
                             {
                                 set = new HashSet<string>(StringComparer.Ordinal);
-                                toRemoveUnderlineInPptByApplyingAPILogics[o.e] = set;
+                                validTextsByParagraph[o.e] = set;
                             }
 
                             if (!string.IsNullOrEmpty(item.s)) set.Add(item.s);
@@ -2256,7 +2256,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
                     if (contentSame)
                     {
-                        foreach (var paraKv in toRemoveUnderlineInPptByApplyingAPILogics)
+                        foreach (var paraKv in validTextsByParagraph)
                         {
                             // Old findings in a reconciled paragraph whose text is not in the new
                             // response are removed. Their underline is cleared only if their range
@@ -2447,11 +2447,11 @@ namespace Ralmevik.Core.RestAPIProofing
 
                 // A pasted range while shapes are selected is always proofed, sending -1 as the
                 // active paragraph.
-                bool isDynamicPPConnectRule = pastedRange != null && selection?.Type == Microsoft.Office.Interop.PowerPoint.PpSelectionType.ppSelectionShapes;
+                bool pastedWithShapesSelected = pastedRange != null && selection?.Type == Microsoft.Office.Interop.PowerPoint.PpSelectionType.ppSelectionShapes;
                 var textChanged = !string.IsNullOrEmpty(oldRangeText) && !string.Equals(oldRangeText, rangeText, StringComparison.Ordinal);
                 var isDocTextChanged = appManager.IsDocTextChanged(currentText);
 
-                if (isDynamicPPConnectRule)
+                if (pastedWithShapesSelected)
                     shouldRunProofing = true;
                 else
                     shouldRunProofing = autoParagraph != null || Ribbon.IsPartialScan || Ribbon.IsFullScan ||
@@ -2468,7 +2468,7 @@ namespace Ralmevik.Core.RestAPIProofing
                 var inputText = (rangeText ?? string.Empty).Replace("+", " ").Replace("&text=", "");
                 string inputData;
 
-                if (isDynamicPPConnectRule)
+                if (pastedWithShapesSelected)
                 {
                     inputData = TextServiceAPIMapper.BuildTextServiceJson(inputText, profileId, "", PelrilorSettingsUtils.UserId, presentation.FullName ?? presentation.Name, -1, oldParaNum_PastedInto, pastedRange, pastedParagraphs);
                 }
