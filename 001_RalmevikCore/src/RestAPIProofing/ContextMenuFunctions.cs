@@ -97,7 +97,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
                     // Suggestions are listed when t is not 5. When t is 6 they are listed only if
                     // b is non-empty, not "0", and ends in "85".
-                    if ((responseItem.t == 6 && !string.IsNullOrEmpty(responseItem.b) && responseItem.b != "0" && responseItem.b.EndsWith("85")) || responseItem.t != (int)Enums.ErrorType.UnknownWord)
+                    if ((responseItem.t == (int)EngineSuggestionType.Protection && !string.IsNullOrEmpty(responseItem.b) && responseItem.b != "0" && responseItem.b.EndsWith("85")) || responseItem.t != (int)Enums.ErrorType.UnknownWord)
                     {
                         var suggestions = PelrilorSettingsUtils.GetStringArrayFromResponse(responseItem.c);
                         if (selection.Hyperlinks.Count > 0)
@@ -217,7 +217,7 @@ namespace Ralmevik.Core.RestAPIProofing
 
                 int count = 1;
 
-                if ((item.t == 6 && item.b != "" && item.b != "0" && item.b.Substring(item.b.Length - 2) == "85") || item.t != (int)Enums.ErrorType.UnknownWord)
+                if ((item.t == (int)EngineSuggestionType.Protection && item.b != "" && item.b != "0" && item.b.Substring(item.b.Length - 2) == "85") || item.t != (int)Enums.ErrorType.UnknownWord)
                 {
                     var suggestions = PelrilorSettingsUtils.GetStringArrayFromResponse(item.c);
                     foreach (string suggestion in suggestions)
