@@ -919,8 +919,8 @@ namespace Ralmevik.Core.RestAPIProofing
                 if (appManager.IsPowerPointApplication)
                 {
                     // PowerPoint path
-                    var app = appManager.GetEditorObject();
-                    if (app is Presentation presentation)
+                    var editorObject = appManager.GetEditorObject();
+                    if (editorObject is Presentation presentation)
                     {
                         // Determine the finding for the currently selected
                         // shape — each TaskPane window renders its own card,
