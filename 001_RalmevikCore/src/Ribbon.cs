@@ -1941,16 +1941,16 @@ namespace Ralmevik.Core
                 if (this.appManager.IsPowerPointApplication == false && selObject != null)
                 {
                     var editorObj = appManager.GetEditorObject() as Microsoft.Office.Interop.Word.Document;
-                    var selWord = selObject as Microsoft.Office.Interop.Word.Selection;
+                    var selection = selObject as Microsoft.Office.Interop.Word.Selection;
 
                     var response = ContextMenuFunctions.responseItem =
-                        this.contextMenuFunctions.FindUnderlinedWord(selWord);
+                        this.contextMenuFunctions.FindUnderlinedWord(selection);
 
                     if (response != null)
                     {
                         // The range is selected only when the flagged text contains the trimmed
                         // selection.
-                        if (response.s.Trim().Contains(selWord.Text.Trim()))
+                        if (response.s.Trim().Contains(selection.Text.Trim()))
                         {
                             // Word's Range takes object parameters by ref, so start and end are
                             // boxed into locals. They are read from the finding's live range, as
@@ -1967,14 +1967,14 @@ namespace Ralmevik.Core
                 else
                 {
                     var doc = appManager.GetEditorObject();
-                    var selWord = selObject as Microsoft.Office.Interop.PowerPoint.Selection;
+                    var selection = selObject as Microsoft.Office.Interop.PowerPoint.Selection;
 
                     var response = ContextMenuFunctions.responseItem =
-                        this.contextMenuFunctions.FindUnderlinedWord_Ppt(selWord);
+                        this.contextMenuFunctions.FindUnderlinedWord_Ppt(selection);
 
                     if (response != null)
                     {
-                        if (response.s.Trim().Contains(selWord!.TextRange2.Text.Trim()))
+                        if (response.s.Trim().Contains(selection!.TextRange2.Text.Trim()))
                         {
                             var startOfRange = response.PPRange!.Start;
                             // The end is the start plus the item's length l.
