@@ -1263,14 +1263,10 @@ namespace Ralmevik.Core
 
         private Image GetObjectFromResources(string iconName)
         {
-            Image imageResource = null;
-
             var resource = new ResourceManager(typeof(ImageResource));
             // The resource name is the icon name followed by displayType, and a missing resource
             // gives null.
-            imageResource = resource.GetObject(iconName + displayType) as Image;
-
-            return imageResource;
+            return resource.GetObject(iconName + displayType) as Image;
         }
 
         public async Task OnSGAutoScanButtonClick(IRibbonControl control, bool isPressed)
