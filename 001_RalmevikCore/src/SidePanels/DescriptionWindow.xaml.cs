@@ -1048,7 +1048,7 @@ namespace Ralmevik.Core.SidePanels
         {
             try
             {
-                string _finds = appManager.GetLanguageStringValue("clientDialog.finds") ?? "Total Finds:";
+                string findsLabel = appManager.GetLanguageStringValue("clientDialog.finds") ?? "Total Finds:";
 
                 var counts = await Task.Run(() =>
                     PelrilorSettingsUtils.CountUnderlinedBlocksInDocument(response));
@@ -1059,7 +1059,7 @@ namespace Ralmevik.Core.SidePanels
                 if (loadVersion != 0 && loadVersion != Volatile.Read(ref _descriptionLoadVersion))
                     return;
 
-                tbFoundCount.Text = string.Format("{0} {1}/{2}", _finds, counts.blockIndex, counts.totalBlocks);
+                tbFoundCount.Text = string.Format("{0} {1}/{2}", findsLabel, counts.blockIndex, counts.totalBlocks);
                 
             }
             catch (Exception ex)
@@ -1187,8 +1187,8 @@ namespace Ralmevik.Core.SidePanels
                 // The token source is read into a local once. Another thread may replace
                 // Ribbon._fullScanCancellationTokenSource, as btnClear_Click does, between the
                 // null test and the token read.
-                var currentToken = Ribbon._fullScanCancellationTokenSource;
-                if (currentToken != null && currentToken.IsCancellationRequested)
+                var currentTokenSource = Ribbon._fullScanCancellationTokenSource;
+                if (currentTokenSource != null && currentTokenSource.IsCancellationRequested)
                     return;
             }
 
@@ -1213,8 +1213,8 @@ namespace Ralmevik.Core.SidePanels
                 {
                     MainContentGrid.Visibility = Visibility.Collapsed;
                     // Restore default find count text
-                    string _finds = appManager.GetLanguageStringValue("clientDialog.finds") ?? "Total Finds:";
-                    tbFoundCount.Text = _finds + " 0/0";
+                    string findsLabel = appManager.GetLanguageStringValue("clientDialog.finds") ?? "Total Finds:";
+                    tbFoundCount.Text = findsLabel + " 0/0";
                 }
                 this.UpdateLayout();
 
