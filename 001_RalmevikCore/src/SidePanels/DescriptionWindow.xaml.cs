@@ -508,8 +508,7 @@ namespace Ralmevik.Core.SidePanels
                 {
                     if (doc != null && !string.IsNullOrWhiteSpace(doc.Content.Text))
                     {
-                        System.Windows.Forms.DialogResult result;
-                        result = System.Windows.Forms.MessageBox.Show(StringResource.STYLEGUARD_DISABLE_AUTOSCAN_POPUP_BODY,
+                        System.Windows.Forms.DialogResult result = System.Windows.Forms.MessageBox.Show(StringResource.STYLEGUARD_DISABLE_AUTOSCAN_POPUP_BODY,
                                            appManager.GetLanguageStringValue("clientDialog.disableAutoScan") + "?",
                                            System.Windows.Forms.MessageBoxButtons.YesNoCancel);
 
