@@ -1921,22 +1921,22 @@ namespace Ralmevik.Core.RestAPIProofing
                             if (!itemsToBeRemoved.Contains(f)) itemsToBeRemoved.Add(f);
                         }
 
-                        var tr2 = appManagerPpt.GetParagraphByGlobalIndex(f.occurance.e)?.Shape?.TextFrame2?.TextRange;
+                        var shapeTextRange = appManagerPpt.GetParagraphByGlobalIndex(f.occurance.e)?.Shape?.TextFrame2?.TextRange;
                         bool hasFollowingLetterOrDigit = false;
                         bool hasPrecedingLetterOrDigit = false;
                         // Characters are 1-based. The bounds check keeps both lookups inside the
                         // text frame.
-                        if (tr2 != null && pEnd - 1 >= 1 && pEnd <= tr2.Length)
+                        if (shapeTextRange != null && pEnd - 1 >= 1 && pEnd <= shapeTextRange.Length)
                         {
-                            var findingLastChar = tr2.get_Characters(pEnd - 1, 1);
-                            var nextChar = tr2.get_Characters(pEnd, 1);
+                            var findingLastChar = shapeTextRange.get_Characters(pEnd - 1, 1);
+                            var nextChar = shapeTextRange.get_Characters(pEnd, 1);
 
                             hasFollowingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[text.Length - 1]) &&
                                 !string.IsNullOrEmpty(nextChar.Text) && char.IsLetterOrDigit(nextChar.Text[0]);
 
                             if (pStart > 1)
                             {
-                                var prevChar = tr2.get_Characters(pStart - 1, 1);
+                                var prevChar = shapeTextRange.get_Characters(pStart - 1, 1);
                                 hasPrecedingLetterOrDigit = text.Length > 0 && char.IsLetterOrDigit(text[0]) &&
                                     !string.IsNullOrEmpty(prevChar.Text) && char.IsLetterOrDigit(prevChar.Text[0]);
                             }
@@ -1984,14 +1984,14 @@ namespace Ralmevik.Core.RestAPIProofing
                 var underlineStyle = findingLastChar.Font.UnderlineStyle;
                 if (underlineStyle == Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline) return;
 
-                var tr2 = appManagerPpt.GetParagraphByGlobalIndex(correction.occurance.e)?.Shape?.TextFrame2?.TextRange;
-                if (tr2 == null) return;
+                var shapeTextRange = appManagerPpt.GetParagraphByGlobalIndex(correction.occurance.e)?.Shape?.TextFrame2?.TextRange;
+                if (shapeTextRange == null) return;
 
                 int? rightEnd = null;
                 int i = nextChar.Start;
-                while (i >= 1 && i <= tr2.Length)
+                while (i >= 1 && i <= shapeTextRange.Length)
                 {
-                    var ch = tr2.get_Characters(i, 1);
+                    var ch = shapeTextRange.get_Characters(i, 1);
                     if ((ch.Font.UnderlineStyle == Microsoft.Office.Core.MsoTextUnderlineType.msoNoUnderline) ||
                         ch.Font.UnderlineStyle != underlineStyle || string.IsNullOrWhiteSpace(ch.Text))
                     {
@@ -2005,9 +2005,9 @@ namespace Ralmevik.Core.RestAPIProofing
 
                 int startPos = correction.PPRange.Start;
                 // The length is at least 1 and is cut at the end of the text frame.
-                int len = Math.Max(1, Math.Min(rightEnd.Value, tr2.Length + 1) - startPos);
+                int len = Math.Max(1, Math.Min(rightEnd.Value, shapeTextRange.Length + 1) - startPos);
 
-                var underlinedRun = tr2.get_Characters(startPos, len);
+                var underlinedRun = shapeTextRange.get_Characters(startPos, len);
                 rangeToRemoveUnderlines.Add(underlinedRun);
 
                 if (!itemsToBeRemoved.Contains(correction)) itemsToBeRemoved.Add(correction);
