@@ -212,7 +212,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
             if (paneKey == null)
                 return;
 
-            if (paneKey != null && _taskPanes.ContainsKey(paneKey))
+            if (_taskPanes.ContainsKey(paneKey))
                 return;
 
             if (!creatingPanes.Add(paneKey))
