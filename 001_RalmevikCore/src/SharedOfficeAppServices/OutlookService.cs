@@ -959,8 +959,7 @@ namespace Ralmevik.Core.SharedOfficeAppServices
         {
             try
             {
-                var outlookApp = OutlookApp;
-                string docKey = GetDocumentKey(outlookApp?.ActiveWindow() as Inspector);
+                string docKey = GetDocumentKey(OutlookApp?.ActiveWindow() as Inspector);
                 return _taskPanes.TryGetValue(docKey, out var customTaskPane)
                     && customTaskPane.Visible
                     && customTaskPane.Control is WpfHostControl wpfHostControl
