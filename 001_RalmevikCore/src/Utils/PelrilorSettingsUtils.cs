@@ -274,7 +274,6 @@ namespace Ralmevik.Core.Utils
                 if (LoggedInUser?.UserId != null)
                 {
                     PelrilorLoggedInUser loggedInUserInfo = GetLoggedInUser();
-                    typeof(PelrilorLoggedInUser).GetProperties();
                     settings = loggedInUserInfo.GetType()
                        .GetProperties(BindingFlags.Instance | BindingFlags.Public)
                        .ToDictionary(prop => prop.Name, prop => prop.GetValue(loggedInUserInfo));
