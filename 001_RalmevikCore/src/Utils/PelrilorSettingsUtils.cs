@@ -413,14 +413,7 @@ namespace Ralmevik.Core.Utils
         {
             string filePath = System.IO.Path.Combine(path, fileName);
 
-            if (!File.Exists(filePath))
-            {
-                File.WriteAllText(filePath, userData);
-            }
-            else
-            {
-                File.WriteAllText(filePath, userData);
-            }
+            File.WriteAllText(filePath, userData);
 
         }
 
