@@ -1002,19 +1002,19 @@ namespace Ralmevik.Core.Utils
 
             try
             {
-                List<ReConstructedApiResponse> apiResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary();
-                List<Tuple<ReConstructedApiResponse, int>> sortedList = new List<Tuple<ReConstructedApiResponse, int>>();
+                List<ReConstructedApiResponse> findings = HandleMultipleInstances.GetGlobalApiResponseFromDictionary();
+                List<Tuple<ReConstructedApiResponse, int>> findingStarts = new List<Tuple<ReConstructedApiResponse, int>>();
 
                 // The list is copied with ToList, so it can change during the loop without
                 // breaking the enumeration. A range whose COM object is gone throws COMException,
                 // and that entry is left out of the ordering instead of failing the whole count.
-                foreach (var i in apiResponse.ToList())
+                foreach (var finding in findings.ToList())
                 {
                     try
                     {
-                        if (i?.WordRange != null)
+                        if (finding?.WordRange != null)
                         {
-                            sortedList.Add(Tuple.Create(i, i.WordRange.Start));
+                            findingStarts.Add(Tuple.Create(finding, finding.WordRange.Start));
                         }
                     }
                     catch (COMException)
@@ -1025,14 +1025,14 @@ namespace Ralmevik.Core.Utils
                 // Position is 1-based in document order, ordered by WordRange.Start. A response
                 // that is not found, or whose range was skipped, yields -1 + 1 = 0. For example,
                 // with starts 40, 10 and 25, the response at 25 gets index 2.
-                int blockIndex = (sortedList
+                int blockIndex = (findingStarts
                     .OrderBy(i => i.Item2)
                     .Select((item, index) => new { item, index })
                     .FirstOrDefault(x => x.item.Item1 == response)?.index ?? -1) + 1;
 
                 // In PowerPoint the total counts every stored response, including those without a
                 // WordRange, so blockIndex can be 0 while totalBlocks is non-zero.
-                int totalBlocks = appManager.IsPowerPointApplication ? apiResponse.Count : sortedList.Count;
+                int totalBlocks = appManager.IsPowerPointApplication ? findings.Count : findingStarts.Count;
 
                 return (blockIndex, totalBlocks);
             }
