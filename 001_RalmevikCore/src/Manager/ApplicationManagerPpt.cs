@@ -22,6 +22,7 @@ using System.Text;
 using System.Collections;
 using System.Windows.Controls;
 using Ralmevik.Core.Entities;
+using Ralmevik.Core.SidePanels;
 
 namespace Ralmevik.Core.Manager
 {
@@ -682,7 +683,7 @@ namespace Ralmevik.Core.Manager
                             // Branch order matters: t = 2 with o = 8 must be tested before plain t
                             // = 2. Likewise, t = 6 with an empty or "0" b is handled before the
                             // check on codes ending in 80 or 85.
-                            if (item.t == 2 && item.o == 8)
+                            if (item.t == 2 && item.o == (int)EngineSuggestionSource.WebService)
                             {
                                 // ToOle packs the colour in red-green-blue byte order for Office,
                                 // so (128, 0, 128) becomes 0x800080.
@@ -696,19 +697,19 @@ namespace Ralmevik.Core.Manager
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
                                 findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
-                            else if (item.t == 5)
+                            else if (item.t == (int)EngineSuggestionType.Unknown)
                             {
                                 int underlineColor = ColorTranslator.ToOle(Color.FromArgb(244, 162, 41));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineWavyLine;
                                 findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
-                            else if (item.t == 6 && (item.b == "" || item.b == "0"))
+                            else if (item.t == (int)EngineSuggestionType.Protection && (item.b == "" || item.b == "0"))
                             {
                                 int underlineColor = ColorTranslator.ToOle(Color.FromArgb(239, 0, 24));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineSingleLine;
                                 findingRange.Font.UnderlineColor.RGB = underlineColor;
                             }
-                            else if (item.t == 6 && (lastTwoDigits == "80" || lastTwoDigits == "85"))
+                            else if (item.t == (int)EngineSuggestionType.Protection && (lastTwoDigits == "80" || lastTwoDigits == "85"))
                             {
                                 int underlineColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
                                 findingRange.Font.UnderlineStyle = Microsoft.Office.Core.MsoTextUnderlineType.msoUnderlineDashLine;
@@ -1086,17 +1087,17 @@ namespace Ralmevik.Core.Manager
                                     // for the empty-b case, unlike SearchAndUnderLineText_PPT.
                                     MsoTextUnderlineType underlineStyle = MsoTextUnderlineType.msoUnderlineHeavyLine;
 
-                                    if (item.t == 2 && item.o == 8)
+                                    if (item.t == 2 && item.o == (int)EngineSuggestionSource.WebService)
                                     {
                                         // Purple — Sensitive Language
                                         underlineColor = ColorTranslator.ToOle(Color.FromArgb(128, 0, 128));
                                     }
-                                    else if (item.t == 5)
+                                    else if (item.t == (int)EngineSuggestionType.Unknown)
                                     {
                                         // Orange — Dictionary & Terminology
                                         underlineColor = ColorTranslator.ToOle(Color.FromArgb(244, 162, 41));
                                     }
-                                    else if (item.t == 6 && (lastTwoDigits == "80" || lastTwoDigits == "85"))
+                                    else if (item.t == (int)EngineSuggestionType.Protection && (lastTwoDigits == "80" || lastTwoDigits == "85"))
                                     {
                                         // Green — Linguistic with Style Guide
                                         underlineColor = ColorTranslator.ToOle(Color.FromArgb(0, 128, 0));
