@@ -260,10 +260,7 @@ namespace Ralmevik.Core.Manager
             int cursorPosition = 1;
             if (selection.Type == PpSelectionType.ppSelectionText)
             {
-                TextRange2 selectionRange = selection.TextRange2;
-                int selectionStart = selectionRange.Start;
-                int selectionLength = selectionRange.Length;
-                cursorPosition = selectionStart;
+                cursorPosition = selection.TextRange2.Start;
             }
 
             return cursorPosition;
