@@ -1357,8 +1357,7 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         public PptParagraphInfo GetParagraphByGlobalIndex(int globalIndex)
         {
-            var allParagraphs = GetAllParagraphs();
-            return allParagraphs.FirstOrDefault(x => x.GlobalParagraphIndex == globalIndex);
+            return GetAllParagraphs().FirstOrDefault(x => x.GlobalParagraphIndex == globalIndex);
         }
 
         public List<PptParagraphInfo> GetParagraphInfoFromSelectedShapes()
