@@ -1466,9 +1466,9 @@ namespace Ralmevik.Core.Manager
                             if (textRange == null)
                                 continue;
 
-                            int paraDelimiterCount = textRange.Paragraphs[-1, -1].Count;
+                            int paraCount = textRange.Paragraphs[-1, -1].Count;
                             // Loop through each paragraph in the text frame
-                            for (int i = 1; i <= paraDelimiterCount; i++) // 1-based indexing
+                            for (int i = 1; i <= paraCount; i++) // 1-based indexing
                             {
                                 var currParaRange = textRange.Paragraphs[i, -1];
 
@@ -1528,9 +1528,9 @@ namespace Ralmevik.Core.Manager
                         if (textRange == null)
                             continue;
 
-                        int paraDelimiterCount = textRange.Paragraphs[-1, -1].Count;
+                        int paraCount = textRange.Paragraphs[-1, -1].Count;
 
-                        for (int i = 1; i <= paraDelimiterCount; i++)
+                        for (int i = 1; i <= paraCount; i++)
                         {
                             var currParaRange = textRange.Paragraphs[i, -1];
 
