@@ -845,7 +845,7 @@ namespace Ralmevik.Core.Text
         /// </summary>
         private bool MapBloatedChar(object character, int startPos, int endPos)
         {
-            bool IsBloatedChar = false;
+            bool isBloatedChar = false;
 
             if ((endPos - startPos) > 1)
             {
@@ -872,15 +872,15 @@ namespace Ralmevik.Core.Text
                         BloatedChars.Add(bloatedChar);
                     }
 
-                    IsBloatedChar = true;
+                    isBloatedChar = true;
                 }
                 else
                 {
-                    IsBloatedChar = false;
+                    isBloatedChar = false;
                 }
             }
 
-            return IsBloatedChar;
+            return isBloatedChar;
         }
     }
 }
