@@ -485,8 +485,7 @@ namespace Ralmevik.Core.Text
 
                             if (hlink != null)
                             {
-                                int oldWordLength = oldWord.Length;
-                                this.ReplaceHyperLinkText(hlink, wordRange, oldWordLength, newWord);
+                                this.ReplaceHyperLinkText(hlink, wordRange, oldWord.Length, newWord);
                             }
                             else
                             {
