@@ -772,7 +772,7 @@ namespace Ralmevik.Core.SidePanels
 
             if (scaleFactor >= 192f)
             {
-                zoom = scaleFactor >= 192f ? 1.125 : 1f; // Enlarge content on high-DPI displays
+                zoom = 1.125; // Enlarge content on high-DPI displays
                 string zoomText = zoom.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 htmlStyle = $@"
                 <style>
