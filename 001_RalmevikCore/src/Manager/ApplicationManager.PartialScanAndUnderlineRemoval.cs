@@ -556,19 +556,19 @@ namespace Ralmevik.Core.Manager
             try
             {
                 var isPowerPoint = IsPowerPointApplication;
-                var maxLength = 0;
+                var paraOrShapeCount = 0;
                 if (isPowerPoint)
                 {
-                    maxLength = ApplicationManagerPpt.GetInstance().GetCountOfShapes_PPT();
+                    paraOrShapeCount = ApplicationManagerPpt.GetInstance().GetCountOfShapes_PPT();
                 }
                 else
                 {
-                    maxLength = GetDocument(null).Paragraphs.Count;
+                    paraOrShapeCount = GetDocument(null).Paragraphs.Count;
                 }
 
                 // Entries are grouped by paragraph or shape number from 1 up to the current count,
                 // so entries numbered beyond that count keep their underline.
-                for (var i = 1; i <= maxLength; i++)
+                for (var i = 1; i <= paraOrShapeCount; i++)
                 {
                     var needToRemoveItemList = itemList.Where(x => x.occurance.e == i).ToList();
                     for (var j = 0; j < needToRemoveItemList.Count; j++)
