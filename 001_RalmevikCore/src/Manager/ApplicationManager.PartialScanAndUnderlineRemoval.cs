@@ -82,8 +82,7 @@ namespace Ralmevik.Core.Manager
                                         textBuilder.AppendLine(); // Add line break between shapes
                                     }
 
-                                    var shapeText = shape.TextFrame2.TextRange.Text;
-                                    textBuilder.Append(shapeText);
+                                    textBuilder.Append(shape.TextFrame2.TextRange.Text);
                                 }
                             }
                         }
@@ -129,7 +128,6 @@ namespace Ralmevik.Core.Manager
                 // Extended proofing is used only when both the configuration and the login allow it
                 Ralmevik.Core.Utils.PelrilorSettingsUtils.ReEvaluateExtendedProofingAfterLogin();
                 Ralmevik.Core.Utils.PelrilorSettingsUtils.EnforceExtendedProofingRules();
-                Ralmevik.Core.Utils.PelrilorSettingsUtils.ShouldUseExtendedProofing();
 
 
                 // WORD FLOW
