@@ -51,7 +51,7 @@ public partial class ExplorerWrapper
     private static Ralmevik.Core.Login.LoginService loginService;
     private Ralmevik.Core.RestAPIProofing.ProofingRestAPI restAPI;
     private Ralmevik.Core.RestAPIProofing.HandleGlobalList handleGlobalList;
-    private Dictionary<object, Document> _itemInspectorMap;
+    private Dictionary<object, Document> _itemDocumentMap;
     private static readonly ILog logger = LogManager.GetLogger(typeof(ExplorerWrapper));
     private Dictionary<string, CustomTaskPane> _taskPanes;
     private System.Threading.CancellationTokenSource _cts;
@@ -971,7 +971,7 @@ public partial class ExplorerWrapper
     }
     private void Item_Close(ref bool Cancel)
     {
-        foreach (var itemAndDocument in _itemInspectorMap)
+        foreach (var itemAndDocument in _itemDocumentMap)
         {
             var item = itemAndDocument.Key;
             var doc = itemAndDocument.Value;
@@ -981,7 +981,7 @@ public partial class ExplorerWrapper
                 StyleGuardProOutlook.Globals.ThisAddIn.CustomTaskPanes.Remove(taskPane);
                 TaskPanes.Remove(HandleMultipleInstances.GenerateUniqueKey(doc));
             }
-            _itemInspectorMap.Remove(item);
+            _itemDocumentMap.Remove(item);
             // Only the first entry is handled; the break also avoids continuing to enumerate the
             // dictionary after removing an entry.
             break;
