@@ -81,7 +81,7 @@ namespace Ralmevik.Core.Utils
         private static String firstName;
         private static String lastName;
 
-        private static String savedBaseFilePath;
+        private static String savedBaseFolderPath;
 
         public static bool isUserLoggedIn;
 
@@ -376,7 +376,7 @@ namespace Ralmevik.Core.Utils
                     return true;
                 }
 
-                savedBaseFilePath = CreateBaseFolderLoginDetails();
+                savedBaseFolderPath = CreateBaseFolderLoginDetails();
 
                 string jsonString = string.Empty;
 
@@ -392,7 +392,7 @@ namespace Ralmevik.Core.Utils
                     jsonString = JsonConvert.SerializeObject(pelrilorLoggedInUser);
                 }
 
-                CreateUserDataFile(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, jsonString, savedBaseFilePath);
+                CreateUserDataFile(PELRILOR_SETTINGS_LOGGED_IN_USER_REG_KEY, jsonString, savedBaseFolderPath);
 
                 // The cached user is reloaded from the file just written, so LoggedInUser matches
                 // what is on disk. For an edition outside StyleGuard or Ralmevik, the path is
@@ -708,7 +708,7 @@ namespace Ralmevik.Core.Utils
         {
             try
             {
-                savedBaseFilePath = CreateBaseFolder();
+                savedBaseFolderPath = CreateBaseFolder();
 
                 bool extendedProofing;
                 bool isExtendedProofingUserSet;
@@ -740,7 +740,7 @@ namespace Ralmevik.Core.Utils
                 savedUserOptions.IsAddinEnabled = Ribbon.IsAddinEnabled;
 
                 string jsonString = JsonConvert.SerializeObject(savedUserOptions);
-                CreateUserDataFile(PELRILOR_OPTIONS_SAVED_REG_KEY, jsonString, savedBaseFilePath);
+                CreateUserDataFile(PELRILOR_OPTIONS_SAVED_REG_KEY, jsonString, savedBaseFolderPath);
 
                 return true;
             }
