@@ -87,21 +87,21 @@ namespace Ralmevik.Core.SharedOfficeAppServices
 			if (!IsUserLoggedIn)
 			{
 				// Login pane for this presentation
-				if (_taskPanes.TryGetValue(key, out var loginPane))
+				if (_taskPanes.TryGetValue(key, out var pane))
 				{
-					if (GetHostedControl<LoginWindow>(loginPane) != null)
+					if (GetHostedControl<LoginWindow>(pane) != null)
 					{
 						// When logged out, the ribbon button toggles the login pane. When logged
 						// in, the same button always shows the description pane.
-						loginPane.Visible = !loginPane.Visible;
+						pane.Visible = !pane.Visible;
 						Ribbon.InvalidateControl("descriptionButton");
 						return;
 					}
 
 					// Not a login pane, hide/remove and recreate as login
-					loginPane.Visible = false;
+					pane.Visible = false;
 					_taskPanes.Remove(key);
-					RemoveCustomTaskPaneEvent?.Invoke(loginPane);
+					RemoveCustomTaskPaneEvent?.Invoke(pane);
 				}
 
 				CreateTaskPaneForPresentation(presentation);
