@@ -763,9 +763,9 @@ namespace Ralmevik.Core.Manager
                 }
                 else if (selection.Type == PpSelectionType.ppSelectionText)
                 {
-                    TextRange2 paraRange = selection.TextRange2;
+                    TextRange2 selectionRange = selection.TextRange2;
 
-                    selectedParaText = paraRange.Text;
+                    selectedParaText = selectionRange.Text;
 
                     return selectedParaText;
                 }
