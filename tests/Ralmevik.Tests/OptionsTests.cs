@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Ralmevik.Core.Entities;
+using Ralmevik.Core.Enums;
 using Ralmevik.Core.RestAPIProofing;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Ralmevik.Core.Utils;
@@ -16,6 +17,7 @@ namespace Ralmevik.Tests
         [Fact]
         public void ExtendedProofingIsSavedOffForAProfileThatIsNotEnglish()
         {
+            AddIn.Start(ApplicationMode.STYLEGUARD); // the dialog is opened from a started add-in (AddInStart.CreateRibbon)
             var options = new UserOptions("101", true, true, true, true, true, false, extendedProofing: true);
             string profileLangCode = ProofingRestAPI.ProfileLangCode;
             try

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Xml;
 using log4net;
 using log4net.Config;
+using Ralmevik.Core.Enums;
 using Ralmevik.Core.Utils;
 using Xunit;
 
@@ -49,6 +50,7 @@ namespace Ralmevik.Tests
         [Fact]
         public void InDevModeDebugLinesGoToTheHostsLogFolder()
         {
+            AddIn.Start(ApplicationMode.STYLEGUARD_DEV); // AddInStart.CreateRibbon sets the mode before the log folder
             string folder = TempFolder();
             string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder); // %APPDATA% on Mono
