@@ -113,7 +113,7 @@ namespace Ralmevik.Core.Manager
                     // Iterate through paragraphs within the shape
                     for (int i = 1; i <= paraCountInShape; i++)
                     {
-                        // A length of 1 is used here, unlike the -1 used elsewhere. Only paraCount
+                        // A length of 1 is used here, unlike the -1 used elsewhere. Only paraCountInShape
                         // itself decides how many paragraphs are visited.
                         TextRange2 paraRange = shapeRange.Paragraphs[i, 1];
                         int paraStart = paraRange.Start;
