@@ -13,6 +13,7 @@ using Ralmevik.Core.Entities;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Menu;
 using Ralmevik.Core.RestAPIProofing;
+using Ralmevik.Core.SidePanels;
 using Ralmevik.Core.Utils;
 using ProofingAPIResponseProperties = Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 
@@ -249,9 +250,9 @@ namespace Ralmevik.Core.Options
             {
                 // Entries are split into the three categories by the last two characters of b;
                 // entries whose b is empty or "0", or whose t is not 6, belong to none of them.
-                this.plainLangWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "90")?.ToList();
-                this.usageWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "80")?.ToList();
-                this.synonymsWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "85")?.ToList();
+                this.plainLangWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "90")?.ToList();
+                this.usageWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "80")?.ToList();
+                this.synonymsWordsList = HandleWordMultipleInstances.GetGlobalApiResponseFromDictionary()?.Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "85")?.ToList();
 
                 List<ProofingAPIResponseProperties.ReConstructedApiResponse> wordResponses = new List<ProofingAPIResponseProperties.ReConstructedApiResponse>();
                 List<ProofingAPIResponseProperties.ReConstructedApiResponse> addWordResponses = new List<ProofingAPIResponseProperties.ReConstructedApiResponse>();

@@ -330,15 +330,15 @@ namespace Ralmevik.Core.OptionsForm
                 // list), "80" (usage) or "85" (synonyms). If there is no global response, the list
                 // becomes null and that category is skipped.
                 plainLangWordsList = Utils.HandleMultipleInstances.GetGlobalApiResponseFromDictionary()?
-                .Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "90")
+                .Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "90")
                 .ToList();
 
                 usageWordsList = Utils.HandleMultipleInstances.GetGlobalApiResponseFromDictionary()?
-                .Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "80")
+                .Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "80")
                 .ToList();
 
                 synonymsWordsList = Utils.HandleMultipleInstances.GetGlobalApiResponseFromDictionary()?
-                .Where(i => i.b != "" && i.b != "0" && i.t == 6 && i.b.Substring(i.b.Length - 2) == "85")
+                .Where(i => i.b != "" && i.b != "0" && i.t == (int)EngineSuggestionType.Protection && i.b.Substring(i.b.Length - 2) == "85")
                 .ToList();
 
                 List<ReConstructedApiResponse> unselectedWordsList = new List<ReConstructedApiResponse>();

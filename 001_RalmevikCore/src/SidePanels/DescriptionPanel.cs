@@ -275,7 +275,7 @@ namespace Ralmevik.Core.SidePanels
                                     };
                                 }
                                 break;
-                            case 6: // Usage/Punctuation
+                            case (int)EngineSuggestionType.Protection: // Usage/Punctuation
 
                                 if (correctionType == "80")
                                 {
