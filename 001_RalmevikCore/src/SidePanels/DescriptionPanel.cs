@@ -190,14 +190,14 @@ namespace Ralmevik.Core.SidePanels
 
         private string GetParagraphData(string c)
         {
-            var arrResponse = PelrilorSettingsUtils.GetStringArrayFromResponse(c);
+            var suggestions = PelrilorSettingsUtils.GetStringArrayFromResponse(c);
             var result = new StringBuilder();
             int count = 0;
-            foreach (var item in arrResponse)
+            foreach (var item in suggestions)
             {
                 count += 1;
                 result.Append("<button class= \"correct\" id=\"" + WebUtility.HtmlEncode(item) + "\">" + (string.IsNullOrWhiteSpace(item) ? "[space]" : WebUtility.HtmlEncode(item)) + "</button>");
-                if (count < arrResponse.Count)
+                if (count < suggestions.Count)
                 {
                     result.Append("</br>");
                 }
@@ -205,18 +205,18 @@ namespace Ralmevik.Core.SidePanels
             return result.ToString();
         }
 
-        private string GetModifiedResponseString(string response)
+        private string GetModifiedResponseString(string foundText)
         {
             string result = string.Empty;
-            if (response != null)
+            if (foundText != null)
             {
-                if (!response.Any(char.IsLetterOrDigit))
+                if (!foundText.Any(char.IsLetterOrDigit))
                 {
-                    result = response.Contains(" ") ? response == "  " ? "[double space]" : response.Replace(" ", "[space]") : response;
+                    result = foundText.Contains(" ") ? foundText == "  " ? "[double space]" : foundText.Replace(" ", "[space]") : foundText;
                 }
                 else
                 {
-                    result = response;
+                    result = foundText;
                 }
             }
 
