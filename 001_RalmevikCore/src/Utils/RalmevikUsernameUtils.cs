@@ -81,14 +81,14 @@ namespace Ralmevik.Core.Utils
                 Directory.CreateDirectory(folderPath);
             }
 
-            folderPath = Path.Combine(folderPath, Resources.StringResource.APP_DATA_RALMEVIK_USER_NAME_FILE_NAME);
+            string filePath = Path.Combine(folderPath, Resources.StringResource.APP_DATA_RALMEVIK_USER_NAME_FILE_NAME);
             // Seeds a missing or empty name file with the logon name, so Init always reads a
             // non-empty default.
-            if (!File.Exists(folderPath) || new FileInfo(folderPath).Length == 0)
+            if (!File.Exists(filePath) || new FileInfo(filePath).Length == 0)
             {
-                File.WriteAllText(folderPath, GetWindowsLogonUserName());
+                File.WriteAllText(filePath, GetWindowsLogonUserName());
             }
-            return folderPath;
+            return filePath;
         }
 
         public static string GetRalmevikUserName()
