@@ -108,7 +108,7 @@ namespace Ralmevik.Core.Utils
                         int position = start;
                         int end = range.End;
                         int styleStart = -1;
-                        int lastReadEnd = start;
+                        int lastClearedEnd = start;
 
                         // Scans from the finding's start and continues past its end while
                         // guard-underlined characters continue, so the underline can spread into
@@ -123,7 +123,7 @@ namespace Ralmevik.Core.Utils
                                 // Each run of guard-underlined characters is cleared in one range
                                 // call.
                                 document.Range(styleStart, position).Font.Underline = WdUnderline.wdUnderlineNone;
-                                lastReadEnd = position;
+                                lastClearedEnd = position;
                                 styleStart = -1;
                             }
 
@@ -138,12 +138,12 @@ namespace Ralmevik.Core.Utils
                             // Clears a run still open when the scan reached the end of the
                             // content.
                             document.Range(styleStart, position).Font.Underline = WdUnderline.wdUnderlineNone;
-                            lastReadEnd = position;
+                            lastClearedEnd = position;
                         }
 
                         // A collapsed caret inside the cleared area would carry the underline on into new typing.
                         if (selection != null && selection.Start == selection.End
-                            && selection.Start >= start && selection.Start <= lastReadEnd
+                            && selection.Start >= start && selection.Start <= lastClearedEnd
                             && !keptSpans.Any(span => span.Item1 <= selection.Start && span.Item2 > selection.Start)
                             && WordUnderlineGuard.IsStyleGuard(selection.Font.Underline, (int)selection.Font.UnderlineColor))
                             selection.Font.Underline = WdUnderline.wdUnderlineNone;
