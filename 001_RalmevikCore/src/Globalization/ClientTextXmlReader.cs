@@ -262,12 +262,12 @@ namespace Ralmevik.Core.Globalization
                                     }
                                     else
                                     {
-                                        textElement = element.Element("name");
-                                        if (textElement != null)
+                                        var nameElement = element.Element("name");
+                                        if (nameElement != null)
                                         {
-                                            var textValue = textElement.Value;
-                                            element.SetAttributeValue("name", textValue);
-                                            textElement.Remove(); // Remove the 'name' element
+                                            var nameValue = nameElement.Value;
+                                            element.SetAttributeValue("name", nameValue);
+                                            nameElement.Remove(); // Remove the 'name' element
                                         }
                                     }
                                 }
