@@ -192,7 +192,6 @@ namespace Ralmevik.Core.WebBrowser
                 // Puts the page's original end-session function back before asking the page to
                 // close. The call is not awaited, so script errors are not seen here.
                 webView.CoreWebView2.ExecuteScriptAsync("ralmevik4ClientExtension.ralmevikEndSession = ralmevik4ClientExtension.originalRalmevikEndSessionFunc; window.closeRalmevik();");
-                if (!CanCloseForceFully) CanCloseForceFully = false;
             }
         }
 
