@@ -184,13 +184,13 @@ namespace Ralmevik.Core.OptionsForm
         {
             // The auto-logon URL is fetched off the UI thread. The page then opens through the
             // shell's default handler, and the hosting window closes only if the launch succeeds.
-            string URL = await Task.Run(() => LoginService.GetAutoLogonURL("guides"));
+            string url = await Task.Run(() => LoginService.GetAutoLogonURL("guides"));
             var window = this.Parent as Window;
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
-                    FileName = URL,
+                    FileName = url,
                     UseShellExecute = true
                 };
                 Process.Start(psi);

@@ -229,7 +229,7 @@ namespace Ralmevik.Core.Utils
         /// </summary>
         public static string GenerateUniqueKey(object editorObj)
         {
-            string _key;
+            string key;
             try
             {
                 MailItem mailItem;
@@ -243,50 +243,50 @@ namespace Ralmevik.Core.Utils
 
                 if ((mailItem = editorObj as MailItem) != null)
                 {
-                    _key = mailItem.EntryID;
+                    key = mailItem.EntryID;
                 }
                 else if ((appointmentItem = editorObj as AppointmentItem) != null)
                 {
-                    _key = appointmentItem.EntryID;
+                    key = appointmentItem.EntryID;
                 }
                 else if ((contactItem = editorObj as ContactItem) != null)
                 {
-                    _key = contactItem.EntryID;
+                    key = contactItem.EntryID;
                 }
                 else if ((taskItem = editorObj as TaskItem) != null)
                 {
-                    _key = taskItem.EntryID;
+                    key = taskItem.EntryID;
                 }
                 else if ((meetingItem = editorObj as MeetingItem) != null)
                 {
-                    _key = meetingItem.EntryID;
+                    key = meetingItem.EntryID;
                 }
                 else if ((noteItem = editorObj as NoteItem) != null)
                 {
-                    _key = noteItem.EntryID;
+                    key = noteItem.EntryID;
                 }
                 else if ((doc = editorObj as Document) != null)
                 {
                     // FullName is the path when the document is saved; two windows on the same
                     // file share one key and therefore one state.
-                    _key = doc.FullName;
+                    key = doc.FullName;
                 }
                 else if ((presentation = editorObj as Presentation) != null)
                 {
-                    _key = presentation.FullName;
+                    key = presentation.FullName;
                 }
                 else
                 {
-                    _key = null;
+                    key = null;
                 }
             }
             catch (System.Exception e)
             {
                 Console.WriteLine("No document is active. " + e.Message);
-                _key = null;
+                key = null;
             }
 
-            return _key;
+            return key;
         }
     }
 }

@@ -58,10 +58,10 @@ namespace Ralmevik.Core.Utils
                 return paragraphs;
 
             // A read-only copy is cached, so callers cannot change the cached list.
-            ReadOnlyCollection<string> array = Array.AsReadOnly(readParagraphs());
+            ReadOnlyCollection<string> readOnlyParagraphs = Array.AsReadOnly(readParagraphs());
             previousText = text;
             previousCount = paragraphCount;
-            paragraphs = array;
+            paragraphs = readOnlyParagraphs;
             return paragraphs;
         }
     }

@@ -26,7 +26,7 @@ namespace Ralmevik.Core.Utils.Extensions
         public static string DisarmString(this string armedString, char placeHolderChar, char hyphenChar, char hyphenSubstitute)
         {
             armedString = armedString.Replace(Convert.ToChar(2), placeHolderChar);
-            char cR = Convert.ToChar(13);
+            char carriageReturn = Convert.ToChar(13);
             // Codes 0 to 29 except tab become carriage returns and 30 becomes a hyphen; code 2 was
             // already made the placeholder.
             for (int chr = 0; chr <= 30; chr++)
@@ -39,7 +39,7 @@ namespace Ralmevik.Core.Utils.Extensions
                 else if (chr != 9)
                 {
                     char controlChar = Convert.ToChar(chr);
-                    armedString = armedString.Replace(controlChar, cR);
+                    armedString = armedString.Replace(controlChar, carriageReturn);
                 }
             }
             armedString = armedString.Replace(hyphenChar, hyphenSubstitute);
