@@ -3,6 +3,7 @@ using Microsoft.Office.Core;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
 using Newtonsoft.Json.Linq;
 using Ralmevik.Core.Enums;
+using Ralmevik.Core.SidePanels;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -51,7 +52,7 @@ namespace Ralmevik.Core.Manager
                                 var fontBeforeChanges = ApplicationManagerPpt.GetInstance().GetRangeFontColorRgb(apiResponse.PPRange);
 
                                 // Set underline type
-                                if (apiResponse.t == 6)
+                                if (apiResponse.t == (int)EngineSuggestionType.Protection)
                                 {
                                     // For category 6, a b value ending in "80" or "85" gets the
                                     // distinct green heavy underline instead of the red one; b
@@ -84,7 +85,7 @@ namespace Ralmevik.Core.Manager
                         {
                             if (apiResponse.WordRange != null && apiResponse.WordRange.Font.Underline == Microsoft.Office.Interop.Word.WdUnderline.wdUnderlineNone)
                             {
-                                if (apiResponse.t == 6)
+                                if (apiResponse.t == (int)EngineSuggestionType.Protection)
                                 {
                                     // Same category 6 rule as the PowerPoint branch, but Word
                                     // shows it as a thick green line rather than a heavy one.

@@ -86,7 +86,7 @@ namespace Ralmevik.Core.Manager
                                         // For t 2, only o 8 gets purple; every other finding of
                                         // type 2 is red.
                                         case 2:
-                                            if (item.o == 8)
+                                            if (item.o == (int)EngineSuggestionSource.WebService)
                                             {
                                                 wdUnderline = WdUnderline.wdUnderlineThick;
                                                 wdUnderlineColor = (WdColor)RGB(128, 0, 128);
@@ -98,12 +98,12 @@ namespace Ralmevik.Core.Manager
                                             }
                                             break;
 
-                                        case 5:
+                                        case (int)EngineSuggestionType.Unknown:
                                             wdUnderline = WdUnderline.wdUnderlineThick;
                                             wdUnderlineColor = (WdColor)RGB(244, 162, 41);
                                             break;
 
-                                        case 6:
+                                        case (int)EngineSuggestionType.Protection:
                                             // A null, empty or "0" b gets red; b ending in "80" or
                                             // "85" gets green; every other value also falls back
                                             // to red.

@@ -13,6 +13,7 @@ using static Ralmevik.Core.Login.APIResponseProperties.StatusHttpResponse;
 using Ralmevik.Core.Manager;
 using Ralmevik.Core.Properties;
 using Ralmevik.Core.RestAPIProofing.ProofingAPIResponseProperties;
+using Ralmevik.Core.SidePanels;
 using Ralmevik.Core.Text;
 using Ralmevik.Core.Utils;
 using WDocument = Microsoft.Office.Interop.Word.Document;
@@ -30,7 +31,7 @@ namespace Ralmevik.Core.RestAPIMapper
 
         private static string ResolveSourceName(F item)
         {
-            if (!string.IsNullOrWhiteSpace(item?.n) || item?.o != 8)
+            if (!string.IsNullOrWhiteSpace(item?.n) || item?.o != (int)EngineSuggestionSource.WebService)
             {
                 return item?.n;
             }
