@@ -476,13 +476,13 @@ namespace Ralmevik.Core.Manager
                 if (app is Application outlook)
                 {
                     object window = outlook.ActiveWindow();
-                    if (window is Inspector wordInspector)
+                    if (window is Inspector activeInspector)
                     {
-                        if (wordInspector.CurrentItem is Microsoft.Office.Interop.Outlook.MailItem currentOutlookMail && !OutlookService.IsEditableMail(currentOutlookMail))
+                        if (activeInspector.CurrentItem is Microsoft.Office.Interop.Outlook.MailItem currentOutlookMail && !OutlookService.IsEditableMail(currentOutlookMail))
                         {
                             return null;
                         }
-                        return wordInspector.WordEditor as Word.Document;
+                        return activeInspector.WordEditor as Word.Document;
                     }
                     if (window is Explorer explorer)
                     {
