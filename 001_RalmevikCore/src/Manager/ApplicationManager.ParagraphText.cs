@@ -155,16 +155,16 @@ namespace Ralmevik.Core.Manager
                     // Both the selection start and the character after it must lie in the same
                     // paragraph. This keeps a selection sitting on a paragraph boundary from
                     // matching the paragraph it is leaving.
-                    int hyperlinkStart = selectionRange.Start;
-                    int hyperlinkEnd = selectionRange.Start + 1;
+                    int selectionStartPos = selectionRange.Start;
+                    int nextCharPos = selectionRange.Start + 1;
 
                     foreach (Microsoft.Office.Interop.Word.Paragraph para in document.Paragraphs)
                     {
                         // Incremented before the test, so the result is 1-based. If nothing
                         // matches, it ends equal to the paragraph count.
                         paraNumber++;
-                        if (hyperlinkStart >= para.Range.Start && hyperlinkStart <= para.Range.End &&
-                        hyperlinkEnd >= para.Range.Start && hyperlinkEnd <= para.Range.End)
+                        if (selectionStartPos >= para.Range.Start && selectionStartPos <= para.Range.End &&
+                        nextCharPos >= para.Range.Start && nextCharPos <= para.Range.End)
                         {
                             break;
                         }
