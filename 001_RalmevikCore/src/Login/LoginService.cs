@@ -90,8 +90,8 @@ namespace Ralmevik.Core.Login
                     string uri = PelrilorSettingsUtils.GetDefaultServerAddress() + endPoint;
 
                     // Define request parameters and make query string
-                    dynamic applicationName = this.appManager.GetApplication();
-                    List<KeyValuePair<string, string>> parameters = ApiParametersMapper.MappingLoginParams(this.appManager, applicationName, uName, password, rememberMe);
+                    dynamic application = this.appManager.GetApplication();
+                    List<KeyValuePair<string, string>> parameters = ApiParametersMapper.MappingLoginParams(this.appManager, application, uName, password, rememberMe);
 
                     // Create a FormUrlEncodedContent object to encapsulate the parameters
                     var content = new FormUrlEncodedContent(parameters);
