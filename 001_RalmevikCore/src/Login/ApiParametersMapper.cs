@@ -245,11 +245,11 @@ namespace Ralmevik.Core.Login
         {
             try
             {
-                var crossMatchingSelectionResponse = HandleMultipleInstances.GetGlobalApiResponseFromDictionary();
+                var globalResponses = HandleMultipleInstances.GetGlobalApiResponseFromDictionary();
                 // The cached response whose range matches the current selection is preferred. The
                 // context-menu item is used only when none matches. If both are absent the method
                 // returns null.
-                ReConstructedApiResponse matchingAPIResponse = crossMatchingSelectionResponse.FirstOrDefault(x => appManager.IsSelectionMatch(x, range));
+                ReConstructedApiResponse matchingAPIResponse = globalResponses.FirstOrDefault(x => appManager.IsSelectionMatch(x, range));
                 if (matchingAPIResponse == null)
                 {
                     matchingAPIResponse = ContextMenuFunctions.responseItem;
