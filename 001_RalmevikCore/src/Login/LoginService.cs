@@ -128,10 +128,7 @@ namespace Ralmevik.Core.Login
                                 // The token is stored before the user fields are cleared below, so
                                 // clearing identity never affects the token.
                                 OfficeAuthSession.SetLoginResult(onLoginResponse?.accessToken, rememberMe);
-                            }
 
-                            if (OfficeAuthSession.IsEnabled)
-                            {
                                 // Office profile identity is host-managed and mapped on each install,
                                 // so never persist backend userId/email from login responses.
                                 if (onLoginResponse?.user != null)
