@@ -407,20 +407,14 @@ namespace Ralmevik.Core.Manager
         {
             int count = 0;
             var editorDoc = GetEditorObject();
-            if (editorDoc as Microsoft.Office.Interop.Word.Document != null)
+            if (editorDoc is Document document)
             {
-                if (editorDoc is Document document)
-                {
-                    count = document.Paragraphs.Count;
-                }
+                count = document.Paragraphs.Count;
             }
-            else if (editorDoc as Microsoft.Office.Interop.PowerPoint.Presentation != null)
+            else if (editorDoc is Microsoft.Office.Interop.PowerPoint.Presentation pptPresentation)
             {
-                if (editorDoc is Microsoft.Office.Interop.PowerPoint.Presentation pptPresentation)
-                {
-                    // For presentations this counts shapes across all slides, not text paragraphs.
-                    count = pptPresentation.Slides.Cast<Microsoft.Office.Interop.PowerPoint.Slide>().Sum(slide => slide.Shapes.Count);
-                }
+                // For presentations this counts shapes across all slides, not text paragraphs.
+                count = pptPresentation.Slides.Cast<Microsoft.Office.Interop.PowerPoint.Slide>().Sum(slide => slide.Shapes.Count);
             }
             return count;
         }
