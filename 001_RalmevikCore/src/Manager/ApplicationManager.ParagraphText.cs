@@ -182,15 +182,11 @@ namespace Ralmevik.Core.Manager
         {
             ReConstructedApiResponse selectedResponseItem = null;
 
-            GetDocument();
-
             try
             {
                 // Sorting by start position makes list order match document order, which the
                 // next/previous stepping below relies on.
                 List<ReConstructedApiResponse> globalList = HandleMultipleInstances.GetGlobalApiResponseFromDictionary().OrderBy(x => x.WordRange.Start).ToList();
-
-                selectedResponseItem = null;
 
                 if (globalList.Count == 0)
                 {
