@@ -301,7 +301,6 @@ namespace Ralmevik.Core.Manager
 
                             PelrilorSettingsUtils.ReEvaluateExtendedProofingAfterLogin();
                             PelrilorSettingsUtils.EnforceExtendedProofingRules();
-                            PelrilorSettingsUtils.ShouldUseExtendedProofing();
 
 
                             if (Properties.Settings.Default.IsDotNetAddin)
