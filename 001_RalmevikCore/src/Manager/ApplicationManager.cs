@@ -440,8 +440,6 @@ namespace Ralmevik.Core.Manager
                 {
                     string extensionVersion = GetExtensionVersion();
 
-                    dynamic dApp = GetApplication();
-
                     string styleGuardProVersion = GetStyleGuardProVersion();
 
                     // If the host is not Word, Outlook or PowerPoint, the parent app id stays
