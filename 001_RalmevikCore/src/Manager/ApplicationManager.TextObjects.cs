@@ -53,7 +53,6 @@ namespace Ralmevik.Core.Manager
             dynamic item = null;
             try
             {
-                GetOutlookApplication();
                 item = GetCurrentItem();
                 if (item != null && !IsHyphenationSession)
                 {
