@@ -108,9 +108,8 @@ namespace Ralmevik.Core.RestAPIProofing
                     string userMenuContent = Task.Run(() => userMenuAPI.GetUserMenu()).GetAwaiter().GetResult();
                     ralmevikServiceManager = RalmevikServiceManager.GetInstance();
                     ralmevikServiceManager.ParseMenuResponseAndCreateMenuItems(userMenuContent);
-                    var lstMenuItems = ralmevikServiceManager.MenuItems.ToList();
-                        menuItems = lstMenuItems;
-                    return lstMenuItems;
+                    menuItems = ralmevikServiceManager.MenuItems.ToList();
+                    return menuItems;
                 }
 
                 return menuItems;
