@@ -348,7 +348,7 @@ namespace Ralmevik.Core.Manager
             }
             catch (Exception ex)
             {
-                logger.Error(string.Format("IsAlreadyUnderlinedByStyleGuard(PPT) failed: {0}", (object)ex));
+                logger.Error(string.Format("IsAlreadyUnderlinedByStyleGuard(PPT) failed: {0}", ex));
                 return false;
             }
         }
