@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.Office.Core;
-using PowerPointApplication = Microsoft.Office.Interop.PowerPoint;
+using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using Ralmevik.Core.Text;
 using Ralmevik.Core.RestAPIProofing;
 
@@ -17,7 +17,7 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         private void AddPowerPointApplicationTextObjects(IList<IRalmevikRange> textObjects, StringBuilder texts, TextRange2 contextRange)
         {
-            PowerPointApplication.Presentation presentation = GetEditorObject(null) as PowerPointApplication.Presentation;
+            PowerPoint.Presentation presentation = GetEditorObject(null) as PowerPoint.Presentation;
             dynamic application = null;
             if (presentation != null)
                 application = presentation.Application;
@@ -36,7 +36,7 @@ namespace Ralmevik.Core.Manager
                     AddRalmevikWordRangeTextObjectsAndText(contextRange, textObjects, texts);
                 else
                 {
-                    TextRange2 textRange2 = ((PowerPointApplication.Application)GetApplication()).ActiveWindow.Selection.TextRange2;
+                    TextRange2 textRange2 = ((PowerPoint.Application)GetApplication()).ActiveWindow.Selection.TextRange2;
                     AddRalmevikWordRangeTextObjectsAndText(textRange2, textObjects, texts);
                 }
             }
