@@ -236,7 +236,7 @@ namespace Ralmevik.Core.Manager
                         selectedResponseItem = (selectionItemIndex < globalList.Count) ? globalList[selectionItemIndex] : globalList[0];
                     }
                 }
-                else // isPrevious
+                else // previous
                 {
                     if (found)
                     {

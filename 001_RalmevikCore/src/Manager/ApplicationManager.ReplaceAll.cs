@@ -61,7 +61,7 @@ namespace Ralmevik.Core.Manager
                     application.ScreenUpdating = false;
                 }
                 
-                // Replace all error in ralmevikChecker range.
+                // Replace all error in the checked text objects.
                 
                 try
                 {
