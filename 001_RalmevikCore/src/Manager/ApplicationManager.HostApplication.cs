@@ -75,18 +75,18 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         public string GetApplicationName()
         {
-            string Name = string.Empty;
+            string applicationName = string.Empty;
 
             if (this.IsWordApplication)
-                Name = ApplicationName.StyleGuard_Pro_for_Word.ToString();
+                applicationName = ApplicationName.StyleGuard_Pro_for_Word.ToString();
             else if (this.IsOutlookApplication)
-                Name = ApplicationName.StyleGuard_Pro_for_Outlook.ToString();
+                applicationName = ApplicationName.StyleGuard_Pro_for_Outlook.ToString();
 
             // Enum names use underscores for spaces, so StyleGuard_Pro_for_Word becomes
             // "StyleGuard Pro for Word". PowerPoint has no case here and gets an empty string.
-            Name = Name.Replace('_', ' ');
+            applicationName = applicationName.Replace('_', ' ');
 
-            return Name;
+            return applicationName;
         }
 
      
@@ -95,16 +95,16 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         public string GetEditorName()
         {
-            string Name = string.Empty;
+            string editorName = string.Empty;
 
             // Outlook has no document name to report, so a fixed label is returned for it.
             if (this.IsWordApplication)
-                Name = ((Word._Document)GetWordApplication().ActiveDocument).Name;
+                editorName = ((Word._Document)GetWordApplication().ActiveDocument).Name;
             else if (this.IsOutlookApplication)
-                Name = "Outlook Editor";
+                editorName = "Outlook Editor";
             else if (this.IsPowerPointApplication)
-                Name = GetPowerPointApplication().ActivePresentation.Name;
-            return Name;
+                editorName = GetPowerPointApplication().ActivePresentation.Name;
+            return editorName;
         }
 
         /// <summary>

@@ -134,23 +134,23 @@ namespace Ralmevik.Core.Manager
         /// </summary>
         public string GetRalmevikBaseURL()
         {
-            string RalmevikBaseUrl = string.Empty;
+            string ralmevikBaseUrl = string.Empty;
             try
             {
                 if (IsRalmevikMode)
                 {
-                    RalmevikBaseUrl = RalmevikServerAddressUtils.GetActiveServerAddress();
+                    ralmevikBaseUrl = RalmevikServerAddressUtils.GetActiveServerAddress();
                 }
                 else
                 {
-                    RalmevikBaseUrl = PelrilorSettingsUtils.GetServerAddress();
+                    ralmevikBaseUrl = PelrilorSettingsUtils.GetServerAddress();
                 }
             }
             catch (System.Exception e)
             {
                 logger.Error("ApplicationManager.GetRalmevikBaseURL()", e);
             }
-            return RalmevikBaseUrl;
+            return ralmevikBaseUrl;
         }
 
         /// <summary>
