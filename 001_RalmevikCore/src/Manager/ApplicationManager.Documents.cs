@@ -207,7 +207,7 @@ namespace Ralmevik.Core.Manager
                 Microsoft.Office.Interop.Word.Document wordDocument = editorObject as Microsoft.Office.Interop.Word.Document;
                 if (wordDocument != null)
                 {
-                    return wordDocument != null;
+                    return true;
                 }
                 Microsoft.Office.Interop.PowerPoint.Presentation pptDocument = editorObject as Microsoft.Office.Interop.PowerPoint.Presentation;
                 return pptDocument != null &&
