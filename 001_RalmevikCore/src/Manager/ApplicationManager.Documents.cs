@@ -223,7 +223,7 @@ namespace Ralmevik.Core.Manager
                     "(): Word is not running or there's no active instance >"
                 }), ex);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 logger.Error(string.Concat(new string[]
                 {
@@ -231,7 +231,7 @@ namespace Ralmevik.Core.Manager
                     ".",
                     MethodBase.GetCurrentMethod().Name,
                     "()"
-                }), ex2);
+                }), ex);
             }
             // COM errors, such as the host not running, are logged and reported as no document.
             return false;
