@@ -44,33 +44,32 @@ namespace Ralmevik.Core.Manager
                     application.ScreenUpdating = false;
                 }
 
+                // Checks the scan's own cancellation source rather than the token parameter;
+                // a cancelled batch restores ScreenUpdating and resets the scan flags, and
+                // selects no finding.
+                bool EndIfCancelled()
+                {
+                    if (!Ribbon._fullScanCancellationTokenSource.IsCancellationRequested)
+                        return false;
+                    if (IsWordApplication)
+                        application.ScreenUpdating = previousState;
+                    Ribbon.IsPartialScan = false;
+                    Ribbon.IsFullScan = false;
+                    return true;
+                }
+
                 foreach (var group in groupedByParagraph)
                 {
-                    // Checks the scan's own cancellation source rather than the token parameter;
-                    // a cancelled batch restores ScreenUpdating and resets the scan flags, and
-                    // selects no finding.
-                    if (Ribbon._fullScanCancellationTokenSource.IsCancellationRequested)
-                    {
-                        if (IsWordApplication)
-                            application.ScreenUpdating = previousState;
-                        Ribbon.IsPartialScan = false;
-                        Ribbon.IsFullScan = false;
+                    if (EndIfCancelled())
                         return;
-                    }
 
                     try
                     {
                         // Within a group, findings are marked in document order.
                         foreach (var item in group.OrderBy(i => i.WordRange.Start))
                         {
-                            if (Ribbon._fullScanCancellationTokenSource.IsCancellationRequested)
-                            {
-                                if (IsWordApplication)
-                                    application.ScreenUpdating = previousState;
-                                Ribbon.IsPartialScan = false;
-                                Ribbon.IsFullScan = false;
+                            if (EndIfCancelled())
                                 return;
-                            }
 
                             Word.Range rng = item.WordRange;
 
