@@ -17,7 +17,7 @@ namespace Ralmevik.Tests
         [Fact]
         public void ExtendedProofingIsSavedOffForAProfileThatIsNotEnglish()
         {
-            AddIn.Start(ApplicationMode.STYLEGUARD); // the dialog is opened from a started add-in (AddInStart.CreateRibbon)
+            appManager.ApplicationMode = ApplicationMode.STYLEGUARD; // the mode of a started add-in (AddInStart.CreateRibbon); Dispose puts it back
             var options = new UserOptions("101", true, true, true, true, true, false, extendedProofing: true);
             string profileLangCode = ProofingRestAPI.ProfileLangCode;
             try
